@@ -160,7 +160,7 @@ internal static class BravebexSync
         if (!res.IsSuccessStatusCode)
             throw new IOException("BravebexDesk: HTTP " + (int)res.StatusCode +
                 ". Sprawdź token, uprawnienia i książkę.");
-        await using var stream = await res.Content.ReadAsStreamAsync(ct)
+        using var stream = await res.Content.ReadAsStreamAsync(ct)
             .ConfigureAwait(false);
         using var doc = await System.Text.Json.JsonDocument
             .ParseAsync(stream, cancellationToken: ct).ConfigureAwait(false);

@@ -385,6 +385,21 @@ internal sealed partial class MainForm : Form
         if (detailActions.Height != height) detailActions.Height = height;
     }
 
+    private static void FitRow(TableLayoutPanel layout, int row, Panel host, FlowLayoutPanel flow)
+    {
+        if (flow.ClientSize.Width < 1) return;
+        var height = host.Visible ? Math.Max(40, UiTheme.WrappedHeight(flow) + host.Padding.Vertical + host.Margin.Vertical) : 0;
+        if (layout.RowStyles[row].Height != height) layout.RowStyles[row].Height = height;
+    }
+
+    private void PrepareContext(ContextMenuStrip menu, System.ComponentModel.CancelEventArgs e)
+    {
+        var any = false;
+        foreach (ToolStripItem item in menu.Items)
+            if (item.Tag is string key) any |= item.Visible = CanExecute(key, selected);
+        e.Cancel = !any;
+    }
+
     private void RenderDetailActions(Profile p, List<string> keys)
     {
         var primary = DetailPrimary(p, keys);

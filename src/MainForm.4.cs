@@ -264,19 +264,19 @@ sealed partial class MainForm : Form
         void Scan(TreeNode n) { if (n.IsExpanded) expanded.Add(n.Name); foreach (TreeNode child in n.Nodes) Scan(child); }
         foreach (TreeNode n in tree.Nodes) Scan(n);
         tree.Nodes.Clear();
-        TreeNode root = N(tree.Nodes, "Wszyscy klienci", new Scope("", "", ""), "root");
+        TreeNode root = AddNode(tree.Nodes, "Wszyscy klienci", new Scope("", "", ""), "root");
         TreeNode? selected = scope.Group.Length == 0 ? root : null;
         foreach (IGrouping<string,Profile> group in profiles.GroupBy(p => p.Group))
         {
-            TreeNode g = N(root.Nodes, group.Key, new Scope(group.Key, "", ""), "folder");
+            TreeNode g = AddNode(root.Nodes, group.Key, new Scope(group.Key, "", ""), "folder");
             if (scope.Group == group.Key && scope.Category.Length == 0) selected = g;
             foreach (IGrouping<string,Profile> category in group.GroupBy(p => p.Category))
             {
-                TreeNode c = N(g.Nodes, category.Key, new Scope(group.Key, category.Key, ""), CIcon(category.Key));
+                TreeNode c = AddNode(g.Nodes, category.Key, new Scope(group.Key, category.Key, ""), CIcon(category.Key));
                 if (scope.Group == group.Key && scope.Category == category.Key && scope.Id.Length == 0) selected = c;
                 foreach (Profile p in category)
                 {
-                    TreeNode x = N(c.Nodes, p.Name + " [" + (p.Mode is "Key" or "Password" ? "SSH" : p.Mode) + "]",
+                    TreeNode x = AddNode(c.Nodes, p.Name + " [" + (p.Mode is "Key" or "Password" ? "SSH" : p.Mode) + "]",
                         new Scope(group.Key, category.Key, p.Id), PIcon(p));
                     if (p.Id == scope.Id) { selected = x; scope = new Scope(group.Key, category.Key, p.Id); }
                 }

@@ -37,10 +37,7 @@ sealed partial class MainForm : Form
   readonly Beszel beszel;
   readonly Label monitorLabel = new();
   readonly TableLayoutPanel metricPanel = new();
-  readonly Metric[] metrics =
-  [
-    new("CPU", "cpu"), new("Mem", "mem"), new("Disco", "dsk"), new("Rede", "net")
-  ];
+  readonly Metric[] metrics;
   Dictionary<string, HostStatus> hosts = [];
   DateTime lastMonitor = DateTime.MinValue;
   bool monitorBusy;

@@ -631,7 +631,7 @@ internal sealed class FileExplorer : Form
         out var size) ? size : null);
       state.Text = "Weryfikacja SHA-256…";
       string downloadedHash;
-      await using (var verify = new System.IO.FileStream(localStage, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read, 64 * 1024, true))
+      using (var verify = new System.IO.FileStream(localStage, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read, 64 * 1024, true))
         downloadedHash = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(verify, Token));
       if (!downloadedHash.Equals(archive.Sha256, StringComparison.OrdinalIgnoreCase)) throw new IOException("Suma SHA-256 ZIP jest niezgodna. Plik nie został zapisany.");
       Token.ThrowIfCancellationRequested();

@@ -178,6 +178,12 @@ static class NativeCatalog
         Update(directory, p, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["Beszel URL"] = url });
     }
 
+    internal static void SaveBeszelBinding(string directory, Profile p, string id)
+    {
+        using var beszel = new Beszel();
+        Bind(directory, p, beszel.Hub.TrimEnd('/') + "/system/" + id);
+    }
+
     internal static void SaveSerial(string directory, Profile p, string port, int baud, string preset)
     {
         if (!SerialConsole.ValidPort(port) || !SerialConsole.ValidRate(baud))

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.VisualBasic.FileIO;
-using static InfraPilot.NativeSupport;
 using static InfraPilot.NativeVault;
 
 namespace InfraPilot;

@@ -8,6 +8,7 @@ namespace InfraPilot;
 
 internal sealed record PrinterSupply(string Id, string Name, int? Percent);
 internal sealed record PrinterReading(string Model, string Serial, string Pages, PrinterSupply[] Supplies, string[] Alerts);
+internal sealed record SnmpValue(string Oid, string Text, long? Number);
 
 internal static class PrinterSnmp
 {

@@ -115,7 +115,7 @@ internal static class PrinterMail
     internal static async Task Send(PrinterMailOptions o, string to, string subject, string body, CancellationToken ct)
     {
         var from = new MailAddress(o.From);
-        var recipients = to.Split([';', ','], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+        var recipients = to.Split([';', ','], StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).Where(x => x.Length > 0)
             .Select(x => new MailAddress(x)).ToArray();
         if (recipients.Length == 0) throw new InvalidDataException("Brak odbiorcy");
         if (o.Mode == "Gmail OAuth")

@@ -379,7 +379,7 @@ internal static class SftpDirectory
             Span<byte> b = stackalloc byte[8]; BinaryPrimitives.WriteUInt64BigEndian(b, size); s.Write(b);
             PutU32(s, mode); PutU32(s, 0); PutU32(s, 1795946400);
         }
-        name("", 16877, 4096); name("", 16877, 4096); name("", 33152, 49152);
+        name(".", 16877, 4096); name("katalog z odstępem", 16877, 4096); name("źródło.tar.gz", 33152, 49152);
         var entries = ReadNames(new Reader(s.ToArray()));
         if (entries.Length != 2 || entries[0].Kind != 'd' || entries[0].Name != "katalog z odstępem"
             || entries[1].Name != "źródło.tar.gz" || entries[1].Kind != '-' || entries[1].Size != "49152")

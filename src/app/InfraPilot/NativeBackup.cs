@@ -67,10 +67,10 @@ internal static class NativeBackup
         return await Task.Run(async () =>
         {
             var first = await Catalog.LoadAsync(Path.Combine(Base, "Hosts"), ct);
-            if (first.Invalid > 0 || first.Items.Length == 0) throw new InvalidDataException("Pusty lub niepełny katalog. Nie zapisano kopii.");
+            if (first.Skipped > 0 || first.Profiles.Length == 0) throw new InvalidDataException("Pusty lub niepełny katalog. Nie zapisano kopii.");
             bool locals = File.Exists(Path.Combine(Base, "backup-local-secrets.flag"));
             var entries = new List<object>();
-            foreach (var p in first.Items)
+            foreach (var p in first.Profiles)
             {
                 ct.ThrowIfCancellationRequested();
                 var fields = Fields(p.Id);

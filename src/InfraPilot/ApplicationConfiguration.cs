@@ -1,0 +1,10 @@
+namespace InfraPilot;
+
+static class ApplicationConfiguration
+{
+    internal static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+    }
+}

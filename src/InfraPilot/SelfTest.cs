@@ -1,0 +1,6 @@
+namespace InfraPilot;
+
+static class SelfTest
+{
+    internal static int Run() => throw new NotImplementedException();
+}
