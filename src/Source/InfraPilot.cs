@@ -17,6 +17,8 @@ internal sealed partial class MainForm : Form
     {
         private long lastScroll;
         public SmoothList() { DoubleBuffered = true; }
+        // Mono throws when the list needs no scrolling; Windows ignores the request then.
+        public new ListViewItem? TopItem { get => base.TopItem; set { try { base.TopItem = value; } catch (ArgumentOutOfRangeException) { } } }
         public bool Scrolling => lastScroll != 0 && Environment.TickCount64 - lastScroll < 250;
         protected override void WndProc(ref Message m)
         {

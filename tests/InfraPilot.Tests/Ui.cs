@@ -47,7 +47,7 @@ static class Ui
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!Run(condition))
         {
-            if (DateTime.UtcNow > end) throw new TimeoutException("Condition not met.");
+            if (DateTime.UtcNow > end) throw new TimeoutException("Condition not met; open: " + string.Join(" | ", Run(() => Application.OpenForms.Cast<Form>().Select(x => x.Text + (x.Modal ? " (modal)" : "")).ToArray())));
             Thread.Sleep(50);
         }
     }
@@ -85,6 +85,17 @@ static class Ui
         var text = Message(box);
         Seen.Enqueue(text); texts?.Add(text);
         b.PerformClick();
+        return true;
+    };
+
+    // Answers Mono's open/save file dialog with a path.
+    internal static Func<Form, bool> File(string path) => dialog =>
+    {
+        var name = All<ComboBox>(dialog).FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown && c.GetType() == typeof(ComboBox));
+        var accept = All<Button>(dialog).FirstOrDefault(b => b.Text.Replace("&", "") is "Open" or "Save");
+        if (name is null || accept is null) return false;
+        name.Text = path;
+        accept.PerformClick();
         return true;
     };
 
