@@ -11,7 +11,7 @@ namespace InfraPilot
 {
     static class Net48
     {
-        static readonly bool Mono = Type.GetType("Mono.Runtime") is not null;
+        internal static readonly bool Mono = Type.GetType("Mono.Runtime") is not null;
         static readonly ConditionalWeakTable<ProcessStartInfo, Arguments> ArgumentLists = new();
         static readonly ConditionalWeakTable<TextBox, Label> Placeholders = new();
 
@@ -139,6 +139,22 @@ namespace InfraPilot
                 }
             }
         }
+    }
+
+    // Mono's shell-execute runs executables only; .NET 8 on Linux hands URLs, mailto: and folders to xdg-open.
+    class Process : System.Diagnostics.Process
+    {
+        public static new Process? Start(ProcessStartInfo info)
+        {
+            if (info.UseShellExecute && Net48.Mono && !Executable(info.FileName))
+                info = new ProcessStartInfo("xdg-open") { UseShellExecute = false, ArgumentList = { info.FileName } };
+            var process = new Process { StartInfo = info };
+            return process.Start() ? process : null;
+        }
+
+        static bool Executable(string file) => !Directory.Exists(file) && (file.Contains('/')
+            ? File.Exists(file)
+            : (Environment.GetEnvironmentVariable("PATH") ?? "").Split(':').Any(d => d.Length > 0 && File.Exists(Path.Combine(d, file))));
     }
 
     // TcpListener is not IDisposable on net48.

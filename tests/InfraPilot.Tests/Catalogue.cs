@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace InfraPilot.Tests;
 
 public class Catalogue : Isolated
@@ -153,5 +155,50 @@ public class Catalogue : Isolated
         Assert.Equal("Dodano: 3 | pominięto: 1", texts.Single());
         Assert.Equal(["Biuro RDP jan", "Panel HTTPS ", "Router Password admin"], w.Profiles.Select(p => $"{p.Name} {p.Mode} {p.User}").OrderBy(x => x, StringComparer.Ordinal));
         Assert.All(w.Profiles, p => Assert.Equal("IMPORT", p.Group));
+    }
+
+    [Fact]
+    public void Backup_copy_relaunch_checks_and_reports_by_exit_code()
+    {
+        var backups = Path.Combine(Program.BasePath, "Backups");
+        Directory.CreateDirectory(backups);
+        var source = Path.Combine(backups, "InfraPilot-Catalog-1.ipbackup");
+        File.WriteAllText(source, "zaszyfrowana kopia");
+        var target = Directory.CreateDirectory(Path.Combine(Root, "cel")).FullName;
+        int Copy(string file, string folder)
+        {
+            using var p = Process.Start(new ProcessStartInfo("mono", $"\"{typeof(Program).Assembly.Location}\" --backup-copy \"{file}\" \"{folder}\"") { UseShellExecute = false })!;
+            p.WaitForExit();
+            return p.ExitCode;
+        }
+        Assert.Equal(0, Copy(source, target));
+        Assert.Equal("zaszyfrowana kopia", File.ReadAllText(Path.Combine(target, "InfraPilot-Catalog-1.ipbackup")));
+        Assert.Equal(2, Copy(source, "cel"));
+        Assert.Equal(2, Copy(source, backups));
+        Assert.Equal(1, Copy(Path.Combine(backups, "brak.ipbackup"), target));
+        Assert.Single(Directory.GetFiles(target));
+    }
+
+    [Fact]
+    public void Help_about_and_folders()
+    {
+        var log = Path.Combine(Root, "launches.log");
+        Environment.SetEnvironmentVariable("IP_STUB_LOG", log);
+        using var w = new Window();
+        string about = "";
+        Ui.On("O programie InfraPilot", f => { about = string.Join("\n", f.Controls.OfType<Label>().Select(l => l.Text)); f.Close(); });
+        w.Action("O programie");
+        Assert.Contains("InfraPilot 1.0\r\nEdycja: Admin", about);
+        var texts = new List<string>();
+        Ui.On("Pomoc autora", Ui.Press("OK", texts));
+        w.Action("Pomoc autora");
+        Ui.On("HOW TO • SSH / SFTP", Ui.Press("OK", texts));
+        w.Action("Pomoc SSH / SFTP");
+        Assert.StartsWith("Example Support", texts[0]);
+        Assert.StartsWith("1. Odblokuj Bitwarden Desktop", texts[1]);
+        w.Action("Otwórz logi SSH");
+        w.Action("Kopie lokalne");
+        Ui.Until(() => File.Exists(log) && File.ReadAllLines(log).Length == 2);
+        Assert.Equal([$"xdg-open {SshDiagnostics.Folder}", $"xdg-open {Path.Combine(Program.BasePath, "Backups")}"], File.ReadAllLines(log));
     }
 }
