@@ -76,6 +76,8 @@ static class Engine
         Profile One() => targets.Length == 1 ? targets[0] : throw new InvalidOperationException("Wybierz profil.");
         switch (action)
         {
+            case "Konto CLI": Account(action); break;
+            case "vault-login": Login(action); break;
             case "Szyfrowanie kopii": BackupPassword(action); break;
             case "Cel backupu": Destination(action); break;
             case "Przywroc katalog": Restore(action); break;
@@ -89,6 +91,38 @@ static class Engine
             default: Box(action, "„" + action + "” obsługuje starsza wersja InfraPilot (PowerShell), której nie ma w tym środowisku."); break;
         }
         return "";
+    }
+
+    // Bitwarden CLI (the bw.exe of PATH) with the data folder NativeVault uses.
+    static string Bw(string? password, params string[] args)
+    {
+        var psi = new ProcessStartInfo("bw.exe") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        psi.Environment["BITWARDENCLI_APPDATA_DIR"] = Path.Combine(Program.BasePath, "VaultCLI");
+        if (password != null) psi.Environment["JALLENO_BW_PASSWORD"] = password;
+        using var p = Process.Start(psi)!;
+        var error = p.StandardError.ReadToEndAsync();
+        var output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return p.ExitCode == 0 ? output.Trim() : throw new InvalidOperationException("Bitwarden CLI: " + error.Result.Trim());
+    }
+
+    static void Account(string action)
+    {
+        using var d = new Dialog(action, "Serwer Vaultwarden, z którym łączy się Bitwarden CLI.");
+        var server = d.Field("Adres serwera", (string?)JsonNode.Parse(Bw(null, "status"))!["serverUrl"] ?? "https://vault.jalleno.pl");
+        if (!d.Ask()) return;
+        if (!Web(server.Text.Trim())) throw new InvalidDataException("Nieprawidłowy adres serwera.");
+        Bw(null, "config", "server", server.Text.Trim());
+    }
+
+    static void Login(string action)
+    {
+        using var d = new Dialog(action, "Logowanie Bitwarden CLI do sejfu. Sesja trwa do zatrzymania operacji pomocniczych.");
+        var email = d.Field("E-mail");
+        var password = d.Field("Hasło główne", secret: true);
+        if (!d.Ask()) return;
+        session = Bw(password.Text, "login", email.Text.Trim(), "--passwordenv", "JALLENO_BW_PASSWORD", "--raw");
     }
 
     static void BackupPassword(string action)
