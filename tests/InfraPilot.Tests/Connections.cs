@@ -2,20 +2,54 @@ namespace InfraPilot.Tests;
 
 public class Connections : Isolated
 {
+    static string[] Profile(string label, string mode, string host, int port, string user, string device, params string[] extra) =>
+        ["Mode: " + mode, "Host: " + host, "Port: " + port, "User: " + user, "Device: " + device, "Group: Test", "Label: " + label, .. extra];
+
     [Fact]
     public void ConnectOpensEachModesClientAndRecordsTheLaunch()
     {
-        var key = Host("key", Stand.KeyProfile("Serwer", "connect"));
+        Host("key", Stand.KeyProfile("Serwer", "connect"));
+        Host("pw", Profile("Haslo", "Password", "127.0.0.1", 2222, "admin", "Linux"));
+        Host("rdp", Profile("Pulpit", "RDP", "127.0.0.1", 3389, "admin", "Windows"));
+        Host("vnc", Profile("Ekran", "VNC", "127.0.0.1", 5900, "", "Computer"));
+        Host("rust", Profile("Zdalny", "RustDesk", "123456789", 1, "", "Computer"));
+        Host("winbox", Profile("Router", "WinBox", "127.0.0.1", 8291, "admin", "MikroTik"));
+        Host("nas", Profile("NAS", "Password", "127.0.0.1", 2222, "admin", "NAS", "Platform: Synology DSM", "Group: Biuro"));
+        Host("nasroot", Stand.KeyProfile("NAS root", "connect", "Device: NAS", "Platform: Synology DSM"));
         var form = Stand.Main();
+        var history = Path.Combine(Program.BasePath, "launch-history.jsonl");
+        void Launch(string name, Action<Profile> how, string expected, string recorded)
+        {
+            var p = Stand.Select(form, name);
+            var mark = Stand.Mark();
+            Ui.Run(() => how(p));
+            Assert.Equal(expected, Stand.Launched(mark, expected.Split(' ')[0]));
+            Ui.Until(() => File.Exists(history) && File.ReadAllText(history).Contains("\"Name\":\"" + recorded + "\"") && !Ui.Field<bool>(form, "catalogEditBusy"));
+        }
+        Action<Profile> button = _ => Ui.Field<Dictionary<string, Button>>(form, "toolbarButtons")["Połącz"].PerformClick();
+        Action<Profile> twice = p => Ui.Call(form, "GestureDouble", p);
+        Action<Profile> enter = _ => { Ui.Field<ListView>(form, "list").Focus(); Ui.Call(form, "OnKeyDown", new KeyEventArgs(Keys.Enter)); };
+        var ssh = "wt.exe -w new new-tab --title {0} System32/OpenSSH/ssh.exe -p 2222 -o IdentitiesOnly=yes -i " + Stand.Keys + "/connect.pub root@127.0.0.1";
         try
         {
-            Stand.Select(form, "Serwer");
+            Launch("Serwer", button, string.Format(ssh, "Serwer"), "Serwer");
+            // The terminal's ssh logs in through the agent.
+            Ui.Until(() => File.ReadAllText(Path.Combine(Stand.Sshd, "sshd.log")).Contains("Accepted publickey for root"));
+            Assert.Contains("Last launch: ", File.ReadAllText(Path.Combine(Hosts, "key.txt")));
+            Launch("Haslo", twice, "putty.exe -ssh -P 2222 admin@127.0.0.1", "Haslo");
+            Launch("Pulpit", enter, "mstsc.exe /v:127.0.0.1:3389", "Pulpit");
+            Launch("Ekran", button, "vncviewer.exe 127.0.0.1::5900", "Ekran");
+            Launch("Zdalny", twice, "rustdesk.exe --connect 123456789", "Zdalny");
+            Launch("Router", enter, "winbox.exe 127.0.0.1:8291 admin", "Router");
+            Launch("NAS", twice, string.Format(ssh, "NAS root"), "NAS root");
+            Launch("NAS", _ => Stand.Act(form, "SSH root (klucz)"), string.Format(ssh, "NAS root"), "NAS root");
             var mark = Stand.Mark();
-            Stand.Act(form, "Połącz");
-            var line = Stand.Launched(mark, "wt.exe");
-            Assert.Contains("System32/OpenSSH/ssh.exe -p 2222", line);
-            Ui.Until(() => File.ReadAllText(Path.Combine(Stand.Sshd, "sshd.log")).Contains("Accepted publickey for root"), 20);
-            Ui.Until(() => File.ReadAllText(key).Contains("Last launch:"));
+            Stand.Select(form, "Serwer");
+            Stand.Act(form, "SSH w karcie");
+            Assert.Equal(string.Format(ssh, "Serwer").Replace("-w new", "-w 0"), Stand.Launched(mark, "wt.exe"));
+            Stand.Select(form, "Pulpit");
+            Stand.Act(form, "RDP ręcznie");
+            Assert.Equal("mstsc.exe /v:127.0.0.1:3389 /prompt", Stand.Launched(mark, "mstsc.exe"));
         }
         finally { Stand.Close(form); }
     }
