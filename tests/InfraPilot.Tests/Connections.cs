@@ -53,4 +53,81 @@ public class Connections : Isolated
         }
         finally { Stand.Close(form); }
     }
+
+    [Fact]
+    public void WinScpStartsOnlyAfterTheSftpTestPasses()
+    {
+        Host("key", Stand.KeyProfile("Serwer", "connect"));
+        Host("closed", Stand.KeyProfile("Zamkniety", "connect", "Port: 2223"));
+        var form = Stand.Main();
+        try
+        {
+            var mark = Stand.Mark();
+            var seen = new List<string>();
+            Ui.On("WinSCP", Ui.Press("No", seen));
+            Stand.Select(form, "Zamkniety");
+            Stand.Act(form, "WinSCP / SFTP");
+            Ui.Until(() => seen.Count == 1);
+            Assert.Contains("SFTP: kod 255", seen[0]);
+            Stand.Select(form, "Serwer");
+            Stand.Act(form, "WinSCP / SFTP");
+            Assert.Equal("WinSCP.exe sftp://root@127.0.0.1:2222/", Stand.Launched(mark, "WinSCP.exe"));
+            Ui.Until(() => File.ReadAllText(Path.Combine(Hosts, "key.txt")).Contains("Last launch: "));
+        }
+        finally { Stand.Close(form); }
+    }
+
+    [Fact]
+    public void TcpTestAndBackgroundMonitoringReportOpenAndClosedPorts()
+    {
+        Host("key", Stand.KeyProfile("Serwer", "connect"));
+        Host("closed", Stand.KeyProfile("Zamkniety", "connect", "Port: 2223"));
+        var form = Stand.Main();
+        try
+        {
+            var status = Ui.Field<ToolStripStatusLabel>(form, "status");
+            Stand.Select(form, "Serwer");
+            Stand.Act(form, "Test TCP");
+            Ui.Until(() => status.Text.StartsWith("TCP OK: 127.0.0.1:2222"));
+            Stand.Select(form, "Zamkniety");
+            Stand.Act(form, "Test TCP");
+            Ui.Until(() => status.Text == "Brak odpowiedzi TCP: 127.0.0.1:2223");
+            Stand.Act(form, "Monitoring TCP w tle");
+            Assert.Equal("Monitoring TCP wyłączony", Ui.Run(() => status.Text));
+            Stand.Act(form, "Monitoring TCP w tle");
+            Ui.Run(() => Ui.Field<ListView>(form, "list").SelectedItems.Clear());
+            string Cell(string name) => Ui.Field<ListView>(form, "list").Items.Cast<ListViewItem>().First(i => i.Text == name).SubItems[1].Text;
+            Ui.Until(() => Cell("Serwer") == "TCP: port dostępny" && Cell("Zamkniety") == "TCP: brak odpowiedzi");
+        }
+        finally { Stand.Close(form); }
+    }
+
+    [Fact]
+    public void AgentWithoutTheProfilesKeyOpensBitwardenDesktop()
+    {
+        Host("key", Stand.KeyProfile("Serwer", "agent", "Key storage: Vault"));
+        Stand.Sh("SSH_AUTH_SOCK=$IP_AGENT_SOCK ssh-add -q -d " + Stand.Keys + "/agent.pub");
+        var mark = Stand.Mark();
+        var form = Stand.Main();
+        try
+        {
+            // The start-up check finds no catalogue key in the agent.
+            Stand.Launched(mark, "Bitwarden.exe");
+            Ui.Until(() => Ui.Field<ToolStripStatusLabel>(form, "status").Text == "Odblokuj Bitwarden Desktop i zsynchronizuj sejf.");
+            mark = Stand.Mark();
+            Ui.On("Sejf", f => Ui.Press("No")(f) || Ui.Press("OK")(f));
+            Stand.Act(form, "Sprawdź sejf");
+            Stand.Launched(mark, "Bitwarden.exe");
+            // Połącz waits for the key: the agent listing lacks it until Bitwarden Desktop (here ssh-add) provides it.
+            mark = Stand.Mark();
+            var seen = new List<string>();
+            Ui.On("SSH Agent", box => { Stand.Key("agent"); return Ui.Press("Retry", seen)(box); });
+            Stand.Select(form, "Serwer");
+            Stand.Act(form, "Połącz");
+            Assert.Contains("root@127.0.0.1", Stand.Launched(mark, "wt.exe"));
+            Assert.Equal("Bitwarden SSH Agent nie udostępnia klucza profilu Serwer.\r\nOdblokuj Bitwarden Desktop, zsynchronizuj i naciśnij Ponów.", Assert.Single(seen));
+            Stand.Launched(mark, "Bitwarden.exe");
+        }
+        finally { Stand.Close(form); }
+    }
 }
