@@ -1,0 +1,86 @@
+using System.Reflection;
+
+namespace InfraPilot.Tests;
+
+// Pliki (FileExplorer) on a root key profile of the SSH stand-in host, driven through its buttons, menu and dialogs.
+public class Files : Isolated
+{
+    readonly MainForm form;
+    FileExplorer x = null!;
+
+    public Files()
+    {
+        Host("key", Stand.KeyProfile("Pliki", "files"));
+        form = Stand.Main();
+        Stand.Select(form, "Pliki");
+        Open();
+    }
+
+    public override void Dispose() { Stand.Close(form); base.Dispose(); }
+
+    void Open()
+    {
+        Stand.Act(form, "Pliki");
+        Ui.Until(() => Application.OpenForms.OfType<FileExplorer>().FirstOrDefault() is { } f && (x = f).Visible && Ui.Field<HashSet<string>>(f, "loaded").Count > 0 && Idle());
+    }
+
+    void Reopen() { var old = x; Ui.Run(x.Close); Ui.Until(() => old.IsDisposed); Open(); }
+    bool Idle() => Ui.Field<CancellationTokenSource?>(x, "active") is null;
+    void Do(Action a) { Ui.Run(a); Ui.Until(Idle); }
+    void Click(string text) => Do(() => Ui.All<Button>(x).First(b => b.Text == text).PerformClick());
+    void Menu(string text) => Do(() => Ui.Field<ListView>(x, "entries").ContextMenuStrip!.Items.OfType<ToolStripMenuItem>().First(i => i.Text == text).PerformClick());
+    void Go(string path) => Do(() => { Ui.Field<TextBox>(x, "path").Text = path; Ui.All<Button>(x).First(b => b.Text == "Przejdź").PerformClick(); });
+    string Current => Ui.Run(() => Ui.Field<string>(x, "current"));
+    string[] Names => Ui.Run(() => Ui.Field<ListView>(x, "entries").Items.Cast<ListViewItem>().Select(i => i.Text).ToArray());
+    void Select(params string[] names) => Ui.Run(() => { foreach (ListViewItem i in Ui.Field<ListView>(x, "entries").Items) i.Selected = names.Contains(i.Text); });
+    static string Remote(string path) => Stand.Sshd + "/root/" + path;
+
+    // Answers the next NativeScripts.Ask box with `text`.
+    static void Answer(string text) => Ui.On("InfraPilot", f =>
+    {
+        if (Ui.All<TextBox>(f).FirstOrDefault() is not { } box) return false;
+        box.Text = text; ((Button)f.AcceptButton!).PerformClick();
+        return true;
+    });
+
+    // Answers the next Mono file or folder dialog with the given paths.
+    static void Pick(params string[] paths) => Ui.On("", f =>
+    {
+        if (f.GetType().Name != "DialogForm") return false;
+        var dialog = f.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f);
+        if (dialog is FolderBrowserDialog folder) { folder.SelectedPath = paths[0]; f.DialogResult = DialogResult.OK; return true; }
+        object Field(string name) => typeof(FileDialog).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog);
+        ((ComboBox)Field("fileNameComboBox")).Text = string.Join(" ", paths.Select(p => "\"" + p + "\""));
+        ((Button)Field("openSaveButton")).PerformClick();
+        return true;
+    });
+
+    [Fact]
+    public void BrowsesRemembersAndArrangesTheView()
+    {
+        Stand.Sh($"d={Remote("widok")}; rm -rf $d; mkdir -p $d/alfa $d/beta; echo a > $d/alfa/plik.txt; echo b > $d/notatka.txt");
+        Assert.Equal("/root", Current);
+        Go("/root/widok");
+        Assert.Equal(["alfa", "beta", "notatka.txt"], Names);
+        Ui.Run(() => Ui.Field<TextBox>(x, "filter").Text = "NOT");
+        Assert.Equal(["notatka.txt"], Names);
+        Select("notatka.txt");
+        Click("Kopiuj ścieżkę");
+        Assert.Equal("/root/widok/notatka.txt", Ui.Run(Clipboard.GetText));
+        Click("Kopiuj SCP");
+        Assert.Equal("scp.exe -F none -P 2222 -o BatchMode=yes -o StrictHostKeyChecking=yes -o IdentitiesOnly=yes -o PasswordAuthentication=no -o KbdInteractiveAuthentication=no -o ForwardAgent=no -i '"
+            + Stand.Keys + "/files.pub' 'root@127.0.0.1:/root/widok/notatka.txt' (Join-Path $env:USERPROFILE 'Downloads')", Ui.Run(Clipboard.GetText));
+        Click("★ Dodaj");
+        Go("/");
+        Ui.On("Ulubione katalogi", f => { var list = Ui.All<ListBox>(f).Single(); list.SelectedIndex = 0; f.DialogResult = DialogResult.OK; });
+        Click("Ulubione");
+        Assert.Equal("/root/widok", Current);
+        Assert.Equal("", Ui.Run(() => Ui.Field<TextBox>(x, "filter").Text));
+        Do(() => Ui.Field<TreeView>(x, "folders").SelectedNode = Ui.Call(x, "FindOrAdd", "/root/widok/alfa") as TreeNode);
+        Assert.Equal(["plik.txt"], Names);
+        Click("Motyw");
+        Reopen();
+        Assert.Equal("/root/widok/alfa", Current);
+        Assert.Equal(Color.FromArgb(32, 38, 46), Ui.Run(() => Ui.Field<ListView>(x, "entries").BackColor));
+    }
+}
