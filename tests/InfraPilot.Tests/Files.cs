@@ -83,4 +83,52 @@ public class Files : Isolated
         Assert.Equal("/root/widok/alfa", Current);
         Assert.Equal(Color.FromArgb(32, 38, 46), Ui.Run(() => Ui.Field<ListView>(x, "entries").BackColor));
     }
+
+    [Fact]
+    public void DownloadsUploadsAndCancels()
+    {
+        Stand.Sh($"d={Remote("wymiana")}; rm -rf $d; mkdir -p $d; echo jeden > $d/a.txt; echo dwa > $d/b.txt; mkfifo $d/rura");
+        var local = Path.Combine(Root, "lokalne");
+        Directory.CreateDirectory(Path.Combine(local, "katalog", "sub"));
+        foreach (var name in new[] { "up1.txt", "up2.txt", "drop.txt", "katalog/sub/x.txt" }) File.WriteAllText(Path.Combine(local, name), name);
+        Go("/root/wymiana");
+        Select("a.txt");
+        Pick(Path.Combine(local, "a.txt"));
+        Ui.On("Pobieranie zakończone", Ui.Press("OK"));
+        Click("Pobierz");
+        Assert.Equal("jeden\n", File.ReadAllText(Path.Combine(local, "a.txt")));
+        Select("a.txt", "b.txt");
+        Directory.CreateDirectory(Path.Combine(local, "wiele"));
+        Pick(Path.Combine(local, "wiele"));
+        Ui.On("Pobieranie zbiorcze", Ui.Press("Yes"));
+        Ui.On("Pobieranie zakończone", Ui.Press("OK"));
+        Click("Pobierz");
+        Assert.Equal(["a.txt", "b.txt"], Directory.GetFiles(Path.Combine(local, "wiele")).Select(Path.GetFileName).OrderBy(n => n));
+        Answer("/root/wymiana/b.txt");
+        Pick(Path.Combine(local, "sciezka.txt"));
+        Ui.On("Pobieranie zakończone", Ui.Press("OK"));
+        Click("Pobierz według ścieżki");
+        Assert.Equal("dwa\n", File.ReadAllText(Path.Combine(local, "sciezka.txt")));
+
+        Pick(Path.Combine(local, "up1.txt"), Path.Combine(local, "up2.txt"));
+        Ui.On("Wyślij pliki", Ui.Press("Yes"));
+        Click("Wyślij");
+        Pick(Path.Combine(local, "katalog"));
+        Ui.On("Wyślij katalogi i pliki", Ui.Press("Yes"));
+        Click("Wyślij katalog");
+        Ui.On("Wyślij pliki", Ui.Press("Yes"));
+        Do(() => Ui.Call(Ui.Field<ListView>(x, "entries"), "OnDragDrop", new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { Path.Combine(local, "drop.txt") }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy)));
+        Assert.Equal("katalog/sub/x.txt", File.ReadAllText(Remote("wymiana/katalog/sub/x.txt")));
+        Assert.Equal(["a.txt", "b.txt", "drop.txt", "katalog", "rura", "up1.txt", "up2.txt"], Directory.GetFileSystemEntries(Remote("wymiana")).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+        Assert.Equal(["katalog", "a.txt", "b.txt", "drop.txt", "rura", "up1.txt", "up2.txt"], Names);
+
+        // The FIFO never delivers: Anuluj ends the waiting transfer and leaves no partial file.
+        Answer("/root/wymiana/rura");
+        Pick(Path.Combine(local, "rura"));
+        Ui.Run(() => Ui.All<Button>(x).First(b => b.Text == "Pobierz według ścieżki").PerformClick());
+        Ui.Until(() => Ui.Field<ProgressBar>(x, "progress").Visible && Ui.Field<Label>(x, "state").Text.StartsWith("Pobieranie: rura"));
+        Do(() => Ui.Field<Button>(x, "cancel").PerformClick());
+        Assert.Equal("Anulowano.", Ui.Run(() => Ui.Field<Label>(x, "state").Text));
+        Assert.Equal(["a.txt", "drop.txt", "katalog", "sciezka.txt", "up1.txt", "up2.txt", "wiele"], Directory.GetFileSystemEntries(local).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+    }
 }
