@@ -26,7 +26,14 @@ public class Files : Isolated
 
     void Reopen() { var old = x; Ui.Run(x.Close); Ui.Until(() => old.IsDisposed); Open(); }
     bool Idle() => Ui.Field<CancellationTokenSource?>(x, "active") is null;
-    void Do(Action a) { Ui.Run(a); Ui.Until(Idle); }
+    // Runs a user action and waits for it; an error box fails the test instead of waiting for an answer.
+    void Do(Action a)
+    {
+        var errors = new List<string>();
+        Ui.On("Pliki / SFTP", Ui.Press("OK", errors));
+        Ui.Run(a); Ui.Until(Idle);
+        Assert.Empty(errors);
+    }
     void Click(string text) => Do(() => Ui.All<Button>(x).First(b => b.Text == text).PerformClick());
     void Menu(string text) => Do(() => Ui.Field<ListView>(x, "entries").ContextMenuStrip!.Items.OfType<ToolStripMenuItem>().First(i => i.Text == text).PerformClick());
     void Go(string path) => Do(() => { Ui.Field<TextBox>(x, "path").Text = path; Ui.All<Button>(x).First(b => b.Text == "Przejdź").PerformClick(); });
@@ -130,5 +137,63 @@ public class Files : Isolated
         Do(() => Ui.Field<Button>(x, "cancel").PerformClick());
         Assert.Equal("Anulowano.", Ui.Run(() => Ui.Field<Label>(x, "state").Text));
         Assert.Equal(["a.txt", "drop.txt", "katalog", "sciezka.txt", "up1.txt", "up2.txt", "wiele"], Directory.GetFileSystemEntries(local).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+    }
+
+    [Fact]
+    public void ChangesFilesOnTheServer()
+    {
+        Stand.Sh($"d={Remote("zmiany")}; rm -rf $d; mkdir -p $d/pelny/wew $d/cel; echo x > $d/pelny/wew/f; echo 'linia 1' > $d/tekst.txt; printf '#!/bin/sh\\necho ok > skrypt.out\\n' > $d/skrypt.sh");
+        Go("/root/zmiany");
+        Answer("nowy");
+        Click("Nowy katalog");
+        Select("nowy");
+        Answer("przeniesiony");
+        Menu("Zmień nazwę");
+        Select("tekst.txt");
+        Answer("600");
+        Ui.On("CHMOD", Ui.Press("Yes"));
+        Click("CHMOD");
+        Assert.Equal("600\n", Stand.Sh("stat -c %a " + Remote("zmiany/tekst.txt")));
+        Select("tekst.txt");
+        Click("Kopiuj");
+        Go("/root/zmiany/cel");
+        Ui.On("Operacja plikowa", Ui.Press("Yes"));
+        Click("Wklej");
+        Go("/root/zmiany");
+        Select("przeniesiony");
+        Click("Wytnij");
+        Go("/root/zmiany/cel");
+        Ui.On("Operacja plikowa", Ui.Press("Yes"));
+        Click("Wklej");
+        Go("/root/zmiany");
+        Assert.Equal(["cel", "pelny", "skrypt.sh", "tekst.txt"], Names);
+        Assert.Equal(["przeniesiony", "tekst.txt"], Directory.GetFileSystemEntries(Remote("zmiany/cel")).Select(Path.GetFileName).OrderBy(n => n));
+
+        Select("tekst.txt");
+        string? shown = null;
+        Ui.On("Podgląd • /root/zmiany/tekst.txt", f => { shown = Ui.All<TextBox>(f).Single().Text; f.Close(); });
+        Menu("Podgląd tekstu");
+        Assert.Equal("linia 1\r\n", shown);
+        Ui.On("Edytor • /root/zmiany/tekst.txt", f => { Ui.All<TextBox>(f).Single().Text = "linia 2\r\n"; Ui.All<Button>(f).Single(b => b.Text == "Zapisz z kopią").PerformClick(); });
+        Ui.On("Zapisz plik", Ui.Press("Yes"));
+        var saved = new List<string>();
+        Ui.On("Zapisano plik", Ui.Press("OK", saved));
+        Click("Edytuj");
+        Assert.Equal("linia 2\n", File.ReadAllText(Remote("zmiany/tekst.txt")));
+        var backup = Assert.Single(saved).Replace("Kopia: /root/", "");
+        Assert.Equal("linia 1\n", File.ReadAllText(Remote(backup)));
+
+        var mark = Stand.Mark();
+        Select("skrypt.sh");
+        Ui.On("Wykonaj skrypt", Ui.Press("Yes"));
+        Menu("Wykonaj skrypt (.sh) • chmod +x");
+        Assert.StartsWith("wt.exe -w new new-tab --title Pliki System32/OpenSSH/ssh.exe -p 2222 -o IdentitiesOnly=yes -i " + Stand.Keys + "/files.pub -t root@127.0.0.1 f='/root/zmiany/skrypt.sh'", Stand.Launched(mark, "wt.exe"));
+        Ui.Until(() => File.Exists(Remote("zmiany/skrypt.out")));
+
+        Select("tekst.txt", "pelny");
+        Ui.On("Potwierdź usunięcie", Ui.Press("Yes"));
+        Click("Usuń");
+        Assert.False(Directory.Exists(Remote("zmiany/pelny")) || File.Exists(Remote("zmiany/tekst.txt")));
+        Assert.Equal(["cel", "skrypt.out", "skrypt.sh"], Names.Where(n => !n.Contains(".infrapilot-backup.")));
     }
 }
