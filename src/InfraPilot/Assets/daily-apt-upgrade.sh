@@ -1,0 +1,10 @@
+#!/bin/sh
+# [APT] 02: simulate, ask in the terminal, then upgrade; never reboots.
+[ "$(id -u)" = 0 ] || { echo "Wymagany root."; exit 1; }
+command -v apt-get >/dev/null || { echo "Brak apt-get: tylko Debian/Ubuntu."; exit 1; }
+apt-get -s upgrade || exit 1
+printf 'Wykonać aktualizację? Wpisz TAK: '; read -r a || a=
+[ "$a" = TAK ] || { echo "Anulowano."; exit 0; }
+NEEDRESTART_MODE=l apt-get -y upgrade || exit 1
+[ -f /var/run/reboot-required ] && echo "System wymaga restartu; nie został wykonany."
+exit 0

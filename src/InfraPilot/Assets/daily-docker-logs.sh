@@ -1,0 +1,7 @@
+#!/bin/sh
+# [DOCKER]: the last 200 log lines of a container chosen in the terminal (logs may hold confidential data).
+command -v docker >/dev/null || { echo "Brak Dockera."; exit 1; }
+docker ps -a --format '{{.Names}}\t{{.Status}}' || exit 1
+printf 'Nazwa kontenera: '; read -r name || exit 0
+[ -n "$name" ] || { echo "Anulowano."; exit 0; }
+docker logs --tail 200 "$name"
