@@ -1,5 +1,6 @@
 #!/bin/sh
 # [APT] 02: simulate, ask in the terminal, then upgrade; never reboots.
+[ -t 0 ] || { echo "Uruchom przez Terminal (TTY): skrypt zadaje pytania."; exit 2; }
 [ "$(id -u)" = 0 ] || { echo "Wymagany root."; exit 1; }
 command -v apt-get >/dev/null || { echo "Brak apt-get: tylko Debian/Ubuntu."; exit 1; }
 apt-get -s upgrade || exit 1

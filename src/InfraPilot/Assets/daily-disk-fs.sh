@@ -1,5 +1,6 @@
 #!/bin/sh
 # [DYSK] 04: grow a mounted ext4 or XFS file system to its device; no fsck, never shrinks.
+[ -t 0 ] || { echo "Uruchom przez Terminal (TTY): skrypt zadaje pytania."; exit 2; }
 [ "$(id -u)" = 0 ] || { echo "Wymagany root."; exit 1; }
 findmnt -t ext4,xfs -o TARGET,SOURCE,FSTYPE,SIZE
 printf 'Punkt montowania: '; read -r mnt || exit 0

@@ -1,5 +1,6 @@
 #!/bin/sh
 # [DYSK] 01: grow one partition with growpart after an off-host backup; dry run, partition table saved, target typed; file system untouched.
+[ -t 0 ] || { echo "Uruchom przez Terminal (TTY): skrypt zadaje pytania."; exit 2; }
 [ "$(id -u)" = 0 ] || { echo "Wymagany root."; exit 1; }
 command -v growpart >/dev/null || { echo "Brak growpart (pakiet cloud-guest-utils)."; exit 1; }
 printf 'Czy masz aktualną kopię danych poza tym hostem? Wpisz TAK: '; read -r a || a=

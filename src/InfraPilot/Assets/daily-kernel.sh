@@ -1,5 +1,6 @@
 #!/bin/sh
 # [JĄDRO]: upgrade the installed kernel metapackage (Debian amd64/arm64, Ubuntu generic) only; no removal, no reboot.
+[ -t 0 ] || { echo "Uruchom przez Terminal (TTY): skrypt zadaje pytania."; exit 2; }
 [ "$(id -u)" = 0 ] || { echo "Wymagany root."; exit 1; }
 . /etc/os-release 2>/dev/null; arch=$(dpkg --print-architecture 2>/dev/null)
 case "${ID:-}:$arch" in

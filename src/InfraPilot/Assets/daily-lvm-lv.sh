@@ -1,5 +1,6 @@
 #!/bin/sh
 # [DYSK] 03: extend a plain linear LV by whole GiB; test run, then confirmation. The file system is step 04.
+[ -t 0 ] || { echo "Uruchom przez Terminal (TTY): skrypt zadaje pytania."; exit 2; }
 [ "$(id -u)" = 0 ] || { echo "Wymagany root."; exit 1; }
 command -v lvextend >/dev/null || { echo "Brak lvm2."; exit 1; }
 lvs -o lv_path,lv_size,segtype,vg_free

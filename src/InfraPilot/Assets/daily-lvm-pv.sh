@@ -1,5 +1,6 @@
 #!/bin/sh
 # [DYSK] 02: pvresize a chosen PV after its disk/partition grew; test run, then confirmation.
+[ -t 0 ] || { echo "Uruchom przez Terminal (TTY): skrypt zadaje pytania."; exit 2; }
 [ "$(id -u)" = 0 ] || { echo "Wymagany root."; exit 1; }
 command -v pvresize >/dev/null || { echo "Brak lvm2."; exit 1; }
 pvs -o pv_name,vg_name,pv_size,pv_free,dev_size

@@ -5,7 +5,7 @@ rc=0; t=; command -v timeout >/dev/null 2>&1 && t="timeout 60"
 sec() { printf '\n===== %s =====\n' "$1"; }
 run() {
   if ! command -v "$1" >/dev/null 2>&1; then echo "[pominięto: brak $1]"; rc=3; return; fi
-  $t "$@" 2>&1 || { echo "[błąd: $* -> kod $?]"; rc=3; }
+  $t "$@" </dev/null 2>&1 || { echo "[błąd: $* -> kod $?]"; rc=3; }
 }
 opt() { if command -v "$1" >/dev/null 2>&1; then run "$@"; else echo "[brak $1]"; fi; }
 raid() { sec "RAID (mdstat)"; if [ -r /proc/mdstat ]; then cat /proc/mdstat; else echo "[brak /proc/mdstat]"; fi
