@@ -39,8 +39,13 @@ static class Stand
     internal static string[] KeyProfile(string label, string key, params string[] extra) =>
         ["Mode: Key", "Host: 127.0.0.1", "Port: 2222", "User: root", "Device: Linux", "Group: Test", "Label: " + label, "Public key: " + Key(key), "Key storage: Vault", .. extra];
 
-    static string LogPath => Environment.GetEnvironmentVariable("IP_STUB_LOG")!;
-    internal static int Mark() => File.Exists(LogPath) ? File.ReadAllLines(LogPath).Length : 0;
+    // The desktop-program stand-ins log here (other tests point IP_STUB_LOG elsewhere).
+    static readonly string LogPath = Path.Combine(Keys, "launches.log");
+    internal static int Mark()
+    {
+        Environment.SetEnvironmentVariable("IP_STUB_LOG", LogPath);
+        return File.Exists(LogPath) ? File.ReadAllLines(LogPath).Length : 0;
+    }
 
     // The first line the desktop-program stand-ins logged after `mark` that starts with `program`.
     internal static string Launched(int mark, string program)
@@ -52,6 +57,7 @@ static class Stand
 
     internal static MainForm Main()
     {
+        Mark();
         var form = Ui.Run(() => { var f = new MainForm(); f.Show(); return f; });
         Ui.Until(() => Ui.Field<ListView>(form, "list").Items.Count > 0);
         return form;
