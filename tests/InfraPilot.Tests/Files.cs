@@ -1,5 +1,3 @@
-using System.Reflection;
-
 namespace InfraPilot.Tests;
 
 // Pliki (FileExplorer) on a root key profile of the SSH stand-in host, driven through its buttons, menu and dialogs.
@@ -42,26 +40,6 @@ public class Files : Isolated
     void Select(params string[] names) => Ui.Run(() => { foreach (ListViewItem i in Ui.Field<ListView>(x, "entries").Items) i.Selected = names.Contains(i.Text); });
     static string Remote(string path) => Stand.Sshd + "/root/" + path;
 
-    // Answers the next NativeScripts.Ask box with `text`.
-    static void Answer(string text) => Ui.On("InfraPilot", f =>
-    {
-        if (Ui.All<TextBox>(f).FirstOrDefault() is not { } box) return false;
-        box.Text = text; ((Button)f.AcceptButton!).PerformClick();
-        return true;
-    });
-
-    // Answers the next Mono file or folder dialog with the given paths.
-    static void Pick(params string[] paths) => Ui.On("", f =>
-    {
-        if (f.GetType().Name != "DialogForm") return false;
-        var dialog = f.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f);
-        if (dialog is FolderBrowserDialog folder) { folder.SelectedPath = paths[0]; f.DialogResult = DialogResult.OK; return true; }
-        object Field(string name) => typeof(FileDialog).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog);
-        ((ComboBox)Field("fileNameComboBox")).Text = string.Join(" ", paths.Select(p => "\"" + p + "\""));
-        ((Button)Field("openSaveButton")).PerformClick();
-        return true;
-    });
-
     [Fact]
     public void BrowsesRemembersAndArrangesTheView()
     {
@@ -100,27 +78,27 @@ public class Files : Isolated
         foreach (var name in new[] { "up1.txt", "up2.txt", "drop.txt", "katalog/sub/x.txt" }) File.WriteAllText(Path.Combine(local, name), name);
         Go("/root/wymiana");
         Select("a.txt");
-        Pick(Path.Combine(local, "a.txt"));
+        Stand.Pick(Path.Combine(local, "a.txt"));
         Ui.On("Pobieranie zakończone", Ui.Press("OK"));
         Click("Pobierz");
         Assert.Equal("jeden\n", File.ReadAllText(Path.Combine(local, "a.txt")));
         Select("a.txt", "b.txt");
         Directory.CreateDirectory(Path.Combine(local, "wiele"));
-        Pick(Path.Combine(local, "wiele"));
+        Stand.Pick(Path.Combine(local, "wiele"));
         Ui.On("Pobieranie zbiorcze", Ui.Press("Yes"));
         Ui.On("Pobieranie zakończone", Ui.Press("OK"));
         Click("Pobierz");
         Assert.Equal(["a.txt", "b.txt"], Directory.GetFiles(Path.Combine(local, "wiele")).Select(Path.GetFileName).OrderBy(n => n));
-        Answer("/root/wymiana/b.txt");
-        Pick(Path.Combine(local, "sciezka.txt"));
+        Stand.Answer("/root/wymiana/b.txt");
+        Stand.Pick(Path.Combine(local, "sciezka.txt"));
         Ui.On("Pobieranie zakończone", Ui.Press("OK"));
         Click("Pobierz według ścieżki");
         Assert.Equal("dwa\n", File.ReadAllText(Path.Combine(local, "sciezka.txt")));
 
-        Pick(Path.Combine(local, "up1.txt"), Path.Combine(local, "up2.txt"));
+        Stand.Pick(Path.Combine(local, "up1.txt"), Path.Combine(local, "up2.txt"));
         Ui.On("Wyślij pliki", Ui.Press("Yes"));
         Click("Wyślij");
-        Pick(Path.Combine(local, "katalog"));
+        Stand.Pick(Path.Combine(local, "katalog"));
         Ui.On("Wyślij katalogi i pliki", Ui.Press("Yes"));
         Click("Wyślij katalog");
         Ui.On("Wyślij pliki", Ui.Press("Yes"));
@@ -130,8 +108,8 @@ public class Files : Isolated
         Assert.Equal(["katalog", "a.txt", "b.txt", "drop.txt", "rura", "up1.txt", "up2.txt"], Names);
 
         // The FIFO never delivers: Anuluj ends the waiting transfer and leaves no partial file.
-        Answer("/root/wymiana/rura");
-        Pick(Path.Combine(local, "rura"));
+        Stand.Answer("/root/wymiana/rura");
+        Stand.Pick(Path.Combine(local, "rura"));
         Ui.Run(() => Ui.All<Button>(x).First(b => b.Text == "Pobierz według ścieżki").PerformClick());
         Ui.Until(() => Ui.Field<ProgressBar>(x, "progress").Visible && Ui.Field<Label>(x, "state").Text.StartsWith("Pobieranie: rura"));
         Do(() => Ui.Field<Button>(x, "cancel").PerformClick());
@@ -144,13 +122,13 @@ public class Files : Isolated
     {
         Stand.Sh($"d={Remote("zmiany")}; rm -rf $d; mkdir -p $d/pelny/wew $d/cel; echo x > $d/pelny/wew/f; echo 'linia 1' > $d/tekst.txt; printf '#!/bin/sh\\necho ok > skrypt.out\\n' > $d/skrypt.sh");
         Go("/root/zmiany");
-        Answer("nowy");
+        Stand.Answer("nowy");
         Click("Nowy katalog");
         Select("nowy");
-        Answer("przeniesiony");
+        Stand.Answer("przeniesiony");
         Menu("Zmień nazwę");
         Select("tekst.txt");
-        Answer("600");
+        Stand.Answer("600");
         Ui.On("CHMOD", Ui.Press("Yes"));
         Click("CHMOD");
         Assert.Equal("600\n", Stand.Sh("stat -c %a " + Remote("zmiany/tekst.txt")));

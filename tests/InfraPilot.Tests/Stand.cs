@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 
 namespace InfraPilot.Tests;
 
@@ -72,9 +73,40 @@ static class Stand
 
     internal static void Act(MainForm form, string action) => Ui.Run(() => Ui.Call(form, "RunAction", action));
 
+    // Starts an action that shows a modal dialog and returns that dialog.
+    internal static Form Begin(MainForm form, string action, string title)
+    {
+        Ui.Run(() => form.BeginInvoke(new Action(() => Ui.Call(form, "RunAction", action))));
+        Form? dialog = null;
+        Ui.Until(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible)) is not null);
+        return dialog!;
+    }
+
+    internal static void Click(Form dialog, string text) => Ui.Run(() => Ui.All<Button>(dialog).First(b => b.Text == text).PerformClick());
+
     internal static void Close(MainForm form) => Ui.Run(() =>
     {
         foreach (var open in Application.OpenForms.Cast<Form>().Where(f => f.Modal).Reverse().ToArray()) open.Close();
         Ui.Field<CancellationTokenSource>(form, "life").Cancel(); form.Dispose();
+    });
+
+    // Answers the next NativeScripts.Ask box with `text`.
+    internal static void Answer(string text) => Ui.On("InfraPilot", f =>
+    {
+        if (Ui.All<TextBox>(f).FirstOrDefault() is not { } box) return false;
+        box.Text = text; ((Button)f.AcceptButton!).PerformClick();
+        return true;
+    });
+
+    // Answers the next Mono file or folder dialog with the given paths.
+    internal static void Pick(params string[] paths) => Ui.On("", f =>
+    {
+        if (f.GetType().Name != "DialogForm") return false;
+        var dialog = f.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f);
+        if (dialog is FolderBrowserDialog folder) { folder.SelectedPath = paths[0]; f.DialogResult = DialogResult.OK; return true; }
+        object Field(string name) => typeof(FileDialog).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog);
+        ((ComboBox)Field("fileNameComboBox")).Text = string.Join(" ", paths.Select(p => "\"" + p + "\""));
+        ((Button)Field("openSaveButton")).PerformClick();
+        return true;
     });
 }
