@@ -21,5 +21,5 @@ fi
   for d in root home tmp; do mount --bind "$IP_SSHD/$d" "/$d"; done
   mount -t tmpfs tmpfs /run; mkdir -p /run/sshd /run/screen /run/var/up /run/var/work; chmod 777 /run/screen
   mount -t overlay overlay -o lowerdir=/var,upperdir=/run/var/up,workdir=/run/var/work /var
-  exec /usr/sbin/sshd -D -e -o Port=2222 -o ListenAddress=127.0.0.1' 2>>"$IP_SSHD/sshd.log" & wait ) &
+  exec /usr/sbin/sshd -D -e -o Port=2222 -o ListenAddress=127.0.0.1' 2>>"$IP_SSHD/sshd.log" & wait ) 2>/dev/null &
 for i in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/2222) 2>/dev/null && break; sleep 0.1; done

@@ -29,10 +29,10 @@ static class Stand
     }
 
     // A new ED25519 key "<name>.pub", in the agent and authorized for root unless told otherwise.
-    internal static string Key(string name, bool agent = true)
+    internal static string Key(string name, bool agent = true, bool authorize = true)
     {
         var k = Path.Combine(Keys, name);
-        if (!File.Exists(k)) Sh($"ssh-keygen -q -t ed25519 -N '' -C {name} -f {k} && cat {k}.pub >> \"$IP_SSHD/root/.ssh/authorized_keys\"");
+        if (!File.Exists(k)) Sh($"ssh-keygen -q -t ed25519 -N '' -C {name} -f {k}" + (authorize ? $" && cat {k}.pub >> \"$IP_SSHD/root/.ssh/authorized_keys\"" : ""));
         if (agent) Sh($"SSH_AUTH_SOCK=$IP_AGENT_SOCK ssh-add -q {k}");
         return k + ".pub";
     }
