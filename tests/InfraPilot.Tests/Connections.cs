@@ -14,6 +14,7 @@ public class Connections : Isolated
         Host("vnc", Profile("Ekran", "VNC", "127.0.0.1", 5900, "", "Computer"));
         Host("rust", Profile("Zdalny", "RustDesk", "123456789", 1, "", "Computer"));
         Host("winbox", Profile("Router", "WinBox", "127.0.0.1", 8291, "admin", "MikroTik"));
+        Host("web", Profile("Panel", "HTTPS", "127.0.0.1", 8443, "", "WWW"));
         Host("nas", Profile("NAS", "Password", "127.0.0.1", 2222, "admin", "NAS", "Platform: Synology DSM", "Group: Biuro"));
         Host("nasroot", Stand.KeyProfile("NAS root", "connect", "Device: NAS", "Platform: Synology DSM"));
         var form = Stand.Main();
@@ -41,6 +42,7 @@ public class Connections : Isolated
             Launch("Ekran", button, "vncviewer.exe 127.0.0.1::5900", "Ekran");
             Launch("Zdalny", twice, "rustdesk.exe --connect 123456789", "Zdalny");
             Launch("Router", enter, "winbox.exe 127.0.0.1:8291 admin", "Router");
+            Launch("Panel", button, "xdg-open https://127.0.0.1:8443/", "Panel");
             Launch("NAS", twice, string.Format(ssh, "NAS root"), "NAS root");
             Launch("NAS", _ => Stand.Act(form, "SSH root (klucz)"), string.Format(ssh, "NAS root"), "NAS root");
             var mark = Stand.Mark();
@@ -78,7 +80,7 @@ public class Connections : Isolated
     }
 
     [Fact]
-    public void TcpTestAndBackgroundMonitoringReportOpenAndClosedPorts()
+    public void TcpTestMonitoringAndWebPanel()
     {
         Host("key", Stand.KeyProfile("Serwer", "connect"));
         Host("closed", Stand.KeyProfile("Zamkniety", "connect", "Port: 2223"));
@@ -98,6 +100,10 @@ public class Connections : Isolated
             Ui.Run(() => Ui.Field<ListView>(form, "list").SelectedItems.Clear());
             string Cell(string name) => Ui.Field<ListView>(form, "list").Items.Cast<ListViewItem>().First(i => i.Text == name).SubItems[1].Text;
             Ui.Until(() => Cell("Serwer") == "TCP: port dostępny" && Cell("Zamkniety") == "TCP: brak odpowiedzi");
+            var mark = Stand.Mark();
+            Stand.Select(form, "Serwer");
+            Stand.Act(form, "Panel WWW");
+            Assert.Equal("xdg-open https://127.0.0.1/", Stand.Launched(mark, "xdg-open"));
         }
         finally { Stand.Close(form); }
     }

@@ -72,7 +72,7 @@ public class Files : Isolated
     [Fact]
     public void DownloadsUploadsAndCancels()
     {
-        Stand.Sh($"d={Remote("wymiana")}; rm -rf $d; mkdir -p $d; echo jeden > $d/a.txt; echo dwa > $d/b.txt; mkfifo $d/rura");
+        Stand.Sh($"d={Remote("wymiana")}; rm -rf $d; mkdir -p $d/paczka/w; echo z > $d/paczka/w/z.txt; echo jeden > $d/a.txt; echo dwa > $d/b.txt; mkfifo $d/rura");
         var local = Path.Combine(Root, "lokalne");
         Directory.CreateDirectory(Path.Combine(local, "katalog", "sub"));
         foreach (var name in new[] { "up1.txt", "up2.txt", "drop.txt", "katalog/sub/x.txt" }) File.WriteAllText(Path.Combine(local, name), name);
@@ -95,6 +95,15 @@ public class Files : Isolated
         Click("Pobierz według ścieżki");
         Assert.Equal("dwa\n", File.ReadAllText(Path.Combine(local, "sciezka.txt")));
 
+        Select("paczka");
+        Stand.Pick(Path.Combine(local, "paczka.zip"));
+        Ui.On("Pobierz katalog jako ZIP", Ui.Press("Yes"));
+        var done = new List<string>();
+        Ui.On("Pobieranie zakończone", Ui.Press("OK", done));
+        Click("Katalog ZIP");
+        Assert.Contains("SHA-256: zgodna.\r\nUsunięto archiwum tymczasowe na serwerze.", Assert.Single(done));
+        Assert.Contains("paczka/w/z.txt", Stand.Sh("unzip -l " + Path.Combine(local, "paczka.zip")));
+
         Stand.Pick(Path.Combine(local, "up1.txt"), Path.Combine(local, "up2.txt"));
         Ui.On("Wyślij pliki", Ui.Press("Yes"));
         Click("Wyślij");
@@ -104,8 +113,8 @@ public class Files : Isolated
         Ui.On("Wyślij pliki", Ui.Press("Yes"));
         Do(() => Ui.Call(Ui.Field<ListView>(x, "entries"), "OnDragDrop", new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { Path.Combine(local, "drop.txt") }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy)));
         Assert.Equal("katalog/sub/x.txt", File.ReadAllText(Remote("wymiana/katalog/sub/x.txt")));
-        Assert.Equal(["a.txt", "b.txt", "drop.txt", "katalog", "rura", "up1.txt", "up2.txt"], Directory.GetFileSystemEntries(Remote("wymiana")).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
-        Assert.Equal(["katalog", "a.txt", "b.txt", "drop.txt", "rura", "up1.txt", "up2.txt"], Names);
+        Assert.Equal(["a.txt", "b.txt", "drop.txt", "katalog", "paczka", "rura", "up1.txt", "up2.txt"], Directory.GetFileSystemEntries(Remote("wymiana")).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+        Assert.Equal(["katalog", "paczka", "a.txt", "b.txt", "drop.txt", "rura", "up1.txt", "up2.txt"], Names);
 
         // The FIFO never delivers: Anuluj ends the waiting transfer and leaves no partial file.
         Stand.Answer("/root/wymiana/rura");
@@ -114,7 +123,7 @@ public class Files : Isolated
         Ui.Until(() => Ui.Field<ProgressBar>(x, "progress").Visible && Ui.Field<Label>(x, "state").Text.StartsWith("Pobieranie: rura"));
         Do(() => Ui.Field<Button>(x, "cancel").PerformClick());
         Assert.Equal("Anulowano.", Ui.Run(() => Ui.Field<Label>(x, "state").Text));
-        Assert.Equal(["a.txt", "drop.txt", "katalog", "sciezka.txt", "up1.txt", "up2.txt", "wiele"], Directory.GetFileSystemEntries(local).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+        Assert.Equal(["a.txt", "drop.txt", "katalog", "paczka.zip", "sciezka.txt", "up1.txt", "up2.txt", "wiele"], Directory.GetFileSystemEntries(local).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
     }
 
     [Fact]
