@@ -136,4 +136,17 @@ public class Connections : Isolated
         }
         finally { Stand.Close(form); }
     }
+
+    [Fact]
+    public void ImportReadsOnlyTheProfilesUnencryptedPrivateKey()
+    {
+        var pub = Stand.Key("import", agent: false, authorize: false);
+        Stand.Key("other", agent: false, authorize: false);
+        Stand.Sh($"cd {Stand.Keys} && cp import locked && ssh-keygen -q -p -P '' -N tajne -f locked");
+        var p = Catalog.Parse("k", ["Mode: Key", "Host: 127.0.0.1", "Port: 2222", "User: root", "Public key: " + pub])!;
+        Task<string> Read(string file) => NativeClients.ReadPrivateForProfile(p, Path.Combine(Stand.Keys, file), CancellationToken.None);
+        Assert.Equal(File.ReadAllText(Path.Combine(Stand.Keys, "import")), Read("import").Result);
+        Assert.Equal("Klucz nie odpowiada profilowi.", Assert.ThrowsAsync<InvalidDataException>(() => Read("other")).Result.Message);
+        Assert.StartsWith("Klucz jest chroniony hasłem.", Assert.ThrowsAsync<InvalidDataException>(() => Read("locked")).Result.Message);
+    }
 }
