@@ -30,7 +30,7 @@ internal static class PrinterMail
     private static string B64(byte[] x) =>
         Convert.ToBase64String(x).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
-    private static string Secret(string x)
+    internal static string Secret(string x)
     {
         if (x.Length == 0) return "";
         var p = WindowsSecrets.Transform(Convert.FromHexString(x), false);
