@@ -12,7 +12,8 @@ static class LanDiscovery
 {
     private static readonly int[] Ports = [21, 22, 23, 80, 443, 445, 515, 631, 3389, 8080, 8291, 9100];
 
-    // The subnet of the first working network card (not loopback), else a common home/office one.
+    // The subnet of the first working network card (not loopback; a wider one as its /24, scans take /22 at most),
+    // else a common home/office one.
     internal static string DefaultRange()
     {
         foreach (NetworkInterface n in NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback))

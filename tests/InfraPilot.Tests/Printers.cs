@@ -33,7 +33,7 @@ public class Printers : Isolated
     // The stand-in's new messages, head and decoded body (Mono's SmtpClient sends UTF-8 text as base64).
     string[] NewMails() => [.. Directory.GetFiles(MailDir).Where(x => !oldMails.Contains(x)).OrderBy(x => x).Select(File.ReadAllText)
         .Select(t => t.Split(["\r\n\r\n"], 2, StringSplitOptions.None)).Select(p => p[0] + "\r\n\r\n" + Encoding.UTF8.GetString(Convert.FromBase64String(p[1])))];
-    static PrinterMailOptions Smtp(int port = 587) => new("SMTP", "localhost", port, "drukarki@firma.test", "admin@firma.test", Login, WindowsSecrets.EncryptHex(Password));
+    static PrinterMailOptions Smtp() => new("SMTP", "localhost", 587, "drukarki@firma.test", "admin@firma.test", Login, WindowsSecrets.EncryptHex(Password));
 
     [Fact]
     public void AddReadEditWebAndRemove()
