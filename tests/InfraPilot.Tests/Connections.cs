@@ -87,19 +87,21 @@ public class Connections : Isolated
         var form = Stand.Main();
         try
         {
-            var status = Ui.Field<ToolStripStatusLabel>(form, "status");
+            string Cell(string name) => Ui.Field<ListView>(form, "list").Items.Cast<ListViewItem>().First(i => i.Text == name).SubItems[1].Text;
+            void Cells(string open, string closed) => Ui.Until(() => Cell("Serwer") == open && Cell("Zamkniety") == closed);
+            Cells("TCP: port dostępny", "TCP: brak odpowiedzi");
+            Stand.Act(form, "Monitoring TCP w tle");
+            Cells("TCP: brak odczytu", "TCP: brak odczytu");
+            Stand.Act(form, "Monitoring TCP w tle");
+            Cells("TCP: port dostępny", "TCP: brak odpowiedzi");
+            Stand.Act(form, "Monitoring TCP w tle");
+            Cells("TCP: brak odczytu", "TCP: brak odczytu");
             Stand.Select(form, "Serwer");
             Stand.Act(form, "Test TCP");
-            Ui.Until(() => status.Text.StartsWith("TCP OK: 127.0.0.1:2222"));
+            Cells("TCP: port dostępny", "TCP: brak odczytu");
             Stand.Select(form, "Zamkniety");
             Stand.Act(form, "Test TCP");
-            Ui.Until(() => status.Text == "Brak odpowiedzi TCP: 127.0.0.1:2223");
-            Stand.Act(form, "Monitoring TCP w tle");
-            Assert.Equal("Monitoring TCP wyłączony", Ui.Run(() => status.Text));
-            Stand.Act(form, "Monitoring TCP w tle");
-            Ui.Run(() => Ui.Field<ListView>(form, "list").SelectedItems.Clear());
-            string Cell(string name) => Ui.Field<ListView>(form, "list").Items.Cast<ListViewItem>().First(i => i.Text == name).SubItems[1].Text;
-            Ui.Until(() => Cell("Serwer") == "TCP: port dostępny" && Cell("Zamkniety") == "TCP: brak odpowiedzi");
+            Cells("TCP: port dostępny", "TCP: brak odpowiedzi");
             var mark = Stand.Mark();
             Stand.Select(form, "Serwer");
             Stand.Act(form, "Panel WWW");
@@ -119,7 +121,6 @@ public class Connections : Isolated
         {
             // The start-up check finds no catalogue key in the agent.
             Stand.Launched(mark, "Bitwarden.exe");
-            Ui.Until(() => Ui.Field<ToolStripStatusLabel>(form, "status").Text == "Odblokuj Bitwarden Desktop i zsynchronizuj sejf.");
             mark = Stand.Mark();
             Ui.On("Sejf", f => Ui.Press("No")(f) || Ui.Press("OK")(f));
             Stand.Act(form, "Sprawdź sejf");
