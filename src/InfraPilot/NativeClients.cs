@@ -24,14 +24,15 @@ static class NativeClients
 
     internal static void Connect(Profile p, bool manual = false)
     {
+        var address = Catalog.Bracket(p.Host) + ":" + p.Port;
         switch (p.Mode)
         {
             case "Key": Terminal(p, null, false); break;
             case "Password": Start("putty.exe", "-ssh", "-P", p.Port.ToString(), Target(p)); break;
-            case "RDP": Start("mstsc.exe", manual ? ["/v:" + Catalog.Bracket(p.Host) + ":" + p.Port, "/prompt"] : ["/v:" + Catalog.Bracket(p.Host) + ":" + p.Port]); break;
+            case "RDP": Start("mstsc.exe", manual ? ["/v:" + address, "/prompt"] : ["/v:" + address]); break;
             case "VNC": Start("vncviewer.exe", Catalog.Bracket(p.Host) + "::" + p.Port); break;
             case "RustDesk": Start("rustdesk.exe", "--connect", p.RustId.Length > 0 ? p.RustId : p.Host); break;
-            case "WinBox": Start("winbox.exe", p.User.Length > 0 ? [Catalog.Bracket(p.Host) + ":" + p.Port, p.User] : [Catalog.Bracket(p.Host) + ":" + p.Port]); break;
+            case "WinBox": Start("winbox.exe", p.User.Length > 0 ? [address, p.User] : [address]); break;
             case "HTTP" or "HTTPS": Start(p.WebUrl); break;
             default: throw new InvalidOperationException("Nieobsługiwany tryb połączenia: " + p.Mode);
         }
@@ -55,7 +56,7 @@ static class NativeClients
     {
         if (p.Mode != "Key") throw new InvalidOperationException("Wymagany profil SSH z kluczem.");
         var pub = WindowsSecrets.PublicKey(p);
-        return Local(p) ? WindowsSecrets.LocalKeyPath(pub) : Path.GetFullPath(p.PublicKey);
+        return Local(p) ? WindowsSecrets.LocalKeyPath(pub) : p.PublicKey;
     }
 
     // The options of FileExplorer.ScpCommand, without the port (ssh -p, sftp -P).
