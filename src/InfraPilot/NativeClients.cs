@@ -60,7 +60,7 @@ static class NativeClients
     }
 
     // The options of FileExplorer.ScpCommand, without the port (ssh -p, sftp -P).
-    static string[] Batch(Profile p) => ["-F", "none", "-o", "BatchMode=yes", "-o", "StrictHostKeyChecking=yes", "-o", "IdentitiesOnly=yes",
+    internal static string[] Batch(Profile p) => ["-F", "none", "-o", "BatchMode=yes", "-o", "StrictHostKeyChecking=yes", "-o", "IdentitiesOnly=yes",
         "-o", "PasswordAuthentication=no", "-o", "KbdInteractiveAuthentication=no", "-o", "ForwardAgent=no",
         .. Local(p) ? new[] { "-o", "IdentityAgent=none" } : [], "-i", SftpIdentity(p)];
 
@@ -75,7 +75,7 @@ static class NativeClients
             return;
         }
         var listing = await AgentListing(ct);
-        if (!listing.Split('\n').Any(line => { try { return WindowsSecrets.NormalizeKey(line) == pub; } catch (Exception) { return false; } }))
+        if (!NativeOnboarding.AgentContains(listing, pub))
             throw new InvalidOperationException("Bitwarden SSH Agent nie udostępnia klucza profilu " + p.Name + ".");
     }
 
@@ -105,7 +105,7 @@ static class NativeClients
         if (code != 0) throw new IOException("SFTP: kod " + code + ". " + error.Trim());
     }
 
-    static ProcessStartInfo Tool(string exe, params string[] args)
+    internal static ProcessStartInfo Tool(string exe, params string[] args)
     {
         var psi = new ProcessStartInfo(OpenSsh(exe));
         foreach (var a in args) psi.ArgumentList.Add(a);

@@ -7,12 +7,12 @@ namespace InfraPilot.Tests;
 // The Sejf jobs through MainForm and NativeVault, against the Bitwarden CLI and Desktop stand-ins.
 public class Vault : Isolated
 {
-    const string Pw = "Tajne-Haslo-1";
+    internal const string Pw = "Tajne-Haslo-1";
     readonly MainForm form = Ui.Run(() => new MainForm());
     NativeVault Cli => Ui.Field<NativeVault>(form, "vault");
 
     // What Konto CLI does on a terminal: point the CLI at the server and log in (the first login makes the account).
-    static string Bw(string args, string? stdin = null, string session = "")
+    internal static string Bw(string args, string? stdin = null, string session = "")
     {
         var s = new ProcessStartInfo("bw.exe", args) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
         s.EnvironmentVariables["BITWARDENCLI_APPDATA_DIR"] = Path.Combine(Program.BasePath, "VaultCLI");
@@ -22,7 +22,7 @@ public class Vault : Isolated
         var o = p.StandardOutput.ReadToEnd(); p.WaitForExit();
         return p.ExitCode == 0 ? o.Trim() : throw new IOException("bw " + args);
     }
-    static string Account() { Bw("config server https://vault.jalleno.pl"); return Bw($"login admin@jalleno.pl {Pw} --raw"); }
+    internal static string Account() { Bw("config server https://vault.jalleno.pl"); return Bw($"login admin@jalleno.pl {Pw} --raw"); }
     static string Create(string session, string json) => Bw("create item", Convert.ToBase64String(Encoding.UTF8.GetBytes(json)), session);
 
     static void Password(string pw, List<string>? labels = null) => Ui.On("InfraPilot", f =>
