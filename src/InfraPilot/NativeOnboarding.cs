@@ -182,7 +182,7 @@ static class NativeOnboarding
         var psi = NativeClients.Tool(exe, args);
         psi.UseShellExecute = false; psi.CreateNoWindow = true;
         psi.RedirectStandardInput = psi.RedirectStandardOutput = psi.RedirectStandardError = true;
-        psi.StandardOutputEncoding = psi.StandardErrorEncoding = new UTF8Encoding(false);
+        psi.StandardInputEncoding = psi.StandardOutputEncoding = psi.StandardErrorEncoding = new UTF8Encoding(false);
         if (file is not null)
         {
             var script = Path.Combine(Path.GetDirectoryName(file)!, OperatingSystem.IsWindows() ? "askpass.cmd" : "askpass");

@@ -207,6 +207,15 @@ public class Onboarding : Isolated
         Assert.Equal("putty.exe -ssh -P 2222 -pwfile", string.Join(" ", putty.Take(5)));
         Assert.Equal("admin@127.0.0.1", putty[6]);
         Assert.False(File.Exists(putty[5]));
+        // A PuTTY that refuses -pwfile: the manual connection instead.
+        var old = Directory.CreateDirectory(Path.Combine(Root, "old")).FullName;
+        Stand.Sh($"printf '#!/bin/sh\\nexit 1\\n' > {old}/putty.exe && chmod 755 {old}/putty.exe");
+        var path = Environment.GetEnvironmentVariable("PATH");
+        var seen = new List<string>();
+        Ui.On("", Ui.Press("OK", seen));
+        Environment.SetEnvironmentVariable("PATH", old + ":" + path);
+        try { Act(w, "Haslo", "Połącz"); } finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.StartsWith("PuTTY nie odebrał hasła.", Assert.Single(seen));
 
         Stand.Answer(Vault.Pw);
         Credentials("Pulpit", "Vault", "rdp-pass");
