@@ -20,7 +20,7 @@ public class Onboarding : Isolated
         catch (InvalidOperationException) { return false; }
     }
 
-    static void Root(string command) => Stand.Sh($"ssh -F none -o UserKnownHostsFile=$HOME/.ssh/known_hosts -o BatchMode=yes -o IdentityAgent=$IP_AGENT_SOCK -i {Stand.Key("stand-root")} -p 2222 root@127.0.0.1 '{command}'");
+    static void AsRoot(string command) => Stand.Sh($"ssh -F none -o UserKnownHostsFile=$HOME/.ssh/known_hosts -o BatchMode=yes -o IdentityAgent=$IP_AGENT_SOCK -i {Stand.Key("stand-root")} -p 2222 root@127.0.0.1 '{command}'");
 
     // Dodaj profil as the user fills it; waits until the last registered answer has been pressed and the edit has ended.
     static void Add(Window w, string protocol, string user, string storage, string method = "su", bool block = false, List<string>? end = null)
@@ -81,7 +81,7 @@ public class Onboarding : Isolated
     {
         var conf = Path.Combine(Stand.Sshd, "etc", "ssh", "sshd_config.d", "10-test-root.conf");
         File.WriteAllText(conf, "PermitRootLogin yes\n");
-        Root("kill -HUP $(cat /run/sshd.pid); sleep 1");
+        AsRoot("kill -HUP $(cat /run/sshd.pid); sleep 1");
         var pub = Stand.Key("manual", authorize: false);
         using var w = new Window();
         try
@@ -101,7 +101,7 @@ public class Onboarding : Isolated
             Add(w, "SSH — klucz", "root", "Manual");
             Assert.Contains("Public key: " + pub, File.ReadAllText(Assert.Single(KeyProfiles)));
         }
-        finally { File.Delete(conf); Root("kill -HUP $(cat /run/sshd.pid); sleep 1"); }
+        finally { File.Delete(conf); AsRoot("kill -HUP $(cat /run/sshd.pid); sleep 1"); }
     }
 
     [Fact]
