@@ -36,7 +36,8 @@ sealed class Window : IDisposable
     public void Dispose()
     {
         Ui.Clear();
-        Ui.Run(() => { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray()) f.Close(); Form.Close(); });
+        Ui.On("InfraPilot", Ui.Press("Yes"));
+        Ui.Run(() => Form.BeginInvoke(new Action(() => { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray()) f.Close(); Form.Close(); })));
         try { Ui.Until(() => Form.IsDisposed || !Form.Visible, 10); } catch (TimeoutException) { }
     }
 }
