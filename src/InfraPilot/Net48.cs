@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Mail;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -48,10 +49,19 @@ namespace InfraPilot
                 : path.Length >= 3 && path[1] == ':' && path[2] is '\\' or '/' || path.StartsWith(@"\\", StringComparison.Ordinal) || path.StartsWith("//", StringComparison.Ordinal);
         }
 
+        // .NET 8 on Linux derives with OpenSSL; Mono's managed PBKDF2 takes seconds for the backup's 600 000 rounds.
+        [DllImport("libcrypto.so.3")] static extern IntPtr EVP_sha256();
+        [DllImport("libcrypto.so.3")] static extern int PKCS5_PBKDF2_HMAC(byte[] pass, int passLength, byte[] salt, int saltLength, int iterations, IntPtr digest, int length, byte[] key);
+
         extension(Rfc2898DeriveBytes)
         {
             public static byte[] Pbkdf2(string password, byte[] salt, int iterations, HashAlgorithmName hash, int length)
             {
+                var key = new byte[length];
+                var secret = Encoding.UTF8.GetBytes(password);
+                try { if (Mono && hash == HashAlgorithmName.SHA256 && PKCS5_PBKDF2_HMAC(secret, secret.Length, salt, salt.Length, iterations, EVP_sha256(), length, key) == 1) return key; }
+                catch (DllNotFoundException) { }
+                finally { CryptographicOperations.ZeroMemory(secret); }
                 using var kdf = new Rfc2898DeriveBytes(password, salt, iterations, hash);
                 return kdf.GetBytes(length);
             }
