@@ -87,6 +87,7 @@ static class Engine
             case "bravebex": Open(One().BravebexUrl, "BravebexDesk"); break;
             case "Beszel": using (var beszel = new Beszel()) Open(beszel.Hub, "huba Beszel (Status Beszel)"); break;
             case "beszel-open": Open(One().BeszelUrl, "monitoringu Beszel"); break;
+            case "Status Beszel": BeszelAccount(action); break;
             case "WinSCP / SFTP": WinScp(One()); break;
             default: Box(action, "„" + action + "” obsługuje starsza wersja InfraPilot (PowerShell), której nie ma w tym środowisku."); break;
         }
@@ -123,6 +124,22 @@ static class Engine
         var password = d.Field("Hasło główne", secret: true);
         if (!d.Ask()) return;
         session = Bw(password.Text, "login", email.Text.Trim(), "--passwordenv", "JALLENO_BW_PASSWORD", "--raw");
+    }
+
+    // The hub and its account where Beszel reads them: beszel.json and the password as EncryptHex.
+    static void BeszelAccount(string action)
+    {
+        var old = File.Exists(Beszel.AccountPath) ? JsonSerializer.Deserialize<Beszel.Account>(File.ReadAllText(Beszel.AccountPath)) : null;
+        using var d = new Dialog(action, "Konto huba Beszel, z którego InfraPilot co 60 s odczytuje stan, CPU, RAM, dysk i sieć hostów.");
+        var hub = d.Field("Adres HTTPS huba", old?.Hub ?? "");
+        var email = d.Field("E-mail", old?.Email ?? "");
+        var password = d.Field("Hasło", secret: true);
+        if (!d.Ask()) return;
+        if (!Uri.TryCreate(hub.Text.Trim(), UriKind.Absolute, out var u) || u.Scheme != "https" || email.Text.Trim().Length == 0 || password.Text.Length == 0)
+            throw new InvalidDataException("Podaj adres HTTPS huba, e-mail i hasło.");
+        Directory.CreateDirectory(Program.BasePath);
+        WindowsSecrets.Text(Beszel.AccountPath, JsonSerializer.Serialize(new Beszel.Account(u.GetLeftPart(UriPartial.Path).TrimEnd('/'), email.Text.Trim())));
+        WindowsSecrets.Text(Beszel.PasswordPath, WindowsSecrets.EncryptHex(password.Text));
     }
 
     static void BackupPassword(string action)

@@ -192,7 +192,7 @@ public class LegacyActions : WithEngine
         Open();
         foreach (var (key, action) in new[] { ("Dodaj SSH (PowerShell)", "add-key"), ("Dodaj grupowo", "Dodaj grupowo"), ("Import RustDesk", "Import RustDesk"),
             ("Pomoc F1", "Pomoc / F1"), ("WinSCP opcje", "WinSCP ustawienia"), ("SSH Agent", "SSH Agent"), ("Diagnostyka", "Diagnostyka"),
-            ("Historia", "Historia"), ("Instalacja", "Instalacja"), ("Status Beszel", "Status Beszel") })
+            ("Historia", "Historia"), ("Instalacja", "Instalacja") })
             Run(key, () => Answer(action));
         foreach (var (key, action) in new[] { ("Szyfrowanie kopii", "Szyfrowanie kopii"), ("Cel backupu", "Cel backupu"), ("Przywróć", "Przywroc katalog") })
             Run(key, () => Answer(action, "Escape"));
