@@ -22,12 +22,16 @@ public abstract class WithEngine : Isolated
         Ui.Run(() => W.Get<System.Windows.Forms.Timer>("backupTimer").Stop()); // the tests call its CheckBackup themselves
     }
 
-    // Starts a registered action, answers what it opens, waits for the status line and an idle bridge.
+    // Starts a registered action, answers what it opens, waits for the status line (a reload may replace it soon) and an idle bridge.
     protected void Run(string key, Action answer, string status = "Zakończono obsługę polecenia")
     {
-        Ui.Run(() => Ui.Call(W.Form, "RunAction", key));
+        var label = W.Get<ToolStripStatusLabel>("status");
+        var shown = false;
+        EventHandler seen = (_, _) => shown |= label.Text.StartsWith(status);
+        Ui.Run(() => { label.TextChanged += seen; Ui.Call(W.Form, "RunAction", key); });
         answer();
-        Ui.Until(() => !Bridge.Busy && W.Status.StartsWith(status), 60);
+        Ui.Until(() => !Bridge.Busy && (shown || W.Status.StartsWith(status)), 60);
+        Ui.Run(() => label.TextChanged -= seen);
     }
 
     // Answers the engine's window named after `action`: "Escape" closes it; otherwise each text goes into the next
