@@ -14,7 +14,7 @@ static class Engine
 {
     static string dir = "", session = "";
     static int parent;
-    static bool busy;
+    static bool busy, own;
 
     [STAThread]
     static void Main()
@@ -38,7 +38,11 @@ static class Engine
     // Runs on the UI thread, also while a dialog is open: `stop` and the parent's exit end the engine at any time.
     static void Tick()
     {
-        if (File.Exists(Path.Combine(dir, "stop")) || !Alive(parent)) Environment.Exit(0);
+        if (File.Exists(Path.Combine(dir, "stop")) || !Alive(parent))
+        {
+            if (own) Bw(null, "lock"); // the session it opened (Zaloguj CLI); a borrowed one is the program's to lock
+            Environment.Exit(0);
+        }
         if (busy) return;
         var request = Directory.GetFiles(dir, "*.request").FirstOrDefault();
         if (request == null) return;
@@ -124,6 +128,7 @@ static class Engine
         var password = d.Field("Hasło główne", secret: true);
         if (!d.Ask()) return;
         session = Bw(password.Text, "login", email.Text.Trim(), "--passwordenv", "JALLENO_BW_PASSWORD", "--raw");
+        own = true;
     }
 
     // The hub and its account where Beszel reads them: beszel.json and the password as EncryptHex.

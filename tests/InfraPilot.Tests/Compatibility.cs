@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Reflection;
+using System.Text.Json.Nodes;
 
 namespace InfraPilot.Tests;
 
@@ -231,6 +232,7 @@ public class LegacyActions : WithEngine
         Run("Zaloguj CLI", () => Answer("vault-login", "admin@jalleno.pl", "Tajne-Haslo-1"));
         Ui.On("InfraPilot", Ui.Press("Yes"));
         Run("Zatrzymaj operacje pomocnicze", () => { }, "Operacje pomocnicze zatrzymane");
+        Assert.Null(JsonNode.Parse(File.ReadAllText(Path.Combine(Program.BasePath, "VaultCLI", "data.json")))!["session"]); // the engine locked the session it opened
 
         var texts = new List<string>();
         Ui.On("InfraPilot", f => { Ui.All<TextBox>(f).Single().Text = "Tajne-Haslo-1"; f.AcceptButton.PerformClick(); });
