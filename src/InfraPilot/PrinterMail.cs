@@ -86,7 +86,9 @@ internal static class PrinterMail
             using var reader = new StreamReader(stream, Encoding.ASCII, false, 1024, true);
             using var per = CancellationTokenSource.CreateLinkedTokenSource(token);
             per.CancelAfter(5000);
-            var line = await reader.ReadLineAsync(per.Token) ?? "";
+            string line;
+            try { line = await reader.ReadLineAsync(per.Token) ?? ""; }
+            catch (OperationCanceledException) when (!token.IsCancellationRequested) { continue; }
             var request = line.Split(' ');
             if (request.Length < 2 || request[0] != "GET" || !request[1].StartsWith("/?", StringComparison.Ordinal)) continue;
             var query = Query(new Uri(redirect.TrimEnd('/') + request[1]).Query);

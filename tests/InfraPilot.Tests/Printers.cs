@@ -191,5 +191,22 @@ public class Printers : Isolated
         Ui.Run(d.Dispose);
     }
 
+    [Fact]
+    public void GoogleSignInOutlastsAnIdleConnection()
+    {
+        var mark = Stand.Mark();
+        var signIn = PrinterMail.SignIn("klient.apps.googleusercontent.com", "", CancellationToken.None);
+        var query = new Uri(Stand.Launched(mark, "xdg-open").Substring("xdg-open ".Length)).Query.TrimStart('?').Split('&')
+            .Select(x => x.Split('=')).ToDictionary(x => x[0], x => Uri.UnescapeDataString(x[1]));
+        var port = new Uri(query["redirect_uri"]).Port;
+        // A browser's preconnect that never sends a request, then the redirect with the user's refusal.
+        using var idle = new TcpClient("127.0.0.1", port);
+        Thread.Sleep(6000);
+        using var browser = new TcpClient("127.0.0.1", port);
+        var request = Encoding.ASCII.GetBytes("GET /?state=" + query["state"] + "&error=access_denied HTTP/1.1\r\n\r\n");
+        browser.GetStream().Write(request, 0, request.Length);
+        Assert.Equal("Google: zgoda anulowana.", Assert.Throws<AggregateException>(() => signIn.Wait(30_000)).InnerException!.Message);
+    }
+
     public override void Dispose() { Ui.Run(() => { ui?.Close(); monitor.Dispose(); }); base.Dispose(); }
 }
