@@ -140,7 +140,7 @@ namespace InfraPilot
                     {
                         var l = new Label { Dock = DockStyle.Fill, ForeColor = SystemColors.GrayText, BackColor = Color.Transparent, Cursor = Cursors.IBeam };
                         void Sync() => l.Visible = key.TextLength == 0 && !key.Focused;
-                        key.TextChanged += (_, _) => Sync(); key.GotFocus += (_, _) => Sync(); key.LostFocus += (_, _) => Sync();
+                        key.TextChanged += (_, _) => Sync(); key.GotFocus += (_, _) => Sync(); key.LostFocus += (_, _) => Sync(); Sync();
                         l.Click += (_, _) => key.Focus();
                         key.Controls.Add(l);
                         return l;
@@ -163,8 +163,12 @@ namespace InfraPilot
         }
 
         static bool Executable(string file) => !Directory.Exists(file) && (file.Contains('/')
-            ? File.Exists(file)
-            : (Environment.GetEnvironmentVariable("PATH") ?? "").Split(':').Any(d => d.Length > 0 && File.Exists(Path.Combine(d, file))));
+            ? Runnable(file)
+            : (Environment.GetEnvironmentVariable("PATH") ?? "").Split(':').Any(d => d.Length > 0 && Runnable(Path.Combine(d, file))));
+
+        // As .NET 8 on Linux: a file without the execute permission is a document for the opener.
+        static bool Runnable(string file) => File.Exists(file) && access(file, 1) == 0;
+        [DllImport("libc")] static extern int access(string path, int mode);
     }
 
     // TcpListener is not IDisposable on net48.
