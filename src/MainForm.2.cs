@@ -167,12 +167,13 @@ internal sealed partial class MainForm : Form
             var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
             var display = version is null ? "—"
                 : version.Build == 0 ? version.ToString(2) : version.ToString(3);
+            using var heading = new Font("Segoe UI", 12, FontStyle.Bold);
             dialog.Controls.Add(new Label
             {
                 Text = $"InfraPilot {display}\r\nEdycja: {Program.Edition}",
                 Location = new Point(155, 20),
                 Size = new Size(345, 94),
-                Font = new Font("Segoe UI", 12, FontStyle.Bold)
+                Font = heading
             });
             dialog.Controls.Add(new Label
             {

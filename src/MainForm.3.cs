@@ -62,6 +62,7 @@ internal sealed partial class MainForm : Form {
             }
         } finally {
             catalogEditBusy = false;
+            Interlocked.Exchange(ref dirty, 1);
             VaultButton();
         }
     }
