@@ -90,10 +90,10 @@ static class Stand
         Ui.Field<CancellationTokenSource>(form, "life").Cancel(); form.Dispose();
     });
 
-    // Answers the next NativeScripts.Ask box with `text`.
+    // Answers the next NativeScripts.Ask box with `text` (not a larger "InfraPilot – …" window such as the script runner).
     internal static void Answer(string text) => Ui.On("InfraPilot", f =>
     {
-        if (Ui.All<TextBox>(f).FirstOrDefault() is not { } box) return false;
+        if (f.AcceptButton is null || Ui.All<TextBox>(f).FirstOrDefault() is not { } box) return false;
         box.Text = text; ((Button)f.AcceptButton!).PerformClick();
         return true;
     });
