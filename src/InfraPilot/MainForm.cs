@@ -1,46 +1,117 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
-using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Text.Json;
-using System.Text.RegularExpressions;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace InfraPilot;
 
-internal sealed partial class MainForm : Form
+sealed partial class MainForm : Form
 {
- void UpdateListStatus() { if(closing||closed)return; listStatusPending=true; if(!list.Visible)return; if(list.Scrolling){statusPaintTimer.Start();return;} statusPaintTimer.Stop();listStatusPending=false;var changes=new List<(ListViewItem.ListViewSubItem sub,string text,Color color)>();foreach(ListViewItem item in list.Items) if(item.Tag is Profile p){var sub=item.SubItems[1];var text=MonitorText(p);var color=MonitorColor(p);if(sub.Text!=text||sub.ForeColor!=color)changes.Add((sub,text,color));}if(changes.Count==0)return;list.BeginUpdate();try{foreach(var (sub,text,color) in changes){if(sub.Text!=text)sub.Text=text;if(sub.ForeColor!=color)sub.ForeColor=color;}}finally{list.EndUpdate();} }
- static string TcpKey(Profile p)=>p.Host.ToLowerInvariant()+"|"+p.Port; string TcpText(Profile p){ if(p.Mode=="RustDesk")return "TCP: n/d"; if(tcpResults.TryGetValue(TcpKey(p),out var r)&&DateTime.UtcNow-r.Item2<TimeSpan.FromMinutes(3))return r.Item1?"TCP: port dostępny":"TCP: brak odpowiedzi"; return "TCP: brak odczytu"; }
- async Task<bool> ProbeTcp(Profile p){ using var c=new TcpClient(); using var limit=CancellationTokenSource.CreateLinkedTokenSource(life.Token); limit.CancelAfter(TimeSpan.FromSeconds(2)); try{await c.ConnectAsync(p.Host,p.Port,limit.Token).ConfigureAwait(false);return true;}catch{return false;} }
- async Task RefreshTcp(){ if(!tcpEnabled||tcpBusy||closed||closing)return; tcpBusy=true; try{var candidates=detailShown&&selected is not null?new[]{selected}:list.Items.Cast<ListViewItem>().Skip(Math.Max(0,list.TopItem?.Index??0)).Take(50).Select(x=>x.Tag).OfType<Profile>().Where(x=>x.Mode!="RustDesk").DistinctBy(TcpKey).ToArray();foreach(var chunk in candidates.Where(x=>x.Mode!="RustDesk").Chunk(8)){var results=await Task.WhenAll(chunk.Select(async p=>{var key=TcpKey(p);var ok=await ProbeTcp(p).ConfigureAwait(false);return (key,ok);}));if(closing||closed||!tcpEnabled)return;foreach(var result in results)tcpResults[result.key]=(result.ok,DateTime.UtcNow);}UpdateListStatus();PaintDetail();}catch(Exception){}finally{tcpBusy=false;} }
- async Task CheckTcp(Profile p){ if(p.Mode=="RustDesk")return;status.Text="Test TCP "+p.Host+":"+p.Port;try{using var client=new TcpClient();using var limit=CancellationTokenSource.CreateLinkedTokenSource(life.Token);limit.CancelAfter(TimeSpan.FromSeconds(3));await client.ConnectAsync(p.Host,p.Port,limit.Token);if(!closing){tcpResults[TcpKey(p)]=(true,DateTime.UtcNow);status.Text="TCP OK: "+p.Host+":"+p.Port+" (dostępność portu, nie autoryzacja)";UpdateListStatus();PaintDetail();}}
- catch(Exception){if(!closing){tcpResults[TcpKey(p)]=(false,DateTime.UtcNow);status.Text="Brak odpowiedzi TCP: "+p.Host+":"+p.Port;UpdateListStatus();PaintDetail();}} }
-  void QueueGesture(Profile p){gestureTimer.Stop();pendingGesture=p;gestureTimer.Start();}
-  void GestureSingle(Profile p){ if(p.Type=="Switch"&&p.Mode is "Key" or "Password"){ConnectNative(p);return;} selected=p;detailShown=true;PaintDetail();RefreshTcp(); }
-  void GestureDouble(Profile p){gestureTimer.Stop();pendingGesture=null;if(p.Type=="Switch"){OpenWeb(p);return;}ConnectNative(p);}
-private void OpenWeb(Profile p){ try{var web=profiles.FirstOrDefault(x=>x.Group==p.Group&&x.Host.Equals(p.Host,StringComparison.OrdinalIgnoreCase)&&x.Mode=="HTTPS")??profiles.FirstOrDefault(x=>x.Group==p.Group&&x.Host.Equals(p.Host,StringComparison.OrdinalIgnoreCase)&&x.Mode=="HTTP");var raw=p.Mode is "HTTP" or "HTTPS"?p.WebUrl:(web?.WebUrl??"https://"+Catalog.Bracket(p.Host)+"/");if(!Uri.TryCreate(raw,UriKind.Absolute,out var uri)||uri.Scheme is not("http"or"https")||uri.UserInfo.Length!=0)throw new InvalidDataException("Nieprawidłowy URL WWW.");using var process=Process.Start(new ProcessStartInfo(uri.AbsoluteUri){UseShellExecute=true});}catch(Exception exception){MessageBox.Show(this,exception.Message,"Panel WWW");} }
-private void OpenSerial(Profile p){ try{var settings=SerialConsole.Select(this,p);if(settings is null)return;SerialConsole.Launch(settings.Value);if(p!=null&&CanEditCatalog())NativeEdit(()=>NativeCatalog.SaveSerial(RecordsPath,p,settings.Value.Port,settings.Value.Baud,settings.Value.Preset));}catch(Exception exception){MessageBox.Show(this,exception.Message,"Konsola COM");} }
-private async Task BackupSwitch(Profile p){ if(!CanEditCatalog())return;catalogEditBusy=true;try{await SwitchPortsDialog.Backup(this,p,life.Token);}catch(OperationCanceledException){if(!closing)MessageBox.Show(this,"Przerwano odczyt lub przekroczono limit czasu.","Backup konfiguracji");}catch(Exception exception){if(!closing)MessageBox.Show(this,exception.Message,"Backup konfiguracji");}finally{catalogEditBusy=false;} }
- void BackToList(){ gestureTimer.Stop();pendingGesture=null;detailShown=false; if (scope.Id.Length>0 &&tree.SelectedNode?.Parent is { } parent) tree.SelectedNode=parent; else PaintDetail(); }
- void PaintDetail()
- { var show=selected is not null&&detailShown;if(detail.Visible!=show){detail.Visible=show;if(show)detail.BringToFront();}var showList=!show&&!empty.Visible;if(list.Visible!=showList){list.Visible=showList;}if(!show||selected is null){if(showList&&listStatusPending)UpdateListStatus();return;}detail.SuspendLayout();try{var p=selected;title.Text=p.Name;meta.Text=p.Group+" / "+(p.Platform.Length>0?p.Platform:p.Type)+" / "+p.User+(p.User.Length>0?"@":"")+p.Address+(p.Mode is "HTTP"or"HTTPS"or"RustDesk"?"":":"+p.Port)+" / "+p.Protocol;var host=GetHost(p);var up=host?.Status=="up";monitorLabel.Text=(p.BeszelUrl.Length>0?"Beszel  |  ":"")+MonitorText(p).TrimStart('●','○',' ');monitorLabel.ForeColor=MonitorColor(p);metrics[0].Set(up?host?.Cpu:null);metrics[1].Set(up?host?.Ram:null);metrics[2].Set(up?host?.Disk:null);details.Text=up&&host!=null?"Uptime: "+(host.Uptime is null?"—":TimeSpan.FromSeconds(host.Uptime.Value).ToString(@"d\:hh\:mm"))+"\r\nSieć (łącznie): "+(host.Bytes is null?"—":$"{host.Bytes:0.00} MiB/s")+"\r\nHost Beszel: "+host.Name:"Brak aktualnych wskazań. Powiąż urządzenie z hostem Beszel.";note.Text="Ostatni odczyt API: "+(lastMonitor==DateTime.MinValue?"—":lastMonitor.ToLocalTime().ToString("HH:mm:ss"))+"  |  Odświeżanie co 60 s.\r\nOpis: "+p.Description;rdInfo.Visible=p.Mode=="RustDesk"||p.RustId.Length>0;rdInfo.Text=rustInfo.TryGetValue(p.Id,out var clientInfo)&&clientInfo.Length>0?clientInfo:"RustDesk ID: "+(p.RustId.Length>0?p.RustId:p.Host)+" | Wersję klienta pobierzesz z rejestru BravebexDesk.";var keys=new List<string>();void Add(string action){if(CanExecute(action,p))keys.Add(action);}
-Add("Połącz");Add("Linux Service Center");Add("Test TCP");Add("Panel WWW");Add("Konsola COM");if(p.Mode is "Key" or "Password")Add("WinSCP / SFTP");if(p.Mode=="Key")Add("Pliki");if(p.Mode!="Key"||SshPlatform.NasKey(p))Add("Login / hasło");if(SshPlatform.CanDeployNas(p,true))Add("Wdróż klucz NAS");if(p.Mode=="RDP")Add("RDP ręcznie");if(p.Mode=="Key")Add("Skrypt / Screen");if(SshPlatform.CanRoot(p,true))Add("SSH root (klucz)");if(p.Type=="Switch")Add("Porty switcha / SNMP");if(p.Type is "Switch" or "MikroTik"){Add("Backup konfiguracji switcha");Add("Historia konfiguracji switcha");}Add("Powiąż Beszel");if(p.BeszelUrl.Length>0)Add("Otwórz monitoring");if(p.Mode=="RustDesk"||p.RustId.Length>0)Add("Odśwież RustDesk");if(p.Mode=="RustDesk")Add("Uzgodnij nazwę RustDesk");if(p.Mode=="Key"&&p.User=="root"&&p.Type=="Linux"){Add("Blokuj hasła SSH");Add("Zezwól na hasła");Add("Polityka SSH");Add("Potwierdź zmianę");}Add("Biblioteka skryptów");Add("Edytuj opis");Add("Zmień nazwę");Add("Kopiuj IP / ID");Add("Ulubione");if(p.Mode=="RustDesk"||p.RustId.Length>0){Add("RustDesk ustawienia");if(p.BravebexUrl.Length>0)Add("Otwórz BravebexDesk");}if(p.Mode is "HTTP"or"HTTPS")keys.Remove("Panel WWW");if(p.Type is not("Switch"or"MikroTik"or"Linux"or"NAS"or"Hypervisor"or"Inne SSH")&&p.SerialPort.Length==0)keys.Remove("Konsola COM");if(p.Mode=="RustDesk")keys.Remove("Test TCP");RenderDetailActions(p,keys);}finally{detail.ResumeLayout(true);} }
-private HostStatus GetHost(Profile p)=>DateTime.UtcNow-lastMonitor<=TimeSpan.FromSeconds(150)&&beszel.BoundId(p) is { } id&&hosts.TryGetValue(id,out var host)?host:null;
-private string MonitorText(Profile p)=>p.BeszelUrl.Length==0?TcpText(p):(GetHost(p)?.Status switch{"up"=>"● Online","down"=>"● Offline","paused"=>"● Wstrzymany","pending"=>"● Oczekuje",_=>"○ Brak danych"});
-private Color MonitorColor(Profile p)=>p.BeszelUrl.Length==0?TcpText(p)=="TCP: port dostępny"?Green:TcpText(p)=="TCP: brak odpowiedzi"?Color.DarkOrange:Color.DimGray:GetHost(p)?.Status switch{"up"=>Green,"down"=>Color.Firebrick,"paused"or"pending"=>Color.DarkOrange,_=>Color.DimGray};
- async Task RefreshMonitoring(){ if(monitorBusy||closing||closed)return;monitorBusy=true; string statusText; try{var fresh=await beszel.Fetch(life.Token);if(closing||closed)return;hosts=fresh;lastMonitor=DateTime.UtcNow;statusText=$"Beszel: {hosts.Count} host."; }
-catch(OperationCanceledException){if(closing||closed)return;hosts.Clear();lastMonitor=DateTime.MinValue;statusText="Beszel: timeout";}catch(Exception){if(closing||closed)return;hosts.Clear();lastMonitor=DateTime.MinValue;statusText="Beszel: brak danych";} finally{monitorBusy=false;}
- if(closing||closed)return;var button=toolbarButtons["Status Beszel"];if(button.Text!=statusText)button.Text=statusText;var color=hosts.Count>0?Green:Color.DimGray;if(button.ForeColor!=color)button.ForeColor=color;UpdateListStatus();PaintDetail(); }
- async Task ConfigureMonitor(){ await Execute("Status Beszel",Array.Empty<Profile>(),"",false);await RefreshMonitoring(); }
- async Task BindMonitor(){ var p=selected; if(p is null){MessageBox.Show(this,"Wybierz urządzenie.");return;} if(hosts.Count==0||DateTime.UtcNow-lastMonitor>TimeSpan.FromSeconds(150))await RefreshMonitoring();if(closing||closed)return;if(hosts.Count==0){MessageBox.Show(this,"Brak listy hostów API. Skonfiguruj Beszel i zapisz konto.");return;} var hub=beszel.Hub;var snapshot=hosts.ToArray(); using var dialog=new Form{Text="Beszel — ręczne powiązanie",Size=new Size(780,480),StartPosition=FormStartPosition.CenterParent,Font=Font,MinimizeBox=false}; var q=new TextBox{Dock=DockStyle.Top,PlaceholderText="Szukaj hosta…"};var lv=new ListView{Dock=DockStyle.Fill,View=View.Details,FullRowSelect=true,MultiSelect=false};foreach(var col in new[]{("Nazwa",220),("Host",180),("Status",100),("ID",180)})lv.Columns.Add(col.Item1,col.Item2);void Fill(){lv.BeginUpdate();lv.Items.Clear();var needle=q.Text.Trim().ToLowerInvariant();var matches=snapshot.Where(h=>needle.Length==0||h.Key.ToLowerInvariant().Contains(needle)||h.Value.Name.ToLowerInvariant().Contains(needle)||h.Value.Host.ToLowerInvariant().Contains(needle)||h.Value.Status.ToLowerInvariant().Contains(needle)).ToArray();foreach(var h in matches){var item=new ListViewItem(h.Value.Name);item.SubItems.Add(h.Value.Host);item.SubItems.Add(h.Value.Status);item.SubItems.Add(h.Key);item.Tag=h.Key;lv.Items.Add(item);}lv.Columns[0].Text="Nazwa"+(matches.Length==snapshot.Length?"":$" ({matches.Length}/{snapshot.Length})");lv.EndUpdate();}q.TextChanged+=(_,_)=>Fill();Fill();var actions=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=42,FlowDirection=FlowDirection.RightToLeft};var ok=new Button{Text="Powiąż",DialogResult=DialogResult.OK,Width=105};var cancel=new Button{Text="Anuluj",DialogResult=DialogResult.Cancel,Width=105};actions.Controls.Add(cancel);actions.Controls.Add(ok);dialog.Controls.Add(lv);dialog.Controls.Add(q);dialog.Controls.Add(actions);dialog.AcceptButton=ok;dialog.CancelButton=cancel;if(dialog.ShowDialog(this)!=DialogResult.OK||lv.SelectedItems.Count!=1)return;var selectedHost=lv.SelectedItems[0].Tag;var id=selectedHost as string;if(id is null||!Regex.IsMatch(id,"^[A-Za-z0-9_-]+$")||hub!=beszel.Hub||!hosts.ContainsKey(id)||DateTime.UtcNow-lastMonitor>TimeSpan.FromSeconds(150)){MessageBox.Show(this,"Lista hostów jest nieaktualna.");return;}if(MessageBox.Show(this,$"Powiązać {p.Group} / {p.Name} z {hosts[id].Name} ({hosts[id].Host})?","Beszel",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;await NativeEdit(()=>NativeCatalog.SaveBeszelBinding(RecordsPath,p,id)); }
+ public MainForm()
+ {
+  printers=new PrinterMonitor();life=new CancellationTokenSource();bridge=new Bridge();vault=new NativeVault();
+  tree=new SmoothTree{Dock=DockStyle.Fill,HideSelection=false,BackColor=UiTheme.Surface,ForeColor=Navy,ItemHeight=26,BorderStyle=BorderStyle.None};
+  list=new SmoothList{Dock=DockStyle.Fill,View=View.Details,FullRowSelect=true,HideSelection=false,MultiSelect=true,BorderStyle=BorderStyle.None,ShowGroups=true};
+  search=new(){Width=365,BorderStyle=BorderStyle.FixedSingle,PlaceholderText="Szukaj nazwy, IP, opisu lub grupy…"};
+  favorites=new(){Text="Tylko ulubione",AutoSize=true,Margin=new(8,8,4,0)};
+  perPage=new(){DropDownStyle=ComboBoxStyle.DropDownList,Width=95};
+  pageText=new(){AutoSize=true,Margin=new(8,8,8,0)};
+  status=new(){Spring=true,TextAlign=System.Drawing.ContentAlignment.MiddleLeft};
+  backupStatus=new(){Spring=true,TextAlign=System.Drawing.ContentAlignment.MiddleLeft};
+  detail=new MainForm.BufferedPanel{Dock=DockStyle.Fill,Padding=new(24,18,24,18),BackColor=Color.White,AutoScroll=true,Visible=false};
+  title=new(){AutoSize=false,Height=37,Font=new("Segoe UI",18F,FontStyle.Bold),Dock=DockStyle.Fill,TextAlign=System.Drawing.ContentAlignment.MiddleLeft};
+  meta=new(){Dock=DockStyle.Top,Height=35,ForeColor=Navy};
+  details=new(){Dock=DockStyle.Top,Height=80,ForeColor=Navy};
+  note=new(){Dock=DockStyle.Top,Height=49,ForeColor=Color.DimGray};
+  rdInfo=new(){Dock=DockStyle.Top,Height=55,ForeColor=Navy,Visible=false};
+  empty=new(){Text="Brak wyników — kliknij Wyczyść lub wybierz inną grupę.",Dock=DockStyle.Fill,TextAlign=System.Drawing.ContentAlignment.MiddleCenter,ForeColor=Color.DimGray,Visible=false};
+  detailActions=new MainForm.BufferedFlowPanel{Dock=DockStyle.Top,Height=48,WrapContents=true,Padding=new(0,5,0,0),AutoScroll=false};
+  catalogTimer=new(){Interval=1200};filterTimer=new(){Interval=180};backupTimer=new(){Interval=30000};
+  icons=new(){ColorDepth=ColorDepth.Depth32Bit,ImageSize=new Size(20,20)};buttonIcons=new(){ColorDepth=ColorDepth.Depth32Bit,ImageSize=new Size(16,16)};
+  tips=new();actions=new(StringComparer.Ordinal);actionIcons=new(StringComparer.Ordinal);toolbarButtons=new(StringComparer.Ordinal);rustInfo=new(StringComparer.Ordinal);
+  bravebexTimer=new(){Interval=60_000};monitorTimer=new(){Interval=60_000};beszel=new();
+  monitorLabel=new(){Dock=DockStyle.Top,Height=34,Font=new("Segoe UI",11F,FontStyle.Bold)};metricPanel=new(){Dock=DockStyle.Top,Height=126,ColumnCount=3,RowCount=1,Padding=new(0,0,0,10)};metrics=new MainForm.Metric[]{new("CPU"),new("RAM"),new("Dysk systemowy")};hosts=new(StringComparer.Ordinal);
+  lastMonitor=DateTime.MinValue;gestureTimer=new(){Interval=SystemInformation.DoubleClickTime+35};tcpTimer=new(){Interval=60_000};statusPaintTimer=new(){Interval=180};paintedPage=Array.Empty<Profile>();tcpResults=new(StringComparer.Ordinal);tcpEnabled=true;
+  profiles=Array.Empty<Profile>();scope=new Scope("","","");dirty=1;lastBackup=DateTime.UtcNow;backupPending=true;lastChange=DateTime.UtcNow;
+  SuspendLayout();DoubleBuffered=true;
+  Text="InfraPilot";Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);Font=new("Segoe UI",9F);MinimumSize=new(1080,620);Size=new(1320,800);StartPosition=FormStartPosition.CenterScreen;BackColor=Bg;AutoScaleMode=AutoScaleMode.Dpi;
+  LoadIcons();tree.ImageList=icons;list.SmallImageList=icons;RegisterActions();
+  var rootLayout=new MainForm.BufferedTablePanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=8,Margin=Padding.Empty,Padding=Padding.Empty};rootLayout.SuspendLayout();
+  foreach(var height in new[]{48,28,40,40,40,44})rootLayout.RowStyles.Add(new RowStyle(SizeType.Absolute,height));
+  rootLayout.RowStyles.Add(new RowStyle(SizeType.Percent,100F));rootLayout.RowStyles.Add(new RowStyle(SizeType.Absolute,49F));
+  var header=new Panel{Dock=DockStyle.Fill,BackColor=Navy,Margin=Padding.Empty};
+  var logo=new PictureBox{Location=new(20,9),Size=new(30,30),SizeMode=PictureBoxSizeMode.Zoom,Image=Icon?.ToBitmap()};header.Controls.Add(logo);
+  header.Controls.Add(new Label{Text="InfraPilot",ForeColor=Color.White,Font=new("Segoe UI",16F,FontStyle.Bold),Location=new(65,10),AutoSize=true});
+  var edition=new Label{Text=Program.Edition.ToUpperInvariant(),Dock=DockStyle.Right,Width=100,ForeColor=Color.FromArgb(211,221,230),TextAlign=System.Drawing.ContentAlignment.MiddleCenter,Font=new("Segoe UI",9F,FontStyle.Bold)};header.Controls.Add(edition);
+  rootLayout.Controls.Add(header,0,0);
+  var menu=new MenuStrip{Dock=DockStyle.Fill,Margin=Padding.Empty,BackColor=Color.White,Renderer=new ToolStripProfessionalRenderer(new UiTheme.MenuColors())};MainMenuStrip=menu;
+  AddMenu(menu,"Profile","Dodaj profil","Dodaj SSH (PowerShell)","Dodaj grupowo","Edytuj opis","Zmień nazwę","Usuń profile","Cofnij usunięcie","Odśwież","Import RustDesk","Import CSV","Sync WWW");
+  AddMenu(menu,"Połączenia","Połącz","SSH w karcie","WinSCP / SFTP","Pliki","+ RDP","+ VNC","+ WinBox","+ RustDesk","+ HTTPS","WinSCP opcje","Login / hasło","Wdróż klucz NAS","RDP ręcznie","Konsola COM","Panel WWW","Monitoring TCP w tle");
+  AddMenu(menu,"Sejf","Bitwarden Desktop","Odblokuj sejf","Zablokuj sejf","SSH Agent","Konto CLI","Zaloguj CLI","Sprawdź sejf");
+  AddMenu(menu,"Klucze","Import klucza do sejfu");
+  AddMenu(menu,"BravebexDesk","Ustawienia synchronizacji nazw","Synchronizuj nazwy teraz","Uzgodnij nazwę RustDesk");
+  AddMenu(menu,"Monitoring","Beszel","Status Beszel","Powiąż Beszel","Usuń powiązanie","Odśwież RustDesk","Drukarki / LAN","Porty switcha / SNMP","Backup konfiguracji switcha","Historia konfiguracji switcha");
+  AddMenu(menu,"Backup","Backup","Backup e-mail","Szyfrowanie kopii","Cel backupu","Przywróć","Kopie lokalne");
+  AddMenu(menu,"Narzędzia","Linux Service Center","Skrypt / Screen","Biblioteka skryptów","Historia","Diagnostyka","Instalacja","Polityka SSH","Blokuj hasła SSH","Zezwól na hasła","Potwierdź zmianę","Wycofaj SSH","Pomoc F1","O programie","Pomoc autora","Zatrzymaj operacje pomocnicze","Uruchom starszą wersję awaryjną");
+  AddMenu(menu,"Pomoc","Pomoc F1","O programie","Pomoc autora","Pomoc SSH / SFTP","Otwórz logi SSH");
+  rootLayout.Controls.Add(menu,0,1);
 
- static readonly Color Navy=Color.FromArgb(42,57,72),Bg=Color.FromArgb(241,244,246),Stripe=Color.FromArgb(244,247,249),BorderColor=Color.FromArgb(212,220,226),Green=Color.FromArgb(36,105,75);
- void PreviousPage(){ if(page>0){page--;PaintList();} } void NextPage(){ if(page+1<PageCount()){page++;PaintList();} } void DetailResize(object? a,EventArgs b){ResizeDetailActions();} void DetailActionsResize(object? a,EventArgs b){ResizeDetailActions();} void TreeAfterSelect(object? a,TreeViewEventArgs e){ if(rebuilding||e.Node?.Tag is not Scope x)return; scope=x;detailShown=x.Id.Length>0;ClearFilter(); } void TreeNodeDoubleClick(object? a,TreeNodeMouseClickEventArgs e){ if(e.Button==MouseButtons.Left&&e.Node?.Tag is Scope x&&x.Id.Length>0&&profiles.FirstOrDefault(p=>p.Id==x.Id) is {} z)GestureDouble(z); } void TreeNodeClick(object? a,TreeNodeMouseClickEventArgs e){ if(e.Button==MouseButtons.Right){gestureTimer.Stop();pendingGesture=null;tree.SelectedNode=e.Node;return;} if(e.Button==MouseButtons.Left&&e.Clicks==1&&e.Node?.Tag is Scope x&&x.Id.Length>0&&profiles.FirstOrDefault(p=>p.Id==x.Id) is {Type:"Switch"}p)QueueGesture(p); }
+  rootLayout.Controls.Add(Row("PROFILE",["Dodaj profil","Połącz","Zmień nazwę","Edytuj opis","Odśwież","Import RustDesk","Sync WWW"]),0,2);
+  rootLayout.Controls.Add(Row("POŁĄCZENIA",["WinSCP / SFTP","Pliki","+ RDP","+ VNC","+ WinBox","+ RustDesk","+ HTTPS","Konsola COM"]),0,3);
+  rootLayout.Controls.Add(Row("OBSŁUGA",["Bitwarden Desktop","Odblokuj sejf","Status Beszel","Backup","Przywróć","Biblioteka skryptów","Drukarki / LAN"]),0,4);
+  var searchBar=new FlowLayoutPanel{Dock=DockStyle.Fill,Margin=new(16,3,16,3),Padding=new(0,5,0,0),WrapContents=false,AutoScroll=true};searchBar.Controls.Add(new Label{Text="Szukaj:",AutoSize=true,Margin=new(0,8,8,0)});searchBar.Controls.Add(search);searchBar.Controls.Add(MakeButton("Wyczyść","refresh",ClearFilter,85));perPage.Items.AddRange(["50","100","Wszystkie"]);perPage.SelectedIndex=0;searchBar.Controls.Add(perPage);searchBar.Controls.Add(MakeButton("‹","",()=>{if(page>0){page--;PaintList();}},36));searchBar.Controls.Add(pageText);searchBar.Controls.Add(MakeButton("›","",()=>{if(page+1<PageCount()){page++;PaintList();}},36));searchBar.Controls.Add(favorites);
+  rootLayout.Controls.Add(searchBar,0,5);
+  for(var row=2;row<=4;row++){var index=row;if(rootLayout.GetControlFromPosition(0,index) is Panel host&&host.Tag is FlowLayoutPanel flow){flow.SizeChanged+=(_,_)=>FitRow(rootLayout,index,host,flow);host.VisibleChanged+=(_,_)=>FitRow(rootLayout,index,host,flow);Shown+=(_,_)=>FitRow(rootLayout,index,host,flow);}}
+  var split=new SplitContainer{Dock=DockStyle.Fill,Size=new(1150,600),Panel1MinSize=180,Panel2MinSize=420,SplitterDistance=265,SplitterWidth=5,BackColor=BorderColor,Margin=new(16,0,16,0)};
+  split.Panel1.Controls.Add(tree);split.Panel2.BackColor=Color.White;split.Panel2.Controls.Add(list);split.Panel2.Controls.Add(empty);split.Panel2.Controls.Add(detail);
+  rootLayout.Controls.Add(split,0,6);
+  list.Columns.Add("Nazwa",205);list.Columns.Add("Beszel",145);
+  foreach(var (name,width) in new[]{("Połączenia",185),("Typ",95),("IP / DNS",155),("Dostęp",110),("Login",100),("Port",60),("Grupa",110),("Lokalizacja",130),("Opis",260)})list.Columns.Add(name,width);
+  var titleRow=new TableLayoutPanel{Dock=DockStyle.Top,Height=45,ColumnCount=2,RowCount=1};titleRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100F));titleRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,130F));
+  titleRow.Controls.Add(title,0,0);titleRow.Controls.Add(MakeButton("Wróć do listy","",BackToList,125),1,0);
+  detailActions.SizeChanged+=(_,_)=>ResizeDetailActions();detailActions.VisibleChanged+=(_,_)=>ResizeDetailActions();
+  detail.Controls.Add(detailActions);detail.Controls.Add(note);detail.Controls.Add(rdInfo);detail.Controls.Add(details);
+  for(var column=0;column<3;column++){metricPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100F/3));metricPanel.Controls.Add(metrics[column],column,0);}
+  detail.Controls.Add(metricPanel);detail.Controls.Add(monitorLabel);detail.Controls.Add(meta);detail.Controls.Add(titleRow);
+  titleRow.RowStyles.Add(new RowStyle(SizeType.Percent,100F));
+  var statusRows=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=2,Margin=new(12,0,12,0)};statusRows.RowStyles.Add(new RowStyle(SizeType.Percent,50F));statusRows.RowStyles.Add(new RowStyle(SizeType.Percent,50F));
+  var statusStrip=new StatusStrip{Dock=DockStyle.Fill,SizingGrip=false,BackColor=Bg};statusStrip.Items.Add(status);
+  var backupStrip=new StatusStrip{Dock=DockStyle.Fill,SizingGrip=false,BackColor=Bg};backupStrip.Items.Add(backupStatus);
+  statusRows.Controls.Add(statusStrip,0,0);statusRows.Controls.Add(backupStrip,0,1);
+  rootLayout.Controls.Add(statusRows,0,7);
+  Controls.Add(rootLayout);
+
+  tree.AfterSelect+=(_,e)=>{if(rebuilding||e.Node?.Tag is not Scope sc)return;scope=sc;detailShown=sc.Id.Length>0;ClearFilter();};
+  tree.NodeMouseDoubleClick+=(_,e)=>{if(e.Button==MouseButtons.Left&&e.Node?.Tag is Scope sc&&sc.Id.Length>0&&profiles.FirstOrDefault(p=>p.Id==sc.Id) is {} p)GestureDouble(p);};
+  tree.NodeMouseClick+=(_,e)=>{if(e.Button==MouseButtons.Right){gestureTimer.Stop();pendingGesture=null;tree.SelectedNode=e.Node;return;}if(e.Button==MouseButtons.Left&&e.Clicks==1&&e.Node?.Tag is Scope sc&&sc.Id.Length>0&&profiles.FirstOrDefault(p=>p.Id==sc.Id) is {} p&&p.Type=="Switch")QueueGesture(p);};
+  search.TextChanged+=(_,_)=>{filterTimer.Stop();filterTimer.Start();};filterTimer.Tick+=(_,_)=>{filterTimer.Stop();page=0;detailShown=false;PaintList();};
+  favorites.CheckedChanged+=(_,_)=>{if(!rebuilding){page=0;PaintList();}};
+  perPage.SelectedIndexChanged+=(_,_)=>{page=0;PaintList();};
+  list.SelectedIndexChanged+=(_,_)=>{if(!rebuilding)selected=list.SelectedItems.Count==1?(Profile)list.SelectedItems[0].Tag!:null;};
+  gestureTimer.Tick+=(_,_)=>{gestureTimer.Stop();var p=pendingGesture;pendingGesture=null;if(p!=null&&!closing&&!closed&&selected is {} current&&current.Id==p.Id)GestureSingle(current);};
+  list.MouseClick+=(_,e)=>{if(e.Button==MouseButtons.Left&&e.Clicks==1&&ModifierKeys==Keys.None&&list.GetItemAt(e.X,e.Y)?.Tag is Profile p&&list.SelectedItems.Count==1)QueueGesture(p);};
+  list.MouseDoubleClick+=(_,e)=>{if(e.Button==MouseButtons.Left&&ModifierKeys==Keys.None&&list.GetItemAt(e.X,e.Y)?.Tag is Profile p)GestureDouble(p);};
+  list.MouseDown+=(_,e)=>{if(e.Button!=MouseButtons.Right)return;gestureTimer.Stop();pendingGesture=null;var item=list.GetItemAt(e.X,e.Y);if(item!=null&&!item.Selected){list.SelectedItems.Clear();item.Selected=true;}};
+  var context=new ContextMenuStrip{Renderer=new ToolStripProfessionalRenderer(new UiTheme.MenuColors())};
+  foreach(var name in new[]{"Połącz","Karta urządzenia","Panel WWW","Konsola COM","Zmień nazwę","Edytuj opis","WinSCP / SFTP","Pliki","Login / hasło","Wdróż klucz NAS","RDP ręcznie","Kopiuj IP / ID","Ulubione","RustDesk ustawienia","Otwórz BravebexDesk","Dodaj RDP do urządzenia","Dodaj VNC do urządzenia","Dodaj RustDesk do urządzenia","Dodaj WWW do urządzenia","Linux Service Center","Skrypt / Screen","Biblioteka skryptów","Diagnostyka","Wycofaj SSH"})ContextItem(context,name);
+  foreach(var name in new[]{"Uzgodnij nazwę RustDesk","Powiąż Beszel","Otwórz monitoring","Usuń powiązanie","Odśwież RustDesk","SSH root (klucz)","Porty switcha / SNMP","Backup konfiguracji switcha","Historia konfiguracji switcha","Blokuj hasła SSH","Zezwól na hasła","Polityka SSH","Potwierdź zmianę"})ContextItem(context,name);
+  context.Items.Add(new ToolStripSeparator());ContextItem(context,"Usuń profile");ContextItem(context,"Cofnij usunięcie");
+  context.Opening+=(_,e)=>PrepareContext(context,e);
+  list.ContextMenuStrip=context;tree.ContextMenuStrip=context;detail.ContextMenuStrip=context;
+  KeyPreview=true;
+  KeyDown+=(_,e)=>{if(e.Control&&e.KeyCode==Keys.F){search.Focus();e.SuppressKeyPress=true;}else if(e.Control&&e.KeyCode==Keys.A&&list.Focused){foreach(ListViewItem item in list.Items)item.Selected=true;e.SuppressKeyPress=true;}else if(e.KeyCode==Keys.F5){RunAction("Odśwież");e.SuppressKeyPress=true;}else if(e.KeyCode==Keys.F1){RunAction("Pomoc F1");e.SuppressKeyPress=true;}else if(e.KeyCode==Keys.F2&&(tree.Focused||list.Focused)){RunAction("Zmień nazwę");e.SuppressKeyPress=true;}else if(e.KeyCode==Keys.Delete&&(tree.Focused||list.Focused)){RunAction("Usuń profile");e.SuppressKeyPress=true;}else if(e.KeyCode==Keys.Enter&&(tree.Focused||list.Focused)){RunAction("Połącz");e.SuppressKeyPress=true;}else if(e.KeyCode==Keys.Escape&&search.Focused){ClearFilter();}};
+  catalogTimer.Tick+=(_,_)=>{if(Volatile.Read(ref dirty)==1&&!list.Scrolling&&!tree.Scrolling)Reload();};
+  backupTimer.Tick+=(_,_)=>CheckBackup();
+  statusPaintTimer.Tick+=(_,_)=>{statusPaintTimer.Stop();if(listStatusPending)UpdateListStatus();};
+  Shown+=async(_,_)=>{await Reload();if(closing||closed)return;RefreshTcp();if(watch==null)SetupWatch();catalogTimer.Start();backupTimer.Start();tcpTimer.Tick+=(_,_)=>RefreshTcp();tcpTimer.Start();CheckBackup();bravebexTimer.Tick+=(_,_)=>SyncBravebex(false);bravebexTimer.Start();printers.Start();monitorTimer.Tick+=(_,_)=>RefreshMonitoring();monitorTimer.Start();RefreshMonitoring();await StartupVault(false);};
+  FormClosing+=async(_,e)=>{if(closed)return;e.Cancel=true;if(closing)return;
+   if(bridge.Deployment){MessageBox.Show(this,"Trwa wdrażanie SSH. Przed zamknięciem sprawdź terminal i możliwość wycofania zmian.","InfraPilot");return;}
+   if(catalogEditBusy&&MessageBox.Show(this,"Trwa operacja administracyjna. Anulować i zamknąć? Przy wdrożeniu SSH sprawdź niezależną konsolę i rollback; nie restartuj serwera.","InfraPilot",MessageBoxButtons.YesNo,MessageBoxIcon.Warning,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)return;
+   if(bridge.Busy&&MessageBox.Show(this,"Trwa operacja administracyjna. Zamknąć InfraPilot? Aktywna sesja serwera może pozostać otwarta; nie przerywaj wdrażania SSH.","InfraPilot",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;
+   closing=true;tcpTimer.Stop();statusPaintTimer.Stop();gestureTimer.Stop();pendingGesture=null;life.Cancel();catalogTimer.Stop();filterTimer.Stop();backupTimer.Stop();watch?.Dispose();bravebexTimer.Stop();monitorTimer.Stop();beszel.Dispose();printers.Dispose();status.Text="Zamykanie sesji…";
+   await bridge.Stop();using(var stopVault=new CancellationTokenSource(TimeSpan.FromSeconds(4))){try{await vault.Lock(stopVault.Token);}catch{vault.Forget();}}closed=true;Close();};
+  FormClosed+=(_,_)=>{tcpTimer.Dispose();statusPaintTimer.Dispose();gestureTimer.Dispose();catalogTimer.Dispose();filterTimer.Dispose();backupTimer.Dispose();bridge.Dispose();tips.Dispose();icons.Dispose();buttonIcons.Dispose();life.Dispose();bravebexTimer.Dispose();monitorTimer.Dispose();printers.Dispose();};
+  rootLayout.ResumeLayout(true);ResumeLayout(true);
+ }
 }
