@@ -36,7 +36,7 @@ sealed partial class MainForm : Form
   Register("Backup konfiguracji switcha","backup",delegate{var p=selected;if(p!=null&&(p.Type=="Switch"||p.Type=="MikroTik"))BackupSwitch(p);});
   Register("Dodaj profil","add",delegate{ AddNativeProfile(null,null); });
   Register("Dodaj SSH (PowerShell)","add",delegate{Execute("add-key",new Profile[0],"",false);});
-  Register("Otwórz logi SSH","folder",delegate{try{System.IO.Directory.CreateDirectory(SshDiagnostics.Folder);Process.Start(new ProcessStartInfo(SshDiagnostics.Folder){UseShellExecute=true}).Dispose();}catch(Exception e){MessageBox.Show(this,e.Message,"Logi SSH");}});
+  Register("Otwórz logi SSH","folder",delegate{try{Directory.CreateDirectory(SshDiagnostics.Folder);Process.Start(new ProcessStartInfo(SshDiagnostics.Folder){UseShellExecute=true}).Dispose();}catch(Exception e){MessageBox.Show(this,e.Message,"Logi SSH");}});
   Register("Połącz","connect",delegate{var p=selected; if(p!=null) ConnectNative(p); else MessageBox.Show(this,"Wybierz profil.");});
   Register("Edytuj opis","edit",delegate{EditNativeProfile(false);});
   Register("Zmień nazwę","edit",delegate{EditNativeProfile(true);});
@@ -80,7 +80,7 @@ sealed partial class MainForm : Form
   var h=new BufferedPanel{Dock=DockStyle.Fill,BackColor=UiTheme.Surface,Margin=new Padding(12,2,12,2),Padding=new Padding(4,0,4,0)};
   var f=new BufferedFlowPanel{Dock=DockStyle.Fill,BackColor=UiTheme.Surface,Margin=Padding.Empty,Padding=Padding.Empty,WrapContents=true}; f.AutoScroll=false;
   var l=new Label{Text=label,Dock=DockStyle.Left,Width=105,TextAlign=ContentAlignment.TopLeft,Padding=new Padding(8,9,0,0),ForeColor=UiTheme.Muted,Font=new Font("Segoe UI",9,FontStyle.Bold)};
-  foreach(string n in names){ string key=n; var b=MakeButton(ActionCaption(key),actionIcons[key],()=>RunAction(key),0); tips.SetToolTip(b,ActionCaption(key)); toolbarButtons[key]=b; f.Controls.Add(b); }
+  foreach(string key in names){ var b=MakeButton(ActionCaption(key),actionIcons[key],()=>RunAction(key),0); tips.SetToolTip(b,ActionCaption(key)); toolbarButtons[key]=b; f.Controls.Add(b); }
   h.Controls.Add(f);h.Controls.Add(l);h.Tag=f;
   return h;
  }
@@ -116,7 +116,7 @@ sealed partial class MainForm : Form
   if(action=="Skrypt / Screen" || action=="Wycofaj SSH")return p.Mode=="Key" && p.Type=="Linux";
   return true;
  }
- void RunAction(string name){if(closing||closed)return;Action a;if(actions.TryGetValue(name,out a))a();}
+ void RunAction(string name){if(closing||closed)return;if(actions.TryGetValue(name,out Action a))a();}
  Profile[] SelectedProfiles(){
   if(detailShown&&selected!=null)return new Profile[]{selected};
   return list.SelectedItems.Cast<ListViewItem>().Select(x=>x.Tag).OfType<Profile>().ToArray();
@@ -163,13 +163,12 @@ sealed partial class MainForm : Form
      limit.CancelAfter(TimeSpan.FromSeconds(30));
      var ct=limit.Token;
      var loaded=await Catalog.LoadAsync(RecordsPath,ct);
-     var snapshot=loaded;
-     var result=await Task.Run(()=>BravebexSync.Run(current,RecordsPath,snapshot.Item1,ct),ct);
+     var result=await Task.Run(()=>BravebexSync.Run(current,RecordsPath,loaded.Profiles,ct),ct);
      if(closing||closed)return;
      if(result.Pulled>0){backupPending=true;lastChange=DateTime.UtcNow;Interlocked.Exchange(ref dirty,1);await Reload();}
-     string snapshotText=string.Format("BravebexDesk: dopasowane {0}, pobrane {1}, wysłane {2}, konflikty {3}, pominięte {4}, odłożone {5}.",result.Matched,result.Pulled,result.Pushed,result.Conflicts,result.Skipped,result.Deferred);
-     if(manual || result.Pulled + result.Pushed + result.Conflicts > 0)status.Text=snapshotText;
-     if(manual)MessageBox.Show(this,snapshotText+"\r\nRozbieżności: wybierz profil i użyj Uzgodnij nazwę RustDesk.","BravebexDesk");
+     string summary=string.Format("BravebexDesk: dopasowane {0}, pobrane {1}, wysłane {2}, konflikty {3}, pominięte {4}, odłożone {5}.",result.Matched,result.Pulled,result.Pushed,result.Conflicts,result.Skipped,result.Deferred);
+     if(manual || result.Pulled + result.Pushed + result.Conflicts > 0)status.Text=summary;
+     if(manual)MessageBox.Show(this,summary+"\r\nRozbieżności: wybierz profil i użyj Uzgodnij nazwę RustDesk.","BravebexDesk");
     }
    }catch(OperationCanceledException){if(!closing){status.Text="BravebexDesk: przekroczono czas synchronizacji.";if(manual)MessageBox.Show(this,"Przekroczono czas synchronizacji. Ponów.","BravebexDesk");}}
    catch(Exception ex){if(!closing){status.Text="BravebexDesk: synchronizacja nieukończona.";if(manual)MessageBox.Show(this,ex.Message,"BravebexDesk");}}
@@ -182,7 +181,7 @@ sealed partial class MainForm : Form
   try{
    var s=BravebexSync.Load()??throw new InvalidOperationException("Najpierw skonfiguruj BravebexDesk.");
    var loaded=await Catalog.LoadAsync(RecordsPath,life.Token);
-   var peer=await BravebexSync.Find(s,p,loaded.Item1,life.Token);
+   var peer=await BravebexSync.Find(s,p,loaded.Profiles,life.Token);
    if(closing||closed)return;
    var choice=MessageBox.Show(this,"RustDesk ID: "+peer.RustId+"\r\nInfraPilot: "+p.Name+"\r\nBravebexDesk: "+peer.Name+"\r\n\r\nTak = wyślij nazwę z InfraPilot.\r\nNie = pobierz nazwę z BravebexDesk.\r\nAnuluj = bez zmian.","Uzgodnij nazwę RustDesk",MessageBoxButtons.YesNoCancel,MessageBoxIcon.Question,MessageBoxDefaultButton.Button3);
    if(choice==DialogResult.Cancel)return;

@@ -109,17 +109,17 @@ sealed partial class MainForm : Form
         if (!NativeBackup.Configured)
         {
             if (background) return;
-            await Execute("Szyfrowanie kopii", System.Array.Empty<Profile>());
+            await Execute("Szyfrowanie kopii", Array.Empty<Profile>());
             if (!NativeBackup.Configured) return;
         }
         nativeBackupBusy = true; Interlocked.Exchange(ref backupSnapshot, 1);
         try
         {
             status.Text = "Szyfrowanie kopii…";
-            string z = await NativeBackup.Create(mail, life.Token, () => Interlocked.Exchange(ref backupSnapshot, 0));
+            string backupFile = await NativeBackup.Create(mail, life.Token, () => Interlocked.Exchange(ref backupSnapshot, 0));
             if (closing || closed) return;
-            status.Text = "Kopia gotowa: " + Path.GetFileName(z);
-            if (mail) NativeBackup.Draft(this, z);
+            status.Text = "Kopia gotowa: " + Path.GetFileName(backupFile);
+            if (mail) NativeBackup.Draft(this, backupFile);
             if (!background) MessageBox.Show(this, "Zapisano zaszyfrowaną kopię lokalną. Sprawdź raport celu sieciowego.");
         }
         catch (OperationCanceledException) { }
@@ -157,7 +157,7 @@ sealed partial class MainForm : Form
             if (closing || closed) return;
             if (command == "rust-refresh" && targets.Length == 1) rustInfo[targets[0].Id]=bridge.RustInfo;
             if (toolbarButtons.TryGetValue("Odblokuj sejf", out Button? lockButton))
-                lockButton.Text=bridge.Unlocked||this.vault.Unlocked ? "Zablokuj CLI" : "Odblokuj CLI";
+                lockButton.Text=bridge.Unlocked||vault.Unlocked ? "Zablokuj CLI" : "Odblokuj CLI";
             if (command is "Biblioteka skryptow" or "Skrypt / Screen" or "Szyfrowanie kopii")
             { backupPending=true; lastChange = DateTime.UtcNow; }
             if (!background) { status.Text = "Zakończono obsługę polecenia. Sprawdź wynik w oknie operacji.";
@@ -185,7 +185,7 @@ sealed partial class MainForm : Form
     async Task CheckBackup()
     {
         if (closing || closed) return;
-        string secret = Path.Combine(Program.BasePath, "infrapilot-backup-dpapi.txt");
+        string secret = NativeBackup.PasswordFile;
         string report = Path.Combine(Program.BasePath, "backup-status.txt");
         try
         {
@@ -209,9 +209,9 @@ sealed partial class MainForm : Form
         if (watch != null) return;
         try
         {
-            string p = Path.Combine(Program.BasePath, "Hosts");
-            if (!Directory.Exists(p)) return;
-            watch = new FileSystemWatcher(p, "*.txt")
+            string folder = RecordsPath;
+            if (!Directory.Exists(folder)) return;
+            watch = new FileSystemWatcher(folder, "*.txt")
             { NotifyFilter = NotifyFilters.FileName|NotifyFilters.Size|NotifyFilters.LastWrite };
             FileSystemEventHandler changed = (_,_) => Interlocked.Exchange(ref dirty, 1);
             watch.Changed+=changed;watch.Created+=changed;watch.Deleted+=changed;
@@ -227,19 +227,19 @@ sealed partial class MainForm : Form
         loading = true; Interlocked.Exchange(ref dirty, 0);
         try
         {
-            (Profile[] loaded, int missing) = await Catalog.LoadAsync(Path.Combine(Program.BasePath, "Hosts"), life.Token);
+            (Profile[] loaded, int missing) = await Catalog.LoadAsync(RecordsPath, life.Token);
             if (closing || closed) return;
-            bool data = !profiles.SequenceEqual(loaded);
-            bool tree = this.tree.Nodes.Count == 0 || !this.profiles.Select(TreeIdentity).SequenceEqual(loaded.Select(TreeIdentity));
-            if ((data||tree)&&!catalogEditBusy&&(list.Scrolling||this.tree.Scrolling))
+            bool dataChanged = !profiles.SequenceEqual(loaded);
+            bool treeChanged = tree.Nodes.Count == 0 || !profiles.Select(TreeIdentity).SequenceEqual(loaded.Select(TreeIdentity));
+            if ((dataChanged||treeChanged)&&!catalogEditBusy&&(list.Scrolling||tree.Scrolling))
             { Interlocked.Exchange(ref dirty, 1); return; }
-            bool count = skipped != missing;
+            bool skippedChanged = skipped != missing;
             profiles = loaded; skipped = missing;
-            if (data || tree || count)
+            if (dataChanged || treeChanged || skippedChanged)
             {
-                if (tree) BuildTree();
+                if (treeChanged) BuildTree();
                 PaintList();
-                if (data || tree) { backupPending = true; lastChange = DateTime.UtcNow; }
+                if (dataChanged || treeChanged) { backupPending = true; lastChange = DateTime.UtcNow; }
             }
             if (watch == null) SetupWatch();
         }
@@ -250,8 +250,8 @@ sealed partial class MainForm : Form
     static (string Id, string Group, string Category, string Name, string Mode) TreeIdentity(Profile p) =>
         (p.Id, p.Group, p.Category, p.Name, p.Mode);
 
-    string PIcon(Profile p) => p.Mode switch { "Key" or "Password" => "ssh", "RDP" => "rdp", "VNC" => "vnc", "RustDesk" => "rust", "WinBox" => "winbox", "HTTP" or "HTTPS" => "web", _ => "other" };
-    static string CIcon(string category) => category switch
+    string ProfileIcon(Profile p) => p.Mode switch { "Key" or "Password" => "ssh", "RDP" => "rdp", "VNC" => "vnc", "RustDesk" => "rust", "WinBox" => "winbox", "HTTP" or "HTTPS" => "web", _ => "other" };
+    static string CategoryIcon(string category) => category switch
     { "Serwery Linux" => "linux", "Serwery Windows" => "windows", "Komputery" => "computer", "Routery" => "router",
         "Przełączniki" => "switch", "NAS" => "nas", "Wirtualizacja" => "hypervisor", "Panele WWW" => "web", "RustDesk" => "rust",
         "VNC" => "vnc", _ => "other" };
@@ -272,12 +272,12 @@ sealed partial class MainForm : Form
             if (scope.Group == group.Key && scope.Category.Length == 0) selected = g;
             foreach (IGrouping<string,Profile> category in group.GroupBy(p => p.Category))
             {
-                TreeNode c = AddNode(g.Nodes, category.Key, new Scope(group.Key, category.Key, ""), CIcon(category.Key));
+                TreeNode c = AddNode(g.Nodes, category.Key, new Scope(group.Key, category.Key, ""), CategoryIcon(category.Key));
                 if (scope.Group == group.Key && scope.Category == category.Key && scope.Id.Length == 0) selected = c;
                 foreach (Profile p in category)
                 {
                     TreeNode x = AddNode(c.Nodes, p.Name + " [" + (p.Mode is "Key" or "Password" ? "SSH" : p.Mode) + "]",
-                        new Scope(group.Key, category.Key, p.Id), PIcon(p));
+                        new Scope(group.Key, category.Key, p.Id), ProfileIcon(p));
                     if (p.Id == scope.Id) { selected = x; scope = new Scope(group.Key, category.Key, p.Id); }
                 }
                 if (expanded.Contains(c.Name)) c.Expand();
@@ -327,7 +327,7 @@ sealed partial class MainForm : Form
             foreach (Profile p in pageItems)
             {
                 if (!groups.TryGetValue(p.Group, out ListViewGroup? group)) { group = new ListViewGroup(p.Group); groups[p.Group] = group; }
-                ListViewItem it = new(p.Name) { Tag = p, Group = group, ImageKey = IconKey(PIcon(p)), UseItemStyleForSubItems = false };
+                ListViewItem it = new(p.Name) { Tag = p, Group = group, ImageKey = IconKey(ProfileIcon(p)), UseItemStyleForSubItems = false };
                 it.SubItems.Add(MonitorText(p));
                 it.SubItems[1].ForeColor = MonitorColor(p);
                 it.SubItems.AddRange(new[] { p.Protocol, p.Type, p.Address, p.Access, p.User, p.Mode == "RustDesk" ? "-" : p.Port.ToString(), p.Group, p.Location, p.Description });

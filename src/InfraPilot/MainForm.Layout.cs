@@ -276,8 +276,7 @@ internal sealed partial class MainForm : Form
             b.ImageList = buttonIcons;
             b.ImageKey = IconKey(icon);
         }
-        var text = caption == "Status Beszel" ? "Beszel: brak danych"
-            : caption == "Odblokuj sejf" ? "Odblokuj sejf" : caption;
+        var text = caption == "Status Beszel" ? "Beszel: brak danych" : caption;
         b.Width = width > 0 ? width
             : Math.Max(58, TextRenderer.MeasureText(text, Font).Width
                            + (icon.Length > 0 ? buttonIcons.ImageSize.Width + 10 : 0) + 16);

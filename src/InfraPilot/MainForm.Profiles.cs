@@ -66,8 +66,7 @@ internal sealed partial class MainForm : Form {
             VaultButton();
         }
     }
-    /// Shows the non-authenticating/default-locked CLI path in one user-facing
-    /// control. A user may deliberately return to default CLI lock.
+    /// Sets the vault toolbar button caption from the current lock state.
     void VaultButton() {
         if (closing || closed) {
             return;
@@ -241,10 +240,10 @@ internal sealed partial class MainForm : Form {
             }
             catalogEditBusy = true;
             try {
-                var keyOrPassword = await Secret(target);
+                var password = await Secret(target);
                 if (target.Mode == "RDP") {
-                    NativeCredentials.Rdp(this, target, keyOrPassword, profiles);
-                } else if (!await NativeCredentials.Putty(target, keyOrPassword, life.Token)) {
+                    NativeCredentials.Rdp(this, target, password, profiles);
+                } else if (!await NativeCredentials.Putty(target, password, life.Token)) {
                     MessageBox.Show(this, "PuTTY nie odebrał hasła. Otworzę SSH w trybie ręcznym; hasło można znaleźć w sejfie.");
                     NativeClients.Connect(target, true);
                 }
@@ -374,9 +373,9 @@ internal sealed partial class MainForm : Form {
                     opened = true;
                     try {
                         NativeClients.OpenBitwardenDesktop();
-                    } catch (Exception open) {
+                    } catch (Exception openException) {
                         if (!closing) {
-                            MessageBox.Show(this, open.Message, "Bitwarden Desktop");
+                            MessageBox.Show(this, openException.Message, "Bitwarden Desktop");
                         }
                     }
                 }
@@ -449,8 +448,7 @@ internal sealed partial class MainForm : Form {
                 MessageBox.Show(this, "Niedozwolony znak w polu.");
                 return;
             }
-            var rootUser = "root";
-            var candidate = Catalog.Parse("candidate", ["Mode: Key", "Host: " + keyHost, "Port: " + keyPort, "User: " + rootUser, "Group: " + keyGroup, "Label: " + keyLabel, "Description: " + editor.Description, "Location: " + editor.LocationText, "Device: Linux"]);
+            var candidate = Catalog.Parse("candidate", ["Mode: Key", "Host: " + keyHost, "Port: " + keyPort, "User: root", "Group: " + keyGroup, "Label: " + keyLabel, "Description: " + editor.Description, "Location: " + editor.LocationText, "Device: Linux"]);
             if (candidate is null || profiles.Any(profile => WindowsSecrets.Endpoint(profile).Equals(
                     WindowsSecrets.Endpoint(candidate), StringComparison.OrdinalIgnoreCase))) {
                 MessageBox.Show(this, "Nieprawidłowy lub istniejący profil SSH.");
@@ -605,7 +603,7 @@ internal sealed partial class MainForm : Form {
             VaultButton();
         }
     }
-    /// Runs the NAS SSH-key policy in the given mode.
+    /// Runs the SSH password-login policy (block/allow/status/confirm) on a root key profile.
     async Task PolicyNative(Profile p, string mode) {
         if (!CanEditCatalog()) {
             return;
