@@ -59,7 +59,7 @@ internal static class PrinterSnmp
         long? n = Decode(w.Encode(), "test", 42).Number;
         return n == 5 && Packet("test", "1.3.6.1.2.1.1.1", 42).Length > 20;
     }
-    private static async Task<SnmpValue> Get(UdpClient udp, string community, string oid, CancellationToken ct)
+    private static async Task<SnmpValue> GetNext(UdpClient udp, string community, string oid, CancellationToken ct)
     {
         int id = Random.Shared.Next(1, int.MaxValue); byte[] packet = Packet(community, oid, id);
         using CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(ct); cts.CancelAfter(1400);
@@ -71,19 +71,19 @@ internal static class PrinterSnmp
     {
         Dictionary<string, SnmpValue> result = new(); string oid = prefix; for (int i = 0; i < max; i++)
         {
-            SnmpValue v = await Get(udp, community, oid, ct);
+            SnmpValue v = await GetNext(udp, community, oid, ct);
             if (!v.Oid.StartsWith(prefix + ".", StringComparison.Ordinal) || v.Oid == oid || result.ContainsKey(v.Oid[prefix.Length..])) break;
             result[v.Oid[prefix.Length..]] = v; oid = v.Oid;
         }
         return result;
     }
 
-    internal static int? Percent(long? level, long? max) => level >= 0 && max > 0 && level <= max ? (int)Math.Floor(100.0 * (double)level.Value / max.Value) : null;
+    internal static int? Percent(long? level, long? max) => level >= 0 && max > 0 && level <= max ? (int)Math.Floor(100.0 * level.Value / max.Value) : null;
     internal static async Task<PrinterReading> Read(string host, string community, CancellationToken ct)
     {
         using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(ct); deadline.CancelAfter(TimeSpan.FromSeconds(30)); CancellationToken token = deadline.Token;
         using UdpClient udp = new(AddressFamily.InterNetwork); udp.Connect(IPAddress.Parse(host), 161);
-        SnmpValue description = await Get(udp, community, "1.3.6.1.2.1.1.1", token);
+        SnmpValue description = await GetNext(udp, community, "1.3.6.1.2.1.1.1", token);
         if (description.Oid != "1.3.6.1.2.1.1.1.0") throw new InvalidDataException("Brak sysDescr");
         var supplies = await Walk(udp, community, Root + "11.1.1", 200, token);
         var alerts = await Walk(udp, community, Root + "18.1.1", 120, token);
@@ -91,11 +91,11 @@ internal static class PrinterSnmp
         var pages = await Walk(udp, community, Root + "10.2.1.4", 8, token);
         var units = await Walk(udp, community, Root + "10.2.1.3", 8, token);
         long? V(string col, string suffix) => supplies.TryGetValue("." + col + suffix, out SnmpValue v) ? v.Number : null;
-        List<PrinterSupply> ss = [];
-        foreach (var x in supplies.Where(x => x.Key.StartsWith(".6.", StringComparison.Ordinal))) { string suffix = x.Key[2..]; if (V("4", suffix) != 4) ss.Add(new(suffix, x.Value.Text, Percent(V("9", suffix), V("8", suffix)))); }
-        List<string> al = [];
-        foreach (var x in alerts.Where(x => x.Key.StartsWith(".2.", StringComparison.Ordinal) && x.Value.Number is 3 or 4)) { string suffix = x.Key[2..]; string text = alerts.TryGetValue(".8" + suffix, out SnmpValue d) ? d.Text : "Kod " + (alerts.TryGetValue(".7" + suffix, out SnmpValue n) ? n.Text : "?"); al.Add((x.Value.Number == 3 ? "Krytyczny: " : "Ostrzeżenie: ") + text); }
+        List<PrinterSupply> supplyItems = [];
+        foreach (var x in supplies.Where(x => x.Key.StartsWith(".6.", StringComparison.Ordinal))) { string suffix = x.Key[2..]; if (V("4", suffix) != 4) supplyItems.Add(new(suffix, x.Value.Text, Percent(V("9", suffix), V("8", suffix)))); }
+        List<string> alertTexts = [];
+        foreach (var x in alerts.Where(x => x.Key.StartsWith(".2.", StringComparison.Ordinal) && x.Value.Number is 3 or 4)) { string suffix = x.Key[2..]; string text = alerts.TryGetValue(".8" + suffix, out SnmpValue d) ? d.Text : "Kod " + (alerts.TryGetValue(".7" + suffix, out SnmpValue n) ? n.Text : "?"); alertTexts.Add((x.Value.Number == 3 ? "Krytyczny: " : "Ostrzeżenie: ") + text); }
         string pagesText = string.Join(", ", pages.Where(x => units.TryGetValue(x.Key, out SnmpValue u) && u.Number == 7).Select(x => x.Value.Text));
-        return new(description.Text, serial.Values.FirstOrDefault()?.Text ?? "", pagesText, ss.ToArray(), al.Distinct().ToArray());
+        return new(description.Text, serial.Values.FirstOrDefault()?.Text ?? "", pagesText, supplyItems.ToArray(), alertTexts.Distinct().ToArray());
     }
 }

@@ -1,4 +1,3 @@
-#pragma warning disable IDE0018
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
@@ -27,7 +26,7 @@ internal static class PrinterMail
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(25) };
 
-    private static string B64(byte[] x) =>
+    private static string Base64Url(byte[] x) =>
         Convert.ToBase64String(x).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     internal static string Secret(string x)
@@ -38,7 +37,7 @@ internal static class PrinterMail
         finally { CryptographicOperations.ZeroMemory(p); }
     }
 
-    private static string Url(string x) => Uri.EscapeDataString(x);
+    private static string Escape(string x) => Uri.EscapeDataString(x);
 
     private static Dictionary<string, string> Query(string value) =>
         value.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries)
@@ -68,13 +67,13 @@ internal static class PrinterMail
         server.Start();
         var port = ((IPEndPoint)server.LocalEndpoint).Port;
         var redirect = $"http://127.0.0.1:{port}/";
-        var state = B64(RandomNumberGenerator.GetBytes(32));
-        var verifier = B64(RandomNumberGenerator.GetBytes(48));
-        var challenge = B64(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
+        var state = Base64Url(RandomNumberGenerator.GetBytes(32));
+        var verifier = Base64Url(RandomNumberGenerator.GetBytes(48));
+        var challenge = Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
         var url = "https://accounts.google.com/o/oauth2/v2/auth?response_type=code" +
-            "&client_id=" + Url(clientId) +
-            "&redirect_uri=" + Url(redirect) +
-            "&scope=" + Url("https://www.googleapis.com/auth/gmail.send") +
+            "&client_id=" + Escape(clientId) +
+            "&redirect_uri=" + Escape(redirect) +
+            "&scope=" + Escape("https://www.googleapis.com/auth/gmail.send") +
             "&access_type=offline&prompt=consent&code_challenge_method=S256&code_challenge=" + challenge +
             "&state=" + state;
         using var proc = Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
@@ -84,10 +83,10 @@ internal static class PrinterMail
             using var connection = await server.AcceptTcpClientAsync(token);
             using var stream = connection.GetStream();
             using var reader = new StreamReader(stream, Encoding.ASCII, false, 1024, true);
-            using var per = CancellationTokenSource.CreateLinkedTokenSource(token);
-            per.CancelAfter(5000);
+            using var readTimeout = CancellationTokenSource.CreateLinkedTokenSource(token);
+            readTimeout.CancelAfter(5000);
             string line;
-            try { line = await reader.ReadLineAsync(per.Token) ?? ""; }
+            try { line = await reader.ReadLineAsync(readTimeout.Token) ?? ""; }
             catch (OperationCanceledException) when (!token.IsCancellationRequested) { continue; }
             var request = line.Split(' ');
             if (request.Length < 2 || request[0] != "GET" || !request[1].StartsWith("/?", StringComparison.Ordinal)) continue;
@@ -137,11 +136,11 @@ internal static class PrinterMail
                 Convert.ToBase64String(Encoding.UTF8.GetBytes(body), Base64FormattingOptions.InsertLineBreaks);
             using var req = new HttpRequestMessage(HttpMethod.Post,
                 "https://gmail.googleapis.com/gmail/v1/users/me/messages/send") {
-                Content = JsonContent.Create(new { raw = B64(Encoding.UTF8.GetBytes(mime)) })
+                Content = JsonContent.Create(new { raw = Base64Url(Encoding.UTF8.GetBytes(mime)) })
             };
             req.Headers.Authorization = new("Bearer", token);
-            using var provider = await Http.SendAsync(req, ct);
-            if (!provider.IsSuccessStatusCode) throw new InvalidOperationException("Gmail API: HTTP " + (int)provider.StatusCode);
+            using var response = await Http.SendAsync(req, ct);
+            if (!response.IsSuccessStatusCode) throw new InvalidOperationException("Gmail API: HTTP " + (int)response.StatusCode);
             return;
         }
 

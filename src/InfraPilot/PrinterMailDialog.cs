@@ -14,33 +14,32 @@ sealed class PrinterMailDialog : Form
     private readonly ComboBox mode = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 210 };
     private readonly TextBox host = new() { Width = 350 }, from = new() { Width = 350 }, to = new() { Width = 350 }, login = new() { Width = 350 }, password = new() { Width = 350, UseSystemPasswordChar = true }, clientId = new() { Width = 350 };
     private readonly Label oauthState = new() { AutoSize = true }, status = new() { Dock = DockStyle.Bottom, Height = 40 };
-    private string oauthSecret, refresh, originalId;
+    private string oauthSecret, refreshToken, oauthClientId;
     private readonly CancellationTokenSource life = new();
     private bool busy;
     private readonly FlowLayoutPanel buttons = new() { Dock = DockStyle.Bottom, Height = 46, WrapContents = false };
     public PrinterMailDialog(PrinterMonitor m)
     {
         monitor = m;
-        var d = m.Options;
+        var options = m.Options;
         var mail = m.Mail;
         oauthSecret = mail.ClientSecret;
-        refresh = mail.RefreshToken;
-        originalId = mail.ClientId;
+        refreshToken = mail.RefreshToken;
+        oauthClientId = mail.ClientId;
         Text = "Drukarki — alerty i poczta";
         Size = new(780, 730);
         MinimumSize = new(670, 600);
         StartPosition = FormStartPosition.CenterParent;
         Font = new("Segoe UI", 9);
-        enabled.Checked = d.Enabled;
-        interval.Value = Math.Clamp(d.Minutes, 1, 1440);
-        warning.Value = Math.Clamp(d.Warning, 1, 100);
-        critical.Value = Math.Clamp(d.Critical, 1, 100);
+        enabled.Checked = options.Enabled;
+        interval.Value = Math.Clamp(options.Minutes, 1, 1440);
+        warning.Value = Math.Clamp(options.Warning, 1, 100);
+        critical.Value = Math.Clamp(options.Critical, 1, 100);
         port.Value = Math.Clamp(mail.Port, 1, 65535);
         mode.Items.AddRange(["SMTP", "Gmail OAuth"]);
         mode.SelectedItem = mail.Mode == "Gmail OAuth" ? "Gmail OAuth" : "SMTP";
         host.Text = mail.Host; from.Text = mail.From; to.Text = mail.To; login.Text = mail.Login; clientId.Text = mail.ClientId;
-        var scroll = new TableLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, ColumnCount = 2, Padding = new(14) };
-        var grid = scroll;
+        var grid = new TableLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, ColumnCount = 2, Padding = new(14) };
         grid.ColumnStyles.Add(new(SizeType.Absolute, 225)); grid.ColumnStyles.Add(new(SizeType.Percent, 100));
         Row("Monitoring", enabled); Row("Interwał (minuty)", interval); Row("Niski poziom (%)", warning); Row("Krytyczny poziom (%)", critical);
         Row("Metoda wysyłki", mode); Row("Nadawca / konto Gmail", from); Row("Odbiorcy (;)", to); Row("SMTP serwer", host); Row("SMTP port STARTTLS", port);
@@ -48,13 +47,13 @@ sealed class PrinterMailDialog : Form
         var oauthButtons = new FlowLayoutPanel { AutoSize = true, WrapContents = true, Width = 380 };
         oauthButtons.Controls.Add(Btn("Import JSON klienta", Import));
         oauthButtons.Controls.Add(Btn("Zaloguj Google", () => _ = SignIn()));
-        oauthButtons.Controls.Add(Btn("Rozłącz lokalnie", () => { if (busy) return; refresh = ""; ShowOAuth(); }));
+        oauthButtons.Controls.Add(Btn("Rozłącz lokalnie", () => { if (busy) return; refreshToken = ""; ShowOAuth(); }));
         Row("Google Desktop app", oauthButtons);
         Row("Informacja", new Label { AutoSize = true, MaximumSize = new(380, 0), Text = "SMTP wymaga STARTTLS. Gmail OAuth wymaga własnego klienta Desktop app i włączonego Gmail API. Token oraz hasło są szyfrowane DPAPI. Monitoring działa tylko podczas pracy Admina." });
         buttons.Controls.Add(Btn("Zapisz", Save));
         buttons.Controls.Add(Btn("Wyślij test", () => _ = Test()));
         buttons.Controls.Add(Btn("Anuluj / zamknij", () => Close()));
-        Controls.Add(scroll); Controls.Add(status); Controls.Add(buttons);
+        Controls.Add(grid); Controls.Add(status); Controls.Add(buttons);
         FormClosing += (_, e) => { if (busy) { e.Cancel = true; life.Cancel(); status.Text = "Anulowanie operacji…"; } };
         FormClosed += (_, _) => life.Dispose();
         ShowOAuth();
@@ -67,7 +66,7 @@ sealed class PrinterMailDialog : Form
         }
     }
     private Button Btn(string name, Action a) { var b = new Button { Text = name, AutoSize = true, Height = 32 }; UiTheme.Style(b, ""); b.Click += (_, _) => a(); return b; }
-    private void ShowOAuth() => oauthState.Text = refresh.Length > 0 && clientId.Text.Trim() == originalId ? "Token zapisany / uzyskany" : "Brak autoryzacji";
+    private void ShowOAuth() => oauthState.Text = refreshToken.Length > 0 && clientId.Text.Trim() == oauthClientId ? "Token zapisany / uzyskany" : "Brak autoryzacji";
     private void Import()
     {
         if (busy) return;
@@ -79,16 +78,16 @@ sealed class PrinterMailDialog : Form
             var installed = doc.RootElement.GetProperty("installed");
             var id = installed.GetProperty("client_id").GetString() ?? ""; var secret = installed.GetProperty("client_secret").GetString() ?? "";
             if (!id.EndsWith(".apps.googleusercontent.com", StringComparison.Ordinal) || secret.Length == 0) throw new InvalidDataException("Nieprawidłowy klient Desktop app.");
-            clientId.Text = id; originalId = id; oauthSecret = WindowsSecrets.EncryptHex(secret); refresh = ""; ShowOAuth();
+            clientId.Text = id; oauthClientId = id; oauthSecret = WindowsSecrets.EncryptHex(secret); refreshToken = ""; ShowOAuth();
         }
         catch (Exception) { status.Text = "Nie udało się odczytać JSON klienta Desktop app."; }
     }
     private async Task SignIn()
     {
         if (busy) return;
-        if (clientId.Text.Trim() != originalId || oauthSecret.Length == 0) { status.Text = "Zaimportuj JSON klienta Desktop app."; return; }
+        if (clientId.Text.Trim() != oauthClientId || oauthSecret.Length == 0) { status.Text = "Zaimportuj JSON klienta Desktop app."; return; }
         busy = true; status.Text = "Zaloguj się w przeglądarce (limit 3 min)…";
-        try { refresh = await PrinterMail.SignIn(originalId, oauthSecret, life.Token); status.Text = "Google: autoryzacja uzyskana. Zapisz ustawienia."; ShowOAuth(); }
+        try { refreshToken = await PrinterMail.SignIn(oauthClientId, oauthSecret, life.Token); status.Text = "Google: autoryzacja uzyskana. Zapisz ustawienia."; ShowOAuth(); }
         catch (OperationCanceledException) { status.Text = "Logowanie anulowane lub przekroczono limit."; }
         catch (Exception ex) { status.Text = ex.Message; }
         finally { busy = false; }
@@ -97,8 +96,8 @@ sealed class PrinterMailDialog : Form
     {
         var old = monitor.Mail;
         var selectedMode = mode.SelectedItem as string ?? "SMTP";
-        if (selectedMode == "Gmail OAuth" && (clientId.Text.Trim() != originalId || refresh.Length == 0)) throw new InvalidDataException("Najpierw zaloguj Google OAuth.");
-        return new(selectedMode, host.Text.Trim(), (int)port.Value, from.Text.Trim(), to.Text.Trim(), login.Text.Trim(), password.Text.Length == 0 ? old.Password : WindowsSecrets.EncryptHex(password.Text), originalId, oauthSecret, refresh);
+        if (selectedMode == "Gmail OAuth" && (clientId.Text.Trim() != oauthClientId || refreshToken.Length == 0)) throw new InvalidDataException("Najpierw zaloguj Google OAuth.");
+        return new(selectedMode, host.Text.Trim(), (int)port.Value, from.Text.Trim(), to.Text.Trim(), login.Text.Trim(), password.Text.Length == 0 ? old.Password : WindowsSecrets.EncryptHex(password.Text), oauthClientId, oauthSecret, refreshToken);
     }
     private void Save()
     {

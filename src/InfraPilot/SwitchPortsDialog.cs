@@ -44,13 +44,13 @@ sealed class SwitchPortsDialog : Form
             if (ip is null) throw new IOException("Brak adresu IPv4.");
             using UdpClient udp = new(AddressFamily.InterNetwork); udp.Connect(ip, 161);
             string c = community.Text;
-            async Task<Dictionary<string, SnmpValue>> Wd(string oid) => await PrinterSnmp.Walk(udp, c, oid, 256, ct);
-            var descr = await Wd("1.3.6.1.2.1.2.2.1.2");
-            var names = await Wd("1.3.6.1.2.1.31.1.1.1.1");
-            var admin = await Wd("1.3.6.1.2.1.2.2.1.7");
-            var oper = await Wd("1.3.6.1.2.1.2.2.1.8");
-            var speed = await Wd("1.3.6.1.2.1.2.2.1.5");
-            var highs = await Wd("1.3.6.1.2.1.31.1.1.1.15");
+            async Task<Dictionary<string, SnmpValue>> Walk(string oid) => await PrinterSnmp.Walk(udp, c, oid, 256, ct);
+            var descr = await Walk("1.3.6.1.2.1.2.2.1.2");
+            var names = await Walk("1.3.6.1.2.1.31.1.1.1.1");
+            var admin = await Walk("1.3.6.1.2.1.2.2.1.7");
+            var oper = await Walk("1.3.6.1.2.1.2.2.1.8");
+            var speed = await Walk("1.3.6.1.2.1.2.2.1.5");
+            var highs = await Walk("1.3.6.1.2.1.31.1.1.1.15");
             if (IsDisposed || life.IsCancellationRequested) return;
             foreach (var i in descr.Keys.OrderBy(i => int.TryParse(i.TrimStart('.'), out var n) ? n : int.MaxValue))
             {
@@ -92,7 +92,7 @@ sealed class SwitchPortsDialog : Form
         string folder = Path.Combine(Program.BasePath, "SwitchConfigs", WindowsSecrets.Hash(WindowsSecrets.Endpoint(p))); Directory.CreateDirectory(folder);
         string file = Path.Combine(folder, DateTime.UtcNow.ToString("yyyyMMdd-HHmmssfff") + ".ipcfg");
         string pw = WindowsSecrets.ReadHex(NativeBackup.PasswordFile);
-        string package = NativeBackup.Encrypt(text, pw); WindowsSecrets.Text(file, package);
+        WindowsSecrets.Text(file, NativeBackup.Encrypt(text, pw));
         MessageBox.Show(owner, "Zapisano szyfrowaną kopię:\r\n" + file + "\r\nHasło jak do katalogu InfraPilot.", "Backup switcha");
     }
 
