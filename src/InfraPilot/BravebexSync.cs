@@ -67,16 +67,16 @@ internal static class BravebexSync
             FormBorderStyle = FormBorderStyle.FixedDialog,
             MaximizeBox = false, MinimizeBox = false, Font = owner.Font
         };
-        TextBox acd(string caption, string value, int y, bool secret = false)
+        TextBox AddField(string caption, string value, int y, bool secret = false)
         { f.Controls.Add(new Label {
             Text = caption, Location = new(16, y + 3), Size = new(165, 25)});
             var t = new TextBox { Text = value, Location = new(185, y),
                 Size = new(445, 27), UseSystemPasswordChar = secret };
             f.Controls.Add(t); return t;
         }
-        var url = acd("Adres HTTPS", old?.Url ?? "https://desk.example", 16);
-        var book = acd("Numer książki adresowej", old?.Book ?? "", 52);
-        var token = acd("Token API (Manage)", "", 88, true);
+        var url = AddField("Adres HTTPS", old?.Url ?? "https://desk.example", 16);
+        var book = AddField("Numer książki adresowej", old?.Book ?? "", 52);
+        var token = AddField("Token API (Manage)", "", 88, true);
         token.PlaceholderText = old == null ? "cdk_..." :
             "Puste = zachowaj token dla tego samego adresu i książki";
         var auto = new CheckBox { Text =
@@ -239,7 +239,7 @@ internal static class BravebexSync
         if (File.Exists(path)) File.Delete(path);
     }
 
-    private static Profile Current(string directory, Profile p)
+    private static Profile EnsureCurrent(string directory, Profile p)
     {
         string full = Path.GetFullPath(p.Id);
         if (!string.Equals(Path.GetDirectoryName(full),
@@ -267,7 +267,7 @@ internal static class BravebexSync
             "Nieprawidłowe ustawienia BravebexDesk.");
         using var c = Client(s);
         var peers = await Peers(c, s, ct).ConfigureAwait(false);
-        var byId = peers.ToLookup(x => x.RustId, StringComparer.Ordinal);
+        var byRustId = peers.ToLookup(x => x.RustId, StringComparer.Ordinal);
         var groups = profiles.Where(p => Matches(p, s))
             .ToLookup(RustId, StringComparer.Ordinal);
         var state = State(s);
@@ -277,7 +277,7 @@ internal static class BravebexSync
         foreach (var g in groups)
         {
             ct.ThrowIfCancellationRequested();
-            var peerList = byId[g.Key].ToArray();
+            var peerList = byRustId[g.Key].ToArray();
             if (g.Count() != 1 || peerList.Length != 1) { skipped++; continue; }
             var p = g.Single();
             var peer = peerList[0];
@@ -288,12 +288,12 @@ internal static class BravebexSync
                 { deferred++; continue; }
             if (direction == Direction.Pull)
             {
-                Current(directory, p);
+                EnsureCurrent(directory, p);
                 NativeCatalog.Rename(directory, p, peer.Name); pulled++;
             }
             else if (direction == Direction.Push)
             {
-                Current(directory, p);
+                EnsureCurrent(directory, p);
                 await Push(c, s, peer, p.Name, ct).ConfigureAwait(false);
                 pushed++;
             }
@@ -333,7 +333,7 @@ internal static class BravebexSync
             .Where(x => x.RustId == peer.RustId).ToArray();
         if (current.Length != 1 || current[0] != peer)
             throw new IOException("Wpis zmienił się. Ponów porównanie.");
-        Current(directory, p);
+        EnsureCurrent(directory, p);
         if (push && p.Name != peer.Name)
             await Push(c, s, peer, p.Name, ct).ConfigureAwait(false);
         else if (!push && p.Name != peer.Name)

@@ -23,9 +23,9 @@ sealed class Bridge : IDisposable
             var borrowed = BorrowedSession; DisposeProcess(); BorrowedSession = borrowed;
             if (!File.Exists(EnginePath)) throw new FileNotFoundException("Brak wymaganych plików programu. Ponów instalację.");
             dir = Path.Combine(Program.BasePath, "NativeBridge", Guid.NewGuid().ToString("N")); Directory.CreateDirectory(dir);
-            var host = @"$t=[IO.File]::ReadAllText($env:TKLM_SELF); $p=[regex]::Split($t,'(?m)^# TKLM_POWERSHELL\r?$'); & ([scriptblock]::Create($p[1]))";
+            var bootstrap = @"$t=[IO.File]::ReadAllText($env:TKLM_SELF); $p=[regex]::Split($t,'(?m)^# TKLM_POWERSHELL\r?$'); & ([scriptblock]::Create($p[1]))";
             var psi = new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), @"System32\WindowsPowerShell\v1.0\powershell.exe")) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var a in new[] { "-NoLogo", "-NoProfile", "-STA", "-EncodedCommand", Convert.ToBase64String(Encoding.Unicode.GetBytes(host)) }) psi.ArgumentList.Add(a);
+            foreach (var a in new[] { "-NoLogo", "-NoProfile", "-STA", "-EncodedCommand", Convert.ToBase64String(Encoding.Unicode.GetBytes(bootstrap)) }) psi.ArgumentList.Add(a);
             foreach (var name in new[] { "TKLM_ACTION", "BW_SESSION", "TKLM_VAULT_SESSION", "TKLM_BW_PASSWORD", "IP_CREDENTIAL_DONE" }) psi.Environment.Remove(name);
             if (BorrowedSession.Length > 0) psi.Environment["TKLM_VAULT_SESSION"] = BorrowedSession;
             psi.Environment["TKLM_SELF"] = EnginePath; psi.Environment["IP_NATIVE_BRIDGE"] = "1"; psi.Environment["IP_BRIDGE_DIR"] = dir;
@@ -33,8 +33,8 @@ sealed class Bridge : IDisposable
             proc = Process.Start(psi) ?? throw new InvalidOperationException("Nie można uruchomić operacji pomocniczych.");
             proc.OutputDataReceived += static (_, _) => { }; proc.ErrorDataReceived += static (_, _) => { }; proc.BeginOutputReadLine(); proc.BeginErrorReadLine();
         }
-        var deadline = Stopwatch.StartNew();
-        while (!File.Exists(Path.Combine(dir!, "ready"))) { ct.ThrowIfCancellationRequested(); if (!Running) throw new InvalidOperationException("Operacje pomocnicze zostały zakończone. Sprawdź, czy poprzednia wersja jest zamknięta."); if (deadline.Elapsed > TimeSpan.FromSeconds(35)) throw new TimeoutException("Nie udało się przygotować operacji. Wybierz Narzędzia → Zatrzymaj operacje pomocnicze."); await Task.Delay(150, ct); }
+        var waited = Stopwatch.StartNew();
+        while (!File.Exists(Path.Combine(dir!, "ready"))) { ct.ThrowIfCancellationRequested(); if (!Running) throw new InvalidOperationException("Operacje pomocnicze zostały zakończone. Sprawdź, czy poprzednia wersja jest zamknięta."); if (waited.Elapsed > TimeSpan.FromSeconds(35)) throw new TimeoutException("Nie udało się przygotować operacji. Wybierz Narzędzia → Zatrzymaj operacje pomocnicze."); await Task.Delay(150, ct); }
     }
     public async Task Run(string action, IEnumerable<string> records, string value, string group, CancellationToken ct)
     {

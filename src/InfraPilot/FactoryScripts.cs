@@ -24,7 +24,7 @@ static class FactoryScripts
             Add("apt-full", "[APT] 03. Pełna aktualizacja pakietów", "Debian/Ubuntu. Terminal (TTY). dist-upgrade może usunąć pakiety; nie zmienia wydania dystrybucji. Wymaga kopii.");
             Add("tools", "[APT] 04. Pakiet narzędzi administratora", "mc, htop, nano, tmux, screen, curl, wget, rsync, unzip, lsof, dnsutils, tcpdump, smartmontools, ncdu, jq, CA. Terminal (TTY).");
             Add("disk-tools", "[APT] 05. Narzędzia do dysków i LVM", "cloud-guest-utils (growpart), lvm2, xfsprogs, e2fsprogs, util-linux, fdisk. Terminal (TTY).");
-            Write("dpkg-repair", "[APT] 06. Napraw niedokończone dpkg", "Root Debian/Ubuntu, Terminal (TTY). Wymaga aktualnej kopii, może restartować usługi.", Read("service-dpkg-repair.sh"));
+            AddScript("dpkg-repair", "[APT] 06. Napraw niedokończone dpkg", "Root Debian/Ubuntu, Terminal (TTY). Wymaga aktualnej kopii, może restartować usługi.", Read("service-dpkg-repair.sh"));
             Add("kernel", "[JĄDRO] Aktualizacja zainstalowanego metapakietu", "Tylko standardowe jądro Debian amd64/arm64 lub Ubuntu generic. Nie usuwa starego jądra; bez restartu. Terminal (TTY).");
             Add("disk-growpart", "[DYSK] 01. Rozszerz partycję growpart", "Kopia danych poza hostem, wybór dysku i numeru, dry-run, lokalna kopia tablicy, wpisanie celu. Nie zmienia FS. Terminal (TTY).");
             Add("lvm-pv", "[DYSK] 02. LVM – powiększ PV", "Po rozszerzeniu dysku/partycji. Wybór PV, symulacja, potwierdzenie. Terminal (TTY).");
@@ -43,9 +43,9 @@ static class FactoryScripts
         Diag("docker", "Docker – status i miejsce", "Kontenery, healthcheck, wykorzystanie przestrzeni. Bez prune.");
         return list.ToArray();
 
-        void Add(string id, string name, string desc) => Write(id, name, desc, Read("daily-" + id + ".sh"));
-        void Write(string id, string name, string desc, string code) => list.Add(new("factory-" + id, name, desc, code));
-        void Diag(string id, string name, string desc) => Write("diag-" + id, "[ODCZYT] " + name, desc,
+        void Add(string id, string name, string desc) => AddScript(id, name, desc, Read("daily-" + id + ".sh"));
+        void AddScript(string id, string name, string desc, string code) => list.Add(new("factory-" + id, name, desc, code));
+        void Diag(string id, string name, string desc) => AddScript("diag-" + id, "[ODCZYT] " + name, desc,
             LinuxServiceCenter.DiagnosticScript(new LinuxServiceCenter.Procedure(id, name, desc, false)));
     }
 

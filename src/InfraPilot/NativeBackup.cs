@@ -36,7 +36,7 @@ internal static class NativeBackup
             var data = all.ToArray(); if (data.Length + 32 > 23068672) throw new InvalidDataException("Kopia przekracza limit formatu.");
             var hmac = HMACSHA256.HashData(mac, data);
             var outp = new byte[data.Length + hmac.Length];
-            var p = 0; data.CopyTo(outp, p); p += data.Length; hmac.CopyTo(outp, p);
+            data.CopyTo(outp, 0); hmac.CopyTo(outp, data.Length);
             return Convert.ToBase64String(outp);
         } finally { foreach (var b in new[] { derived, plainBytes, enc, mac }) CryptographicOperations.ZeroMemory(b); }
     }
@@ -48,8 +48,7 @@ internal static class NativeBackup
         var derived = Rfc2898DeriveBytes.Pbkdf2(pw, data[8..24], 600_000, HashAlgorithmName.SHA256, 64);
         var enc = derived[..32]; var mac = derived[32..];
         try {
-            var x = data[..^32];
-            var expected = HMACSHA256.HashData(mac, x);
+            var expected = HMACSHA256.HashData(mac, data[..^32]);
             if (!CryptographicOperations.FixedTimeEquals(expected, data[^32..])) throw new CryptographicException("Błędne hasło lub uszkodzona kopia.");
             using var aes = Aes.Create();
             aes.Key = enc;
@@ -68,7 +67,7 @@ internal static class NativeBackup
         {
             var first = await Catalog.LoadAsync(Path.Combine(Base, "Hosts"), ct);
             if (first.Skipped > 0 || first.Profiles.Length == 0) throw new InvalidDataException("Pusty lub niepełny katalog. Nie zapisano kopii.");
-            bool locals = File.Exists(Path.Combine(Base, "backup-local-secrets.flag"));
+            bool includeLocalSecrets = File.Exists(Path.Combine(Base, "backup-local-secrets.flag"));
             var entries = new List<object>();
             foreach (var p in first.Profiles)
             {
@@ -78,14 +77,14 @@ internal static class NativeBackup
                 if (Catalog.Parse(p.Id, File.ReadAllLines(p.Id)) != p) throw new IOException("Katalog zmienił się podczas odczytu.");
                 var publicKey = p.Mode == "Key" ? WindowsSecrets.PublicKey(p) : "";
                 string key = "", cred = "";
-                if (locals && p.KeyStorage == "Local")
+                if (includeLocalSecrets && p.KeyStorage == "Local")
                 {
                     var source = WindowsSecrets.LocalKeyPath(publicKey);
                     if (!File.Exists(source) || File.GetAttributes(source).HasFlag(FileAttributes.ReparsePoint)) throw new IOException("Brak lokalnego klucza.");
                     key = File.ReadAllText(source);
                     AssertEncryptedKey(key, publicKey);
                 }
-                if (locals && p.CredentialStorage == "Local") cred = WindowsSecrets.ReadHex(WindowsSecrets.LocalPasswordPath(p));
+                if (includeLocalSecrets && p.CredentialStorage == "Local") cred = WindowsSecrets.ReadHex(WindowsSecrets.LocalPasswordPath(p));
                 entries.Add(new { KeyStorage = p.KeyStorage, CredentialStorage = p.CredentialStorage, Key = key, Password = cred, Id = Value("Name"), Name = p.Name, Description = p.Description, Location = p.Location, Type = p.Type, Platform = p.Platform, Mode = p.Mode, User = p.User, Group = p.Group, Host = p.Host, Port = p.Port, PublicKey = publicKey, Created = Value("Date"), Favorite = p.Favorite, RustId = p.RustId, BravebexUrl = p.BravebexUrl, BeszelUrl = p.BeszelUrl, VaultId = p.VaultId, LastLaunch = Value("Last launch"), WebUrl = p.WebUrl, SerialPort = p.SerialPort, SerialBaud = p.SerialBaud, SerialPreset = p.SerialPreset });
             }
             var doc = new { Tool = "JALLENO-Remote-Catalog", Version = 5, CreatedUtc = DateTime.UtcNow.ToString("o"), Entries = entries, Scripts = NativeScripts.Read() };
@@ -97,13 +96,13 @@ internal static class NativeBackup
             WindowsSecrets.Text(path, encrypted);
             var status = "Lokalny OK: " + name + " | wpisy: " + entries.Count;
             snapshotReady?.Invoke();
-            var dest = Path.Combine(Base, "backup-destination.txt");
-            var d = localOnly || !File.Exists(dest) ? "" : File.ReadAllText(dest).Trim();
-            if (d.Length > 0) try {
+            var destinationFile = Path.Combine(Base, "backup-destination.txt");
+            var destination = localOnly || !File.Exists(destinationFile) ? "" : File.ReadAllText(destinationFile).Trim();
+            if (destination.Length > 0) try {
                 using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 timeout.CancelAfter(TimeSpan.FromSeconds(30));
                 var psi = new ProcessStartInfo(Environment.ProcessPath ?? throw new IOException("Brak pliku EXE")) { UseShellExecute = false, CreateNoWindow = true };
-                foreach (var a in new[] { "--backup-copy", path, d }) psi.ArgumentList.Add(a);
+                foreach (var a in new[] { "--backup-copy", path, destination }) psi.ArgumentList.Add(a);
                 using var proc = Process.Start(psi) ?? throw new IOException("Brak procesu kopii.");
                 using var reg = timeout.Token.Register(() => { try { if (!proc.HasExited) proc.Kill(true); } catch { } });
                 await proc.WaitForExitAsync(timeout.Token);
@@ -154,8 +153,8 @@ internal static class NativeBackup
         try { var t = Type.GetTypeFromProgID("Outlook.Application"); if (t != null) { outlook = Activator.CreateInstance(t); if (outlook != null) { mail = outlook.CreateItem(0); if (mail != null) { mail.Subject = "InfraPilot – zaszyfrowana kopia katalogu"; mail.Body = "Zaszyfrowana kopia InfraPilot. Hasło przekazywane osobno."; mail.Attachments.Add(path); mail.Display(); return; } } } }
         catch { }
         finally { if (mail != null && Marshal.IsComObject(mail)) Marshal.ReleaseComObject(mail); if (outlook != null && Marshal.IsComObject(outlook)) Marshal.ReleaseComObject(outlook); }
-        using var p = Process.Start(new ProcessStartInfo("mailto:?subject=" + Uri.EscapeDataString("InfraPilot – zaszyfrowana kopia katalogu") + "&body=" + Uri.EscapeDataString("Zaszyfrowana kopia InfraPilot. Hasło przekazywane osobno. Dołącz plik: " + Path.GetFileName(path))) { UseShellExecute = true });
-        using var e = Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + path + "\"") { UseShellExecute = true });
+        using var mailto = Process.Start(new ProcessStartInfo("mailto:?subject=" + Uri.EscapeDataString("InfraPilot – zaszyfrowana kopia katalogu") + "&body=" + Uri.EscapeDataString("Zaszyfrowana kopia InfraPilot. Hasło przekazywane osobno. Dołącz plik: " + Path.GetFileName(path))) { UseShellExecute = true });
+        using var explorer = Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + path + "\"") { UseShellExecute = true });
         MessageBox.Show(owner, "Dołącz zaznaczony plik. Wiadomość nie została wysłana.");
     }
 }

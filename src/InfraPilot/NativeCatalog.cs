@@ -78,9 +78,8 @@ static class NativeCatalog
         string webUrl = "";
         if (mode is "HTTP" or "HTTPS")
         {
-            Uri uri;
             string normalized = address.Contains("://", StringComparison.Ordinal) ? address : mode.ToLowerInvariant() + "://" + address;
-            if (!Uri.TryCreate(normalized, UriKind.Absolute, out uri) || uri.Scheme is not ("http" or "https") ||
+            if (!Uri.TryCreate(normalized, UriKind.Absolute, out Uri uri) || uri.Scheme is not ("http" or "https") ||
                 uri.UserInfo.Length != 0 || uri.Query.Length != 0 || uri.Fragment.Length != 0)
                 throw new InvalidDataException("Podaj URL HTTP/HTTPS bez loginu, hasła, parametrów i fragmentu.");
             if (!address.Contains("://", StringComparison.Ordinal) && !Regex.IsMatch(address, @"^(?:\[[^\]]+\]|[^/]+?):[0-9]+(?:/|$)"))
@@ -170,8 +169,7 @@ static class NativeCatalog
     {
         if (url.Length > 0)
         {
-            Uri? u;
-            if (!Uri.TryCreate(url, UriKind.Absolute, out u) || u.Scheme != "https" || u.UserInfo.Length != 0 ||
+            if (!Uri.TryCreate(url, UriKind.Absolute, out Uri? u) || u.Scheme != "https" || u.UserInfo.Length != 0 ||
                 u.Query.Length != 0 || u.Fragment.Length != 0 || !Regex.IsMatch(u.AbsolutePath, @"/system/[A-Za-z0-9_-]+$"))
                 throw new InvalidDataException("Nieprawidłowy adres hosta Beszel.");
         }

@@ -73,7 +73,7 @@ static class NativeImport
         using var list = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, CheckBoxes = true };
         foreach (var col in new[] { ("Nazwa", 220), ("Adres", 300), ("Protokół", 90), ("Grupa", 140) }) list.Columns.Add(col.Item1, col.Item2);
         list.BeginUpdate();
-        foreach (var c0 in data) { var item = new ListViewItem(new[] { c0.Name, c0.Address, c0.Mode, c0.Group }) { Tag = c0, Checked = true }; list.Items.Add(item); }
+        foreach (var candidate in data) { var item = new ListViewItem(new[] { candidate.Name, candidate.Address, candidate.Mode, candidate.Group }) { Tag = candidate, Checked = true }; list.Items.Add(item); }
         list.EndUpdate();
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 48 };
         var all = new Button { Text = "Zaznacz wszystkie", AutoSize = true }; var none = new Button { Text = "Odznacz", AutoSize = true };

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 namespace InfraPilot;
 sealed class NativeVault
 {
-    const string Expected="https://vault.jalleno.pl"; string token=""; public bool Unlocked=>token.Length>0; public string Session=>token; public void Forget()=>token="";
+    const string ServerUrl="https://vault.jalleno.pl"; string token=""; public bool Unlocked=>token.Length>0; public string Session=>token; public void Forget()=>token="";
     static string Exe()
     {
         string?p=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Microsoft\\WinGet\\Links\\bw.exe");if(File.Exists(p))return p;
@@ -30,9 +30,9 @@ sealed class NativeVault
     }
     static JsonNode Parse(string?v)=>JsonNode.Parse(v)??throw new InvalidDataException("Brak JSON z CLI.");
     public static string Text(JsonNode?n,string key)=>n?[key]?.ToString()??"";
-    static bool Login(JsonNode n)=>Text(n,"type")=="1"&&string.IsNullOrEmpty(Text(n,"deletedDate"))&&n?["login"]is JsonObject;
+    static bool IsLogin(JsonNode n)=>Text(n,"type")=="1"&&string.IsNullOrEmpty(Text(n,"deletedDate"))&&n?["login"]is JsonObject;
     static string Id(JsonNode n){string s=Text(n,"id");if(!Guid.TryParseExact(s,"D",out _))throw new InvalidDataException("Nieprawidłowy identyfikator wpisu.");return s;}
-    static void CheckServer(JsonNode st){if(!string.Equals(Text(st,"serverUrl").TrimEnd('/'),Expected,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("CLI nie korzysta z https://vault.jalleno.pl. Skonfiguruj konto w Sejf → Konto CLI.");}
+    static void CheckServer(JsonNode st){if(!string.Equals(Text(st,"serverUrl").TrimEnd('/'),ServerUrl,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("CLI nie korzysta z https://vault.jalleno.pl. Skonfiguruj konto w Sejf → Konto CLI.");}
     internal async Task<string>Status(CancellationToken ct){var st=Parse(await Run(new[]{"status"},ct));string s=Text(st,"status");if(s is not"unauthenticated")CheckServer(st);return s;}
     internal async Task ImportExistingKey(Profile p,string privateKey,CancellationToken ct)
     {
@@ -61,7 +61,7 @@ sealed class NativeVault
     public static bool Match(JsonNode item,Profile p)
     {
         if(SshPlatform.NasKey(p))p=p with{Mode="Password"};
-        if(!Login(item)||Text(item["login"],"username")!=p.User)return false;
+        if(!IsLogin(item)||Text(item["login"],"username")!=p.User)return false;
         if(p.Mode is not("HTTP"or"HTTPS")&&Text(item,"name")==ItemName(p))return true;
         if(p.Mode is not("HTTP"or"HTTPS"or"RDP"or"Password"))return false;
         var uris=item["login"]?["uris"]as JsonArray;if(uris==null)return false;
@@ -85,15 +85,14 @@ sealed class NativeVault
     public async Task<string> SaveLogin(Form owner,Profile p,string password,CancellationToken ct)
     {
         if(SshPlatform.NasKey(p))p=p with{Mode="Password"};
-        var items=(await List(ct)).Where(n=>Match(n,p)).OfType<JsonNode>().ToArray();JsonNode? target=null;string json;
+        var items=(await List(ct)).Where(n=>Match(n,p)).OfType<JsonNode>().ToArray();JsonNode? target=null;
         if(p.VaultId.Length>0){target=Parse(await Run(new[]{"get","item",Id(new JsonObject{["id"]=p.VaultId})},ct));if(!Match(target,p))throw new InvalidDataException("Powiązany wpis nie odpowiada profilowi. Odłącz go przed zmianą.");}
         else if(items.Length>1){using var form=new Form{Text="Wybierz istniejący wpis",Width=600,Height=350,StartPosition=FormStartPosition.CenterParent};var lst=new ListBox{Dock=DockStyle.Fill};foreach(var i in items)lst.Items.Add(Text(i,"name")+" | "+Id(i));var ok=new Button{Text="Wybierz",Dock=DockStyle.Bottom,DialogResult=DialogResult.OK};form.Controls.Add(lst);form.Controls.Add(ok);form.AcceptButton=ok;if(form.ShowDialog(owner)!=DialogResult.OK||lst.SelectedIndex<0)throw new OperationCanceledException();target=items[lst.SelectedIndex];}
         else if(items.Length==1)target=items[0];
         if(password.Length==0){if(target==null||Text(target["login"],"password").Length==0)throw new InvalidDataException("Nie znaleziono pasującego wpisu z hasłem.");return Id(target);}
         string? editId=null;if(target!=null){if(MessageBox.Show(owner,"Zaktualizować hasło w istniejącym wpisie? Może być używany przez inne profile.","Vaultwarden",MessageBoxButtons.YesNo,MessageBoxIcon.Warning,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)throw new OperationCanceledException();editId=Id(target);target["login"]!["password"]=password;}
         else{target=Parse(await Run(new[]{"get","template","item"},ct));target["type"]=1;target["name"]=p.Mode is"HTTP"or"HTTPS"?p.Name:ItemName(p);target["notes"]="InfraPilot – profil "+p.Name;target["login"]=new JsonObject{["username"]=p.User,["password"]=password,["uris"]=p.Mode is"HTTP"or"HTTPS"or"RDP"or"Password"?new JsonArray(new JsonObject{["uri"]=ItemUri(p),["match"]=p.Mode is"HTTP"or"HTTPS"&&new Uri(p.WebUrl).AbsolutePath=="/"?2:3}):new JsonArray()};}
-        json=Convert.ToBase64String(Encoding.UTF8.GetBytes(target.ToJsonString()));
-        var created=Parse(await Run(editId==null?new[]{"create","item"}:new[]{"edit","item",editId},ct,json));string id=Id(created);
+        var created=Parse(await Run(editId==null?new[]{"create","item"}:new[]{"edit","item",editId},ct,Convert.ToBase64String(Encoding.UTF8.GetBytes(target.ToJsonString()))));string id=Id(created);
         try{await Run(new[]{"sync"},ct);var check=Parse(await Run(new[]{"get","item",id},ct));if(!Match(check,p)||Text(check["login"],"password")!=password)throw new InvalidDataException("Odczyt kontrolny niezgodny.");}
         catch(Exception ex){throw new IOException("CLI zwrócił ID wpisu "+id+", ale weryfikacja nie powiodła się. Sprawdź Bitwarden Desktop; ponów z pustym hasłem. "+ex.Message);}
         return id;

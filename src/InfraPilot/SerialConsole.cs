@@ -41,8 +41,8 @@ internal static class SerialConsole
     if (!ValidPort(s.Port) || !ValidRate(s.Baud)) throw new InvalidDataException("Nieprawidłowe parametry konsoli.");
     string core = NativeOnboarding.Resource("serial-console.ps1"); string bootstrap = "try { & {\n" + core + "\n} -ComPort '" + s.Port + "' -Baud " + s.Baud.ToString(CultureInfo.InvariantCulture) + " } catch { Write-Host $_.Exception.Message -ForegroundColor Red; [void](Read-Host 'Enter = zamknij'); exit 1 }";
     string encoded = Convert.ToBase64String(Encoding.Unicode.GetBytes(bootstrap));
-    string pwsh = Path.Combine([Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "WindowsPowerShell", "v1.0", "powershell.exe"]);
-    using Process? process = Process.Start(new ProcessStartInfo(pwsh) { UseShellExecute = true, ArgumentList = { "-NoLogo", "-NoProfile", "-EncodedCommand", encoded } });
+    string powershell = Path.Combine([Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "WindowsPowerShell", "v1.0", "powershell.exe"]);
+    using Process? process = Process.Start(new ProcessStartInfo(powershell) { UseShellExecute = true, ArgumentList = { "-NoLogo", "-NoProfile", "-EncodedCommand", encoded } });
     if (process == null) throw new IOException("Nie udało się otworzyć konsoli COM.");
   }
   internal readonly record struct Settings(string Port, int Baud, string Preset);
