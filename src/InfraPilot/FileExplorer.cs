@@ -29,12 +29,12 @@ internal sealed class FileExplorer : Form
   private FileExplorer(Profile p, CancellationToken ct)
   {
     profile = p; parentToken = ct; Text = "InfraPilot • Pliki | " + p.Name; StartPosition = FormStartPosition.CenterParent; MinimumSize = new(780, 480); ClientSize = new(1150, 660);
-    Font = new("Segoe UI", 10F); BackColor = System.Drawing.Color.White;
+    Font = new("Segoe UI", 10F); BackColor = Color.White;
     var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 7, Padding = new(16) };
     layout.RowStyles.Add(new(SizeType.Absolute, 48)); layout.RowStyles.Add(new(SizeType.Absolute, 38)); layout.RowStyles.Add(new(SizeType.Absolute, 45));
     layout.RowStyles.Add(new(SizeType.Absolute, 42)); layout.RowStyles.Add(new(SizeType.Percent, 100)); layout.RowStyles.Add(new(SizeType.Absolute, 28)); layout.RowStyles.Add(new(SizeType.Absolute, 36));
     Controls.Add(layout);
-    layout.Controls.Add(new Label { Text = "Pliki  /  " + p.Group + "  /  " + p.Name + "   •   " + p.User + "@" + p.Host, Dock = DockStyle.Fill, Font = new("Segoe UI", 13F, System.Drawing.FontStyle.Bold), ForeColor = System.Drawing.Color.FromArgb(36, 55, 72) }, 0, 0);
+    layout.Controls.Add(new Label { Text = "Pliki  /  " + p.Group + "  /  " + p.Name + "   •   " + p.User + "@" + p.Host, Dock = DockStyle.Fill, Font = new("Segoe UI", 13F, FontStyle.Bold), ForeColor = Color.FromArgb(36, 55, 72) }, 0, 0);
     var pathRow = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1 };
     pathRow.ColumnStyles.Add(new(SizeType.Absolute, 90)); pathRow.ColumnStyles.Add(new(SizeType.Percent, 100)); pathRow.ColumnStyles.Add(new(SizeType.Absolute, 95));
     layout.Controls.Add(pathRow, 0, 1);
@@ -61,24 +61,24 @@ internal sealed class FileExplorer : Form
       if (f.Kind == 'd') await Browse(SelectedPath());
       else if (f.Kind == '-') await Download(SelectedPath());
     });
-    var split = new SplitContainer { Dock = DockStyle.Fill, Size = new(1050, 480), SplitterWidth = 5, SplitterDistance = 265, Panel1MinSize = 160, Panel2MinSize = 300, BackColor = System.Drawing.Color.FromArgb(213, 223, 230) };
+    var split = new SplitContainer { Dock = DockStyle.Fill, Size = new(1050, 480), SplitterWidth = 5, SplitterDistance = 265, Panel1MinSize = 160, Panel2MinSize = 300, BackColor = Color.FromArgb(213, 223, 230) };
     layout.Controls.Add(split, 0, 4);
     var folderPanel = new Panel { Dock = DockStyle.Fill, BackColor = folders.BackColor };
-    var folderTitle = new Label { Dock = DockStyle.Top, Height = 32, Text = "  KATALOGI SERWERA", Font = new("Segoe UI", 9F, System.Drawing.FontStyle.Bold), ForeColor = System.Drawing.Color.FromArgb(36, 55, 72), TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
+    var folderTitle = new Label { Dock = DockStyle.Top, Height = 32, Text = "  KATALOGI SERWERA", Font = new("Segoe UI", 9F, FontStyle.Bold), ForeColor = Color.FromArgb(36, 55, 72), TextAlign = ContentAlignment.MiddleLeft };
     folderPanel.Controls.Add(folders); folderPanel.Controls.Add(folderTitle); split.Panel1.Controls.Add(folderPanel);
-    var filePanel = new Panel { Dock = DockStyle.Fill, BackColor = System.Drawing.Color.White };
-    var fileTitle = new Label { Dock = DockStyle.Top, Height = 32, Text = "  PLIKI I KATALOGI", Font = new("Segoe UI", 9F, System.Drawing.FontStyle.Bold), ForeColor = System.Drawing.Color.FromArgb(36, 55, 72), TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
+    var filePanel = new Panel { Dock = DockStyle.Fill, BackColor = Color.White };
+    var fileTitle = new Label { Dock = DockStyle.Top, Height = 32, Text = "  PLIKI I KATALOGI", Font = new("Segoe UI", 9F, FontStyle.Bold), ForeColor = Color.FromArgb(36, 55, 72), TextAlign = ContentAlignment.MiddleLeft };
     entries.SelectedIndexChanged += (_, _) => fileTitle.Text = entries.SelectedItems.Count == 0 ? "  PLIKI I KATALOGI" : "  PLIKI I KATALOGI • zaznaczono: " + entries.SelectedItems.Count;
     filePanel.Controls.Add(entries); filePanel.Controls.Add(fileTitle); split.Panel2.Controls.Add(filePanel);
-    var annotation = typeof(FileExplorer).Assembly;
+    var assembly = typeof(FileExplorer).Assembly;
     foreach (var key in new[] { "folder", "other", "script" })
     {
-      var resource = annotation.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith(".Assets." + key + ".png", StringComparison.Ordinal));
+      var resource = assembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith(".Assets." + key + ".png", StringComparison.Ordinal));
       if (resource is null) continue;
-      using var stream = annotation.GetManifestResourceStream(resource);
+      using var stream = assembly.GetManifestResourceStream(resource);
       if (stream is null) continue;
-      using var source = System.Drawing.Image.FromStream(stream);
-      folderIcons.Images.Add(key, new System.Drawing.Bitmap(source));
+      using var source = Image.FromStream(stream);
+      folderIcons.Images.Add(key, new Bitmap(source));
     }
     folders.ImageList = folderIcons;
     entries.SmallImageList = folderIcons;
@@ -113,10 +113,10 @@ internal sealed class FileExplorer : Form
       ShowListing(home);
     });
   }
-  private readonly Profile profile; private readonly CancellationToken parentToken; private readonly TextBox filter = new() { Width = 200, PlaceholderText = "Szukaj w katalogu…" }; private readonly TextBox path = new() { Dock = DockStyle.Fill, Text = "/" }; private readonly TreeView folders = new() { Dock = DockStyle.Fill, HideSelection = false, ShowNodeToolTips = true, BorderStyle = BorderStyle.None, BackColor = System.Drawing.Color.FromArgb(245, 248, 250) };
+  private readonly Profile profile; private readonly CancellationToken parentToken; private readonly TextBox filter = new() { Width = 200, PlaceholderText = "Szukaj w katalogu…" }; private readonly TextBox path = new() { Dock = DockStyle.Fill, Text = "/" }; private readonly TreeView folders = new() { Dock = DockStyle.Fill, HideSelection = false, ShowNodeToolTips = true, BorderStyle = BorderStyle.None, BackColor = Color.FromArgb(245, 248, 250) };
   private readonly ImageList folderIcons = new() { ColorDepth = ColorDepth.Depth32Bit, ImageSize = new(16, 16) }; private readonly HashSet<string> loaded = new(StringComparer.Ordinal); private bool syncingTree; private string ready = "Gotowy";
   private readonly ListView entries = new() { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = true, HideSelection = false, BorderStyle = BorderStyle.None }; private readonly Label state = new() { Dock = DockStyle.Fill, AutoEllipsis = true, Text = "Gotowy" };
-  private readonly ProgressBar progress = new() { Dock = DockStyle.Fill, Visible = false, Style = ProgressBarStyle.Continuous, Minimum = 0, Maximum = 100, Margin = new(0, 4, 0, 4) }; private readonly Label progressText = new() { Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, AutoEllipsis = true };
+  private readonly ProgressBar progress = new() { Dock = DockStyle.Fill, Visible = false, Style = ProgressBarStyle.Continuous, Minimum = 0, Maximum = 100, Margin = new(0, 4, 0, 4) }; private readonly Label progressText = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
   private readonly Button cancel = new() { Text = "Anuluj", AutoSize = true, Enabled = false }; private readonly List<Button> actions = []; private CancellationTokenSource? active; private string current = "/";
   private Entry[] allEntries = []; private Entry[] transferItems = []; private string transferParent = ""; private bool cutTransfer;
   private static readonly System.Text.UTF8Encoding StrictUtf8 = new(false, true);
@@ -157,7 +157,7 @@ internal sealed class FileExplorer : Form
         if (progress.Style == ProgressBarStyle.Marquee) { progress.Visible = false; progressText.Text = ""; }
       }
     }
-    finally { linked?.Dispose(); }
+    finally { linked.Dispose(); }
   }
   private static TreeNode NewNode(string name, string full) => new(name) { Tag = full, ToolTipText = full, ImageKey = "folder", SelectedImageKey = "folder", Nodes = { new TreeNode("…") } };
   private static string ChildPath(string parent, string name) => parent.TrimEnd('/') + "/" + name;
@@ -210,9 +210,8 @@ internal sealed class FileExplorer : Form
   }
   private void ShowListing(SftpDirectory.Listing listing)
   {
-      var target = listing.Path;
       var items = listing.Entries.OrderByDescending(x => x.Kind == 'd').ThenBy(x => x.Name, StringComparer.OrdinalIgnoreCase).ToArray();
-      current = target; path.Text = current;
+      current = listing.Path; path.Text = current;
       allEntries = items;
       if (filter.Text.Length > 0) filter.Clear(); else RenderEntries();
       UpdateTree(current, items);
@@ -332,7 +331,7 @@ internal sealed class FileExplorer : Form
     menu.Items.Add(new ToolStripSeparator());
     var rename = AddExplorerAction("Zmień nazwę", RenameSelected);
     var remove = AddExplorerAction("Usuń", DeleteSelected);
-    var copy = AddExplorerAction("Kopiuj ścieżkę", () => { Clipboard.SetText(SelectedPath()); return Task.CompletedTask; });
+    var copyPath = AddExplorerAction("Kopiuj ścieżkę", () => { Clipboard.SetText(SelectedPath()); return Task.CompletedTask; });
     menu.Items.Add(new ToolStripSeparator());
     var all = new ToolStripMenuItem("Zaznacz wszystko") { ShortcutKeyDisplayString = "Ctrl+A" };
     all.Click += (_, _) => SelectAllEntries();
@@ -351,7 +350,7 @@ internal sealed class FileExplorer : Form
       run.Enabled = file && ShellActions && item is not null && IsScript(item.Name);
       rename.Enabled = item is not null && item.Kind is '-' or 'd' or 'l';
       remove.Enabled = current != "/" && entries.SelectedItems.Count > 0 && entries.SelectedItems.Cast<ListViewItem>().All(row => row.Tag is Entry selected && selected.Kind is '-' or 'd' or 'l');
-      all.Enabled = entries.Items.Count > 0; copy.Enabled = item is not null; many.Enabled = entries.SelectedItems.Count > 0; cut.Enabled = copyItems.Enabled = entries.SelectedItems.Count > 0;
+      all.Enabled = entries.Items.Count > 0; copyPath.Enabled = item is not null; many.Enabled = entries.SelectedItems.Count > 0; cut.Enabled = copyItems.Enabled = entries.SelectedItems.Count > 0;
       paste.Enabled = transferItems.Length != 0;
       chmod.Enabled = item?.Kind is '-' or 'd';
     };
@@ -545,11 +544,11 @@ internal sealed class FileExplorer : Form
     using var editor = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = readOnly, ScrollBars = ScrollBars.Both, WordWrap = false, AcceptsTab = true, AcceptsReturn = true, MaxLength = TextLimit * 2, Font = new("Consolas", 10F), Text = editorText.Replace("\n", "\r\n") };
     var original = editor.Text;
     var bar = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 42, FlowDirection = FlowDirection.RightToLeft };
-    var close = new Button { Text = readOnly ? "Zamknij" : "Zamknij", AutoSize = true, DialogResult = DialogResult.Cancel };
+    var close = new Button { Text = "Zamknij", AutoSize = true, DialogResult = DialogResult.Cancel };
     bar.Controls.Add(close);
     if (!readOnly)
     {
-      var save = new Button { Text = "Zapisz z kopią", AutoSize = true, DialogResult = DialogResult.OK }; bar.Controls.Add(save);
+      bar.Controls.Add(new Button { Text = "Zapisz z kopią", AutoSize = true, DialogResult = DialogResult.OK });
     }
     form.Controls.Add(editor); form.Controls.Add(bar); form.CancelButton = close;
     if (form.ShowDialog(this) != DialogResult.OK || readOnly || editor.Text == original) return;
@@ -606,12 +605,12 @@ internal sealed class FileExplorer : Form
     remote = RemotePath(remote).TrimEnd('/');
     if (remote.Length == 0) throw new IOException("Wybierz konkretny katalog, nie cały system /.");
     var name = remote[(remote.LastIndexOf('/') + 1)..];
-    if (name is "." or ".." || name.Length == 0 || name.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0) throw new IOException("Nieprawidłowa nazwa katalogu Windows.");
-    using var dialog = new SaveFileDialog { FileName = name + ".zip", DefaultExt = "zip", AddExtension = true, InitialDirectory = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"), OverwritePrompt = true, Filter = "Archiwum ZIP (*.zip)|*.zip" };
+    if (name is "." or ".." || name.Length == 0 || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) throw new IOException("Nieprawidłowa nazwa katalogu Windows.");
+    using var dialog = new SaveFileDialog { FileName = name + ".zip", DefaultExt = "zip", AddExtension = true, InitialDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"), OverwritePrompt = true, Filter = "Archiwum ZIP (*.zip)|*.zip" };
     if (destination is null && dialog.ShowDialog(this) != DialogResult.OK) return;
     var dest = destination ?? dialog.FileName;
     if (destination is null && !Confirm("Utworzyć ZIP katalogu na " + Target + "?\r\n" + remote + "\r\nZapis: " + dest + "\r\nArchiwum wymaga wolnego miejsca na serwerze. Dowiązania symboliczne nie będą rozwijane.", "Pobierz katalog jako ZIP")) return;
-    var id = Guid.NewGuid().ToString("N"); var localStage = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(dest)!, ".infrapilot-" + id + ".part");
+    var id = Guid.NewGuid().ToString("N"); var localStage = Path.Combine(Path.GetDirectoryName(dest)!, ".infrapilot-" + id + ".part");
     var script = System.Text.Encoding.UTF8.GetBytes(ArchiveScript());
     var attempted = false; var completed = false; var legacyZip = false; string? cleanupWarning = null;
     try
@@ -631,16 +630,16 @@ internal sealed class FileExplorer : Form
         out var size) ? size : null);
       state.Text = "Weryfikacja SHA-256…";
       string downloadedHash;
-      using (var verify = new System.IO.FileStream(localStage, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read, 64 * 1024, true))
+      using (var verify = new FileStream(localStage, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, true))
         downloadedHash = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(verify, Token));
       if (!downloadedHash.Equals(archive.Sha256, StringComparison.OrdinalIgnoreCase)) throw new IOException("Suma SHA-256 ZIP jest niezgodna. Plik nie został zapisany.");
       Token.ThrowIfCancellationRequested();
-      System.IO.File.Move(localStage, dest, destination is null);
+      File.Move(localStage, dest, destination is null);
       completed = true;
     }
     finally
     {
-      try { if (System.IO.File.Exists(localStage)) System.IO.File.Delete(localStage); } catch (IOException ex) { cleanupWarning = "Nie usunięto lokalnego pliku tymczasowego: " + localStage + ". " + ex.Message; } catch (UnauthorizedAccessException ex) { cleanupWarning = "Nie usunięto lokalnego pliku tymczasowego: " + localStage + ". " + ex.Message; }
+      try { if (File.Exists(localStage)) File.Delete(localStage); } catch (IOException ex) { cleanupWarning = "Nie usunięto lokalnego pliku tymczasowego: " + localStage + ". " + ex.Message; } catch (UnauthorizedAccessException ex) { cleanupWarning = "Nie usunięto lokalnego pliku tymczasowego: " + localStage + ". " + ex.Message; }
       if (attempted)
       {
         state.Text = "Sprzątanie archiwum tymczasowego…";
@@ -696,20 +695,19 @@ internal sealed class FileExplorer : Form
     row.Controls.Add(add("CHMOD", ChangePermissions));
     row.Controls.Add(add("Ulubione", ChooseFavorite));
     row.Controls.Add(add("★ Dodaj", () => { if (!prefs.Favorites.Contains(current, StringComparer.Ordinal)) { prefs = prefs with { Favorites = prefs.Favorites.Append(current).ToArray() }; WritePrefs(); } ready = "Dodano do ulubionych • " + current; return Task.CompletedTask; }));
-    var themeButton = add("Motyw", () => { prefs = prefs with { Dark = !prefs.Dark }; WritePrefs(); ApplyExplorerTheme(); return Task.CompletedTask; });
-    row.Controls.Add(themeButton);
+    row.Controls.Add(add("Motyw", () => { prefs = prefs with { Dark = !prefs.Dark }; WritePrefs(); ApplyExplorerTheme(); return Task.CompletedTask; }));
     Shown += (_, _) => ApplyExplorerTheme();
   }
   private void ApplyExplorerTheme()
   {
-    var bg = prefs.Dark ? System.Drawing.Color.FromArgb(32, 38, 46) : System.Drawing.Color.White;
-    var fg = prefs.Dark ? System.Drawing.Color.FromArgb(225, 231, 237) : System.Drawing.Color.FromArgb(36, 55, 72);
+    var bg = prefs.Dark ? Color.FromArgb(32, 38, 46) : Color.White;
+    var fg = prefs.Dark ? Color.FromArgb(225, 231, 237) : Color.FromArgb(36, 55, 72);
     void Walk(Control c)
     {
       if (c is not ProgressBar)
       {
         c.BackColor = bg; c.ForeColor = fg;
-        if (c is Button b) { b.FlatStyle = FlatStyle.Flat; b.UseVisualStyleBackColor = false; b.FlatAppearance.BorderColor = prefs.Dark ? System.Drawing.Color.FromArgb(83, 95, 107) : UiTheme.Line; }
+        if (c is Button b) { b.FlatStyle = FlatStyle.Flat; b.UseVisualStyleBackColor = false; b.FlatAppearance.BorderColor = prefs.Dark ? Color.FromArgb(83, 95, 107) : UiTheme.Line; }
       }
       foreach (Control ch in c.Controls) Walk(ch);
     }
@@ -866,7 +864,6 @@ internal sealed class FileExplorer : Form
           var remote = item.Relative.Length == 0 ? temp : ChildPath(temp, item.Relative);
           if (File.GetAttributes(item.Local).HasFlag(FileAttributes.ReparsePoint)) throw new IOException("Źródło zmieniło się na dowiązanie.");
           state.Text = "Wysyłanie " + (done + 1) + " / " + total + " • potwierdzono " + HumanSize(sent.ToString(System.Globalization.CultureInfo.InvariantCulture)) + " • " + HumanSize(((long)(sent / Math.Max(.1, sw.Elapsed.TotalSeconds))).ToString(System.Globalization.CultureInfo.InvariantCulture)) + "/s";
-          created = true;
           if (item.Directory) await NativeClients.SftpBatch(profile, ["mkdir " + Quote(remote)], Token);
           else await UploadWithProgress(item.Local, remote);
           sent += item.Bytes; done++;

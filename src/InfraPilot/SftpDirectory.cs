@@ -6,13 +6,11 @@ using System.Text;
 using System.Threading.Tasks;
 namespace InfraPilot;
 
-// Low-level SFTP v3 implementation. Response ids are always verified before
-// trusting the payload.
+// Response ids are always verified before trusting the payload.
 internal static class SftpDirectory
 {
     private static readonly UTF8Encoding Utf8 = new(false, true);
 
-    // Records: immutable result types with value semantics.
     internal sealed record Listing(string Path, FileExplorer.Entry[] Entries);
 
     internal sealed class Reader(byte[] data)
@@ -99,7 +97,7 @@ internal static class SftpDirectory
         if (blob is not null) PutBlob(ms, blob);
         return ms.ToArray();
     }
-    private static async Task Send(Stream stream, byte[] body, System.Threading.CancellationToken ct)
+    private static async Task Send(Stream stream, byte[] body, CancellationToken ct)
     {
         var length = new byte[4];
         BinaryPrimitives.WriteUInt32BigEndian(length, (uint)body.Length);
@@ -107,7 +105,7 @@ internal static class SftpDirectory
         await stream.WriteAsync(body, ct);
         await stream.FlushAsync(ct);
     }
-    private static async Task<Reader> Receive(Stream stream, System.Threading.CancellationToken ct)
+    private static async Task<Reader> Receive(Stream stream, CancellationToken ct)
     {
         var header = new byte[4];
         await stream.ReadExactlyAsync(header, ct);
@@ -122,7 +120,7 @@ internal static class SftpDirectory
         var message = r.Text(); r.Text(); r.End();
         return new IOException($"{operation}: SFTP kod {code}. {message}");
     }
-    private static async Task<(byte Type, Reader Reader)> Request(Stream input, Stream output, byte type, uint id, byte[]? blob, System.Threading.CancellationToken ct)
+    private static async Task<(byte Type, Reader Reader)> Request(Stream input, Stream output, byte type, uint id, byte[]? blob, CancellationToken ct)
     {
         await Send(input, Packet(type, id, blob), ct);
         var response = await Receive(output, ct);
@@ -148,7 +146,7 @@ internal static class SftpDirectory
         }
         r.End(); return [.. result];
     }
-    internal static async Task<Listing> Read(Stream input, Stream output, string target, System.Threading.CancellationToken ct)
+    internal static async Task<Listing> Read(Stream input, Stream output, string target, CancellationToken ct)
     {
         await Send(input, Packet(1, 3), ct);
         var version = await Receive(output, ct);
@@ -166,7 +164,7 @@ internal static class SftpDirectory
         var entries = new List<FileExplorer.Entry>();
         uint id = 3;
         var unique = new HashSet<string>(StringComparer.Ordinal);
-        // Deliberately remains in one read loop; the batch counter is a safety guard.
+        // The batch counter is a safety guard.
         for (int batch = 0; ; batch++)
         {
             if (batch >= 10000) throw new IOException("Przekroczono limit odczytu katalogu.");
@@ -191,7 +189,7 @@ internal static class SftpDirectory
         if (closeCode != 0) throw StatusError(close.Reader, "Zamknięcie katalogu", closeCode);
         return new Listing(resolved, [.. entries]);
     }
-    internal static async Task UploadExclusive(Profile p, string local, string remote, IProgress<long> progress, System.Threading.CancellationToken ct)
+    internal static async Task UploadExclusive(Profile p, string local, string remote, IProgress<long> progress, CancellationToken ct)
     {
         if (p.Mode != "Key") throw new InvalidOperationException("Wymagany profil SSH z kluczem.");
         FileExplorer.RemotePath(remote);
@@ -199,7 +197,7 @@ internal static class SftpDirectory
         await NativeClients.EnsureAgent(p, ct);
         if (File.GetAttributes(local).HasFlag(FileAttributes.ReparsePoint))
             throw new IOException("Nie wysyłamy dowiązań Windows.");
-        using var limit = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct);
+        using var limit = CancellationTokenSource.CreateLinkedTokenSource(ct);
         limit.CancelAfter(TimeSpan.FromHours(1));
         using var file = new FileStream(local, FileMode.Open, FileAccess.Read,
             FileShare.Read, 65536, true);
@@ -227,7 +225,7 @@ internal static class SftpDirectory
         { throw new TimeoutException("Przekroczono czas wysyłania SFTP (60 minut)."); }
         finally { try { if (!process.HasExited) process.Kill(true); } catch { } }
     }
-    internal static async Task WriteFileProtocol(Stream input, Stream output, Stream file, string remote, IProgress<long> progress, System.Threading.CancellationToken ct)
+    internal static async Task WriteFileProtocol(Stream input, Stream output, Stream file, string remote, IProgress<long> progress, CancellationToken ct)
     {
         await Send(input, Packet(1, 3), ct);
         var version = await Receive(output, ct);
@@ -279,19 +277,19 @@ internal static class SftpDirectory
         }
         var close = await Request(input, output, 4, id, handle, ct);
         if (close.Type != 101) throw new IOException("Nieprawidłowa odpowiedź CLOSE.");
-        var code2 = close.Reader.U32();
-        if (code2 != 0) throw StatusError(close.Reader, "Zamknięcie pliku", code2);
+        var closeCode = close.Reader.U32();
+        if (closeCode != 0) throw StatusError(close.Reader, "Zamknięcie pliku", closeCode);
         close.Reader.Text(); close.Reader.Text(); close.Reader.End();
         progress.Report(confirmed);
     }
-    internal static async Task RenameNoReplace(Profile p, string source, string destination, System.Threading.CancellationToken ct)
+    internal static async Task RenameNoReplace(Profile p, string source, string destination, CancellationToken ct)
     {
         if (p.Mode != "Key") throw new InvalidOperationException("Wymagany profil SSH z kluczem.");
         FileExplorer.RemotePath(source);
         FileExplorer.RemotePath(destination);
         NativeClients.SftpIdentity(p);
         await NativeClients.EnsureAgent(p, ct);
-        using var limit = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct);
+        using var limit = CancellationTokenSource.CreateLinkedTokenSource(ct);
         limit.CancelAfter(TimeSpan.FromSeconds(90));
         var psi = new System.Diagnostics.ProcessStartInfo(Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "OpenSSH", "ssh.exe")) {
@@ -315,7 +313,7 @@ internal static class SftpDirectory
         { throw new TimeoutException("Nie potwierdzono zmiany nazwy. Odśwież katalog."); }
         finally { try { if (!process.HasExited) process.Kill(true); } catch { } }
     }
-    internal static async Task RenameProtocol(Stream input, Stream output, string source, string destination, System.Threading.CancellationToken ct)
+    internal static async Task RenameProtocol(Stream input, Stream output, string source, string destination, CancellationToken ct)
     {
         await Send(input, Packet(1, 3), ct);
         var version = await Receive(output, ct);
@@ -333,12 +331,12 @@ internal static class SftpDirectory
         if (code != 0) throw StatusError(response, "Zmiana nazwy", code);
         response.Text(); response.Text(); response.End();
     }
-    internal static async Task<Listing> Browse(Profile p, string target, System.Threading.CancellationToken ct)
+    internal static async Task<Listing> Browse(Profile p, string target, CancellationToken ct)
     {
         if (p.Mode != "Key") throw new InvalidOperationException("Wymagany profil SSH z kluczem.");
         NativeClients.SftpIdentity(p);
         await NativeClients.EnsureAgent(p, ct);
-        using var limit = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct);
+        using var limit = CancellationTokenSource.CreateLinkedTokenSource(ct);
         limit.CancelAfter(TimeSpan.FromSeconds(90));
         var psi = new System.Diagnostics.ProcessStartInfo(Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "OpenSSH", "ssh.exe")) {
@@ -402,13 +400,13 @@ internal static class SftpDirectory
         packet(104, 3, b => b.Write(s.ToArray()));
         status(4, 1); status(5, 0);
         outputSide.Position = 0;
-        var listing = Read(inputSide, outputSide, ".", System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+        var listing = Read(inputSide, outputSide, ".", CancellationToken.None).GetAwaiter().GetResult();
         if (listing.Path != "/root" || listing.Entries.Length != 2 || outputSide.Position != outputSide.Length)
             throw new InvalidDataException("SFTP session transcript");
         inputSide.Position = 0;
         foreach (byte expectedType in new byte[] { 1, 16, 11, 12, 12, 4 })
         {
-            var request = Receive(inputSide, System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+            var request = Receive(inputSide, CancellationToken.None).GetAwaiter().GetResult();
             if (request.Byte() != expectedType) throw new InvalidDataException("SFTP request sequence");
         }
         if (inputSide.Position != inputSide.Length) throw new InvalidDataException("Unexpected SFTP requests");
@@ -418,11 +416,11 @@ internal static class SftpDirectory
         status(1, 0);
         outputSide.Position = 0;
         RenameProtocol(inputSide, outputSide, "/root/a b", "/root/c d",
-            System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+            CancellationToken.None).GetAwaiter().GetResult();
         inputSide.Position = 0;
-        var renameInit = Receive(inputSide, System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+        var renameInit = Receive(inputSide, CancellationToken.None).GetAwaiter().GetResult();
         if (renameInit.Byte() != 1 || renameInit.U32() != 3) throw new InvalidDataException("RENAME init");
-        var rename = Receive(inputSide, System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+        var rename = Receive(inputSide, CancellationToken.None).GetAwaiter().GetResult();
         if (rename.Byte() != 18 || rename.U32() != 1 || rename.Text() != "/root/a b" ||
             rename.Text() != "/root/c d") throw new InvalidDataException("RENAME request");
         rename.End();
@@ -434,7 +432,7 @@ internal static class SftpDirectory
         try
         {
             RenameProtocol(inputSide, outputSide, "/root/a", "/root/b",
-                System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+                CancellationToken.None).GetAwaiter().GetResult();
             throw new InvalidOperationException("RENAME failure accepted");
         }
         catch (IOException) { }
@@ -452,20 +450,20 @@ internal static class SftpDirectory
         using var sourceFile = new MemoryStream(payload);
         var progress = new TestReporter();
         WriteFileProtocol(inputSide, outputSide, sourceFile, "/root/test.part", progress,
-            System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+            CancellationToken.None).GetAwaiter().GetResult();
         if (progress.Last != payload.Length || outputSide.Position != outputSide.Length)
             throw new InvalidDataException("SFTP upload acknowledgement");
         inputSide.Position = 0;
-        var uploadInit = Receive(inputSide, System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+        var uploadInit = Receive(inputSide, CancellationToken.None).GetAwaiter().GetResult();
         if (uploadInit.Byte() != 1 || uploadInit.U32() != 3) throw new InvalidDataException("SFTP upload init");
-        var openRequest = Receive(inputSide, System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+        var openRequest = Receive(inputSide, CancellationToken.None).GetAwaiter().GetResult();
         if (openRequest.Byte() != 3 || openRequest.U32() != 1 || openRequest.Text() != "/root/test.part" ||
             openRequest.U32() != 0x2A || openRequest.U32() != 4 || openRequest.U32() != 384)
             throw new InvalidDataException("SFTP exclusive create");
         openRequest.End();
         for (uint id = 2; id <= 3; id++)
         {
-            var write = Receive(inputSide, System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+            var write = Receive(inputSide, CancellationToken.None).GetAwaiter().GetResult();
             if (write.Byte() != 6 || write.U32() != id || !write.Blob().SequenceEqual<byte>([5, 6]) ||
                 (long)write.U64() != (id == 2 ? 0 : 32768))
                 throw new InvalidDataException("SFTP upload write");
@@ -474,7 +472,7 @@ internal static class SftpDirectory
                 throw new InvalidDataException("SFTP payload");
             write.End();
         }
-        var uploadClose = Receive(inputSide, System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+        var uploadClose = Receive(inputSide, CancellationToken.None).GetAwaiter().GetResult();
         if (uploadClose.Byte() != 4 || uploadClose.U32() != 4 || !uploadClose.Blob().SequenceEqual<byte>([5, 6]) ||
             inputSide.Position != inputSide.Length) throw new InvalidDataException("SFTP upload close");
 
@@ -488,7 +486,7 @@ internal static class SftpDirectory
         try
         {
             WriteFileProtocol(inputSide, outputSide, sourceFile, "/root/existing", progress,
-                System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+                CancellationToken.None).GetAwaiter().GetResult();
             throw new InvalidOperationException("SFTP exclusive create failure accepted");
         }
         catch (IOException) { }
